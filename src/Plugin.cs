@@ -205,7 +205,7 @@ namespace SulfurVR
             // v3 migration: the aim helper is set to Off.
             if (ConfigVersion.Value < 3)
             {
-                if (AimHelp.Value == AimHelper.Off) AimHelp.Value = AimHelper.Off;
+                AimHelp.Value = AimHelper.Off;
                 ConfigVersion.Value = 3;
             }
             RecordSessions = cfg.Bind("Dev", "RecordSessions", false,

@@ -939,7 +939,7 @@ namespace SulfurVR.Dev
             }
             try
             {
-                foreach (var w in WeaponGallery.Weapons())
+                foreach (var w in WeaponGallery.Weapons(null))
                 {
                     if (w.usesResource != WorldResources.None)
                         s.Add(w.usesResource);

@@ -125,7 +125,7 @@ internal static class TestBench
         VRMenu.Instance?.Close();
         var gm = Gm();
         // Only a paused game is resumed.
-        if (gm != null && gm.gameState == GameState.Paused) gm.ResumeGame();
+        if (gm != null && gm.gameState == GameState.PauseMenu) gm.ResumeGame();
     }
 
     public static string GoTo(WorldEnvironmentIds where)

@@ -44,7 +44,7 @@ internal sealed class WeaponGallery : MonoBehaviour
     private int shotsTaken;
     private float shotStart;
 
-    private InventorySlot currentSlot = ItemIds.InventorySlots.SLOT_WEAPON1;
+    private InventorySlot currentSlot = InventorySlot.Weapon1;
 
     private static string CapReqPath => Path.Combine(Paths.ConfigPath, "SulfurVR.capreq");
     private readonly List<string> capQueue = new List<string>();
@@ -437,7 +437,7 @@ internal sealed class WeaponGallery : MonoBehaviour
     /// fall under Gun, which is why the Gun list checks IsMelee again.
     /// </summary>
     private static Kind KindOf(WeaponSO w) =>
-        w.slotType == ItemIds.InventorySlots.SLOT_KNIFE ? Kind.Melee
+        w.slotType == SlotType.Melee ? Kind.Melee
             : w.IsThrowable ? Kind.Throwable : Kind.Gun;
 
     private static string[] DefaultPhases(WeaponSO w)
@@ -511,8 +511,8 @@ internal sealed class WeaponGallery : MonoBehaviour
         }
         // The paperdoll slot is emptied only after the hands are moved to the first weapon slot
         // and 0.25 s has passed.
-        if (em.weaponCurrentSlot != ItemIds.InventorySlots.SLOT_WEAPON1)
-            em.ChangeWeapon(ItemIds.InventorySlots.SLOT_WEAPON1, true, false);
+        if (em.weaponCurrentSlot != InventorySlot.Weapon1)
+            em.ChangeWeapon(InventorySlot.Weapon1, true, false);
         yield return Wait(0.25f);
         var had = slotUi.itemInSlot;
         if (had != null)
@@ -527,7 +527,7 @@ internal sealed class WeaponGallery : MonoBehaviour
         if (given == null || given.itemDefinition != def)
             throw new Exception(IdName(def) + " did not land in " + slot);
         if (em.weaponCurrentSlot == slot)
-            em.ChangeWeapon(ItemIds.InventorySlots.SLOT_WEAPON1, true, false);
+            em.ChangeWeapon(InventorySlot.Weapon1, true, false);
         var instance = em.GetInstancedInventoryItem(given);
         var holdable = instance != null ? instance.GetComponent<Holdable>() : null;
         var wep = holdable as Weapon;
@@ -553,12 +553,12 @@ internal sealed class WeaponGallery : MonoBehaviour
         try
         {
             if (!item.HasDurability) return;
-            float stat = item.stats.GetAttribute(ItemAttributes.DURABILITY);
+            float stat = item.stats.GetAttribute(ItemAttributes.Durability);
             // A maximum of 100 gives 99. A maximum of 1 or less still gives 1.
             float want = Mathf.Max(1, item.DurabilityMax - 1);
             // Never lowers durability that is already at or above the target.
             if (stat >= want) return;
-            item.stats.SetAttributeBaseValue(ItemAttributes.DURABILITY, want);
+            item.stats.SetAttributeBaseValue(ItemAttributes.Durability, want);
             item.OnDurabilityChange(want, stat);
         }
         catch (Exception e)

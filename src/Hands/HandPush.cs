@@ -192,7 +192,7 @@ internal sealed class HandPush : MonoBehaviour
         GameManager gm = StaticInstance<GameManager>.Instance;
         if (gm == null || gm.PlayerScript == null || gm.PlayerUnit == null) return Block.NoPlayer;
         if (gm.gameState != GameState.Playing) { blockState = gm.gameState; return Block.GameState; }
-        if (gm.PlayerUnit.unitState == UnitState.Dead) return Block.Dead;
+        if (gm.PlayerUnit.UnitState == UnitState.Dead) return Block.Dead;
         if (Time.timeScale <= 0.01f) return Block.Paused;
         if (VRUI.MenuOpen || VRMenu.Open) return Block.Menu;
         if (SteamVRInput.DashboardOpen) return Block.Dashboard;
@@ -283,7 +283,7 @@ internal sealed class HandPush : MonoBehaviour
         if (rb.mass > MaxMass) return Why.Heavy;
         if (e.Unit != null)
         {
-            if (e.Unit.unitState == UnitState.Dead) return Why.Broken;
+            if (e.Unit.UnitState == UnitState.Dead) return Why.Broken;
             // A unit with no owner, or one owned by a Breakable, stays pushable.
             if (e.Unit.owner != null && e.Unit.owner is not Breakable) return Why.Owned;
         }

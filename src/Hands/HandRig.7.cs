@@ -56,7 +56,7 @@ namespace SulfurVR.Hands
                 // put away, wait, remove the old item, wait two frames, spawn, wait one frame,
                 // draw.
                 string err = PutAway();
-                var slot = PerfectRandom.Sulfur.Core.InventorySlot.Handgun;
+                var slot = PerfectRandom.Sulfur.Core.InventorySlot.Weapon1;
                 if (err == null)
                 {
                     yield return Pause(0.25f);
@@ -151,8 +151,8 @@ namespace SulfurVR.Hands
                 var eq = PerfectRandom.Sulfur.Core.StaticInstance<PerfectRandom.Sulfur.Core.GameManager>.Instance?.EquipmentManager;
                 if (eq == null) return "no player";
                 // Switches to the Handgun slot only when another slot is current.
-                if (eq.weaponCurrentSlot != PerfectRandom.Sulfur.Core.InventorySlot.Handgun)
-                    eq.ChangeWeapon(PerfectRandom.Sulfur.Core.InventorySlot.Handgun, true, false);
+                if (eq.weaponCurrentSlot != PerfectRandom.Sulfur.Core.InventorySlot.Weapon1)
+                    eq.ChangeWeapon(PerfectRandom.Sulfur.Core.InventorySlot.Weapon1, true, false);
                 return null;
             }
             catch (System.Exception e) { return e.Message; }
@@ -164,7 +164,7 @@ namespace SulfurVR.Hands
         {
             // The out value is set before the try, so a caller still has a slot when an error is
             // returned.
-            slot = PerfectRandom.Sulfur.Core.InventorySlot.Handgun;
+            slot = PerfectRandom.Sulfur.Core.InventorySlot.Weapon1;
             try
             {
                 var eq = PerfectRandom.Sulfur.Core.StaticInstance<PerfectRandom.Sulfur.Core.GameManager>.Instance.EquipmentManager;

@@ -137,7 +137,7 @@ namespace SulfurVR.Hands {
       try { return !Instance.Drive(__instance); } catch (Exception e) {
         // This frame still skips the game's Update. From the next frame on, broken makes Drive
         // return false and the game's Update runs.
-        Instance.Fail(e); __instance.WasTriggerActive = __instance.bIsTriggerActive; return false;
+        Instance.Fail(e); __instance.bWasTriggerActive = __instance.bIsTriggerActive; return false;
       }
     }
 
@@ -366,7 +366,7 @@ namespace SulfurVR.Hands {
       if (kind == Kind.Unknown) return false;
       float now = Time.unscaledTime;
       var gm = GameManager.Instance;
-      bool game = gm != null && gm.gameState == GameState.Game;
+      bool game = gm != null && gm.gameState == GameState.Playing;
       string locked = Locked(gm, w);
       bool trigger = w.bIsTriggerActive;
       var anim = w.Animator;

@@ -35,8 +35,8 @@ namespace SulfurVR.Hands
 
         private static readonly InventorySlot[] Slots =
         {
-            InventorySlot.WEAPON_SLOT_0, InventorySlot.WEAPON_SLOT_1, InventorySlot.THROWABLE,
-            InventorySlot.CONSUMABLE_UP, InventorySlot.CONSUMABLE_DOWN,
+            InventorySlot.Weapon1, InventorySlot.Weapon2, InventorySlot.Gadget1,
+            InventorySlot.Gadget2, InventorySlot.Gadget3,
         };
         private static readonly float[] Angles = { -90f, -45f, 0f, 45f, 90f };
         private const float Radius = 1.85f;
@@ -154,14 +154,14 @@ namespace SulfurVR.Hands
         {
             var pd = StaticInstance<UIManager>.Instance?.Paperdoll;
             if (pd == null || !pd.isActiveAndEnabled) return;
-            var chest = pd.GetSlot(InventorySlot.THROWABLE);
+            var chest = pd.GetSlot(InventorySlot.Gadget1);
             TMP_Text model = null;
             if (chest != null)
                 foreach (var t in chest.GetComponentsInChildren<TMP_Text>(true))
                     if (t.text != null && t.text.Trim() == "3") { model = t; break; }
             for (int i = 0; i < 2; i++)
             {
-                var slot = pd.GetSlot(i == 0 ? InventorySlot.WEAPON_SLOT_0 : InventorySlot.WEAPON_SLOT_1);
+                var slot = pd.GetSlot(i == 0 ? InventorySlot.Weapon1 : InventorySlot.Weapon2);
                 // The name marks a slot already numbered, so each slot is labelled once however
                 // often this runs.
                 if (slot == null || slot.transform.Find("SulfurVR Slot Number") != null) continue;
@@ -237,7 +237,7 @@ namespace SulfurVR.Hands
             var p = gm != null ? gm.PlayerScript : null;
             return XRBoot.Active && p != null && p.equipmentManager != null
                 && gm.PlayerUnit != null && gm.PlayerUnit.UnitState != PerfectRandom.Sulfur.Core.Units.UnitState.NULL
-                && gm.gameState == GameState.PLAYING && !Cinema.Active && !VRMenu.Open;
+                && gm.gameState == GameState.Playing && !Cinema.Active && !VRMenu.Open;
         }
 
         private void Begin()
@@ -390,7 +390,7 @@ namespace SulfurVR.Hands
             // The flight starts from the medallion's present size but never below 0.78, so a take
             // made while it is still unrolling stays visible.
             takenScale = Mathf.Max(m.T.localScale.x, 1f * 0.78f);
-            RosaryFeedback.Play(quick ? RosaryFeedback.Cue.Flick : RosaryFeedback.Cue.Take, at, i);
+            RosaryFeedback.Play(quick ? RosaryFeedback.Cue.Quick : RosaryFeedback.Cue.Take, at, i);
         }
 
         private void Deny(int i, Vector3 at)
@@ -535,8 +535,8 @@ namespace SulfurVR.Hands
             hover = now;
             // The cue says what is under the pointer: empty, a weapon (the first two), or the
             // belt. Leaving a medallion for the centre plays the cross cue.
-            if (now >= 0) RosaryFeedback.Play(medallions[now].Item == null ? RosaryFeedback.Cue.Blank
-                : now < 2 ? RosaryFeedback.Cue.HoverWeapon : RosaryFeedback.Cue.HoverBelt, at, now);
+            if (now >= 0) RosaryFeedback.Play(medallions[now].Item == null ? RosaryFeedback.Cue.HoverEmpty
+                : now < 2 ? RosaryFeedback.Cue.HoverWeapon : RosaryFeedback.Cue.HoverGadget, at, now);
             else if (was >= 0) RosaryFeedback.Play(RosaryFeedback.Cue.HoverCross, at);
         }
 

@@ -124,7 +124,7 @@ namespace SulfurVR.UI
 
             // Any of these hands every piece back and hides the plate. RestoreAll does nothing
             // when nothing is moved.
-            if (!vr || hud == null || VRConfig.Hud.Value != VRConfig.HudMode.StockBody
+            if (!vr || hud == null || VRConfig.Hud.Value != HudMode.Wrist
                 || WristGear.Plate == null)
             {
                 ShowPlate(false);

@@ -67,11 +67,11 @@ namespace SulfurVR.UI
         // The slots the rosary chooses between; the rosary hint waits for two filled ones.
         static readonly InventorySlot[] RosarySlots =
         {
-            InventorySlot.Pistol,
-            InventorySlot.Shotgun,
-            InventorySlot.Rifle,
-            InventorySlot.Amulet,
-            InventorySlot.Crucifix,
+            InventorySlot.Weapon1,
+            InventorySlot.Weapon2,
+            InventorySlot.Gadget1,
+            InventorySlot.Gadget2,
+            InventorySlot.Gadget3,
         };
 
         // The game's weapon-switching actions, named in its hint text as style tags.
@@ -212,7 +212,7 @@ namespace SulfurVR.UI
             // scene.
             if (showing != null && (box == null || boxPanel == null)) { showing = null; forced = false; } // a scene change killed the box
             var gm = StaticInstance<GameManager>.Instance;
-            bool inPlay = gm != null && gm.PlayerScript != null && gm.gameState == GameState.InPlay
+            bool inPlay = gm != null && gm.PlayerScript != null && gm.gameState == GameState.Playing
                 && !VRUI.MenuOpen && !Cinema.Active && !CleanFrame.HidingPlayHud;
             if (!inPlay)
             {

@@ -464,10 +464,10 @@ namespace SulfurVR.UI
                 d => VRConfig.SmoothTurnSpeed.Value = Cycle(VRConfig.SmoothTurnSpeed.Value, new[] { 60f, 90f, 120f, 150f, 180f, 240f, 300f }, d));
             y -= 74f;
             Row(frame, -435f, y, "Move toward",
-                () => VRConfig.MoveDirection.Value == MoveDirection.WhereILook ? "Where I look" : "Where the hand points",
-                d => VRConfig.MoveDirection.Value = VRConfig.MoveDirection.Value != MoveDirection.WhereILook
-                    ? MoveDirection.WhereILook
-                    : MoveDirection.WhereHandPoints);
+                () => VRConfig.MoveDirection.Value == MoveDirection.Head ? "Where I look" : "Where the hand points",
+                d => VRConfig.MoveDirection.Value = VRConfig.MoveDirection.Value != MoveDirection.Head
+                    ? MoveDirection.Head
+                    : MoveDirection.Controller);
             y -= 74f;
             Row(frame, -435f, y, "Comfort vignette", () => VRConfig.Vignette.Value.ToString(), d =>
             {
@@ -831,7 +831,7 @@ namespace SulfurVR.UI
                 case Place.Stick:
                     return weaponHand
                         ? ("Turn", "Hold up: choose a weapon. Flick up: the last one.")
-                        : ("Move", VRConfig.MoveDirection.Value == MoveDirection.WhereILook
+                        : ("Move", VRConfig.MoveDirection.Value == MoveDirection.Head
                             ? "Toward where you look."
                             : "Toward where this hand points.");
                 case Place.Lower:

@@ -852,7 +852,7 @@ internal sealed class BodyFollow : MonoBehaviour
         {
             return Why.NoGame;
         }
-        if (st != GameState.Running)
+        if (st != GameState.Playing)
         {
             return Why.NotRunning;
         }
@@ -900,7 +900,7 @@ internal sealed class BodyFollow : MonoBehaviour
             case Why.NotRunning:
                 // Paused or in the inventory the body does not move, but a lean past it still
                 // fades.
-                return st == GameState.Paused || st == GameState.Inventory;
+                return st == GameState.PauseMenu || st == GameState.Inventory;
             case Why.WalkerOff:
             case Why.Ladder:
             case Why.Kinematic:

@@ -370,7 +370,7 @@ internal sealed class LadderClimb : MonoBehaviour
                 // FormatException.
                 int l = a.Length > 1 ? int.Parse(a[1], Inv) : 1;
                 TestBench.BackToGame();
-                g!.GoToLevel(WorldEnvironmentIds.Act_01_Caves, l, LoadingMode.False, "");
+                g!.GoToLevel(WorldEnvironmentIds.Caves, l, LoadingMode.False, "");
                 return $"going to Act_01_Caves level {l}";
             }
             case "test":

@@ -188,7 +188,7 @@ namespace SulfurVR.VR
 				float hp = unit.normalizedHealth;
 				// A lastHealth of -1 means no baseline yet, so a newly found unit never flashes.
 				// Drops of 0.004 or less are ignored.
-				if (lastHealth >= 0f && hp < lastHealth - 0.004f && level == EffectsLevel.On)
+				if (lastHealth >= 0f && hp < lastHealth - 0.004f && level == EffectsLevel.Full)
 				{
 					// Example: a drop from 0.8 to 0.6 adds 0.45 + 0.8, clamped to 1. A drop of
 					// 0.05 adds 0.65.
@@ -248,7 +248,7 @@ namespace SulfurVR.VR
 			var gm = StaticInstance<GameManager>.Instance;
 			var player = gm != null ? gm.PlayerScript : null;
 			// Only during live gameplay; a frozen time scale or a long frame suspends measuring.
-			bool active = XRBoot.Active && player != null && gm.gameState == GameState.Gameplay
+			bool active = XRBoot.Active && player != null && gm.gameState == GameState.Playing
 				&& !Cinema.Active && Time.timeScale > 0.01f && dt < 0.1f;
 
 			float target = 0f;
