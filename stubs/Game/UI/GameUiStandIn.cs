@@ -25,7 +25,8 @@ namespace PerfectRandom.Sulfur.Core.UI
             if (EventSystem.current == null) UnityEngine.Object.DontDestroyOnLoad(new GameObject("EventSystem", typeof(EventSystem)));
             menuRoot = new GameObject("UI");
             UnityEngine.Object.DontDestroyOnLoad(menuRoot);
-            var uim = menuRoot.AddComponent<UIManager>();
+            var uim = StaticInstance<UIManager>.Instance;
+            if (uim == null) uim = menuRoot.AddComponent<UIManager>();
             var canvas = NewCanvas("Canvas", 0);
             canvas.transform.SetParent(menuRoot.transform, false);
 
@@ -54,7 +55,7 @@ namespace PerfectRandom.Sulfur.Core.UI
             pause.gameObject.SetActive(false);
             options.transform.SetAsLastSibling();
             menuRoot.AddComponent<CanvasManager>().pauseMenu = pause;
-            menuRoot.AddComponent<DialogController>();
+            if (UnityEngine.Object.FindFirstObjectByType<DialogController>() == null) menuRoot.AddComponent<DialogController>();
 
             var hints = Rect("Hints", canvas.transform);
             Stretch(hints);

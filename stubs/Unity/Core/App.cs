@@ -58,8 +58,8 @@ namespace UnityEngine
 
     public static class Resources
     {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Query(typeof(T), true).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.Query(type, true).ToArray();
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Query(typeof(T), true, true).Cast<T>().ToArray();
+        public static Object[] FindObjectsOfTypeAll(Type type) => Object.Query(type, true, true).ToArray();
         public static AsyncOperation UnloadUnusedAssets() => new();
     }
 

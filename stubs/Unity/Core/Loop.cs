@@ -171,10 +171,9 @@ namespace UnityEngine
     {
         internal readonly MonoBehaviour owner;
         internal readonly Stack<IEnumerator> stack = new();
-        internal readonly IEnumerator Root;
         internal bool done;
         object wait; int waitFrame; float waitUntil;
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; Root = routine; stack.Push(routine); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Push(routine); }
         internal void Stop() { done = true; stack.Clear(); owner?.routines.Remove(this); }
         internal bool Ready(Loop.Phase phase)
         {

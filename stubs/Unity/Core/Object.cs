@@ -45,7 +45,7 @@ namespace UnityEngine
             if (!Alive(obj)) return;
             if (obj is GameObject go) go.DestroyTree();
             else if (obj is Transform) Debug.LogError("Destroying the transform component is not permitted.");
-            else if (obj is Component c) c.DestroyComponent(true);
+            else if (obj is Component c) c.DestroyComponent();
             else { obj.destroyed = true; all.Remove(obj.id); }
         }
         public static void DontDestroyOnLoad(Object target)
@@ -65,14 +65,14 @@ namespace UnityEngine
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
 
-        internal static IEnumerable<Object> Query(Type t, bool includeInactive)
+        // Scene objects, active only or also inactive; assets (prefabs, materials...) only when all is set.
+        internal static IEnumerable<Object> Query(Type t, bool includeInactive, bool all = false)
         {
             foreach (var o in Live())
             {
                 if (o.destroyed || !t.IsInstanceOfType(o)) continue;
-                if (o is GameObject g) { if (includeInactive || g.activeInHierarchy) yield return o; }
-                else if (o is Component c) { if (c.gameObject != null && (includeInactive || c.gameObject.activeInHierarchy)) yield return o; }
-                else if (includeInactive) yield return o;
+                var g = o as GameObject ?? (o as Component)?.gameObject;
+                if (all || g != null && (g.activeInHierarchy || includeInactive && g.scene.IsValid())) yield return o;
             }
         }
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Query(typeof(T), false).Cast<T>().ToArray();
@@ -121,7 +121,7 @@ namespace UnityEngine
             if (typeof(Transform).IsAssignableFrom(type)) return transform.GetType() == type ? transform : ReplaceTransform(type);
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var rt in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 }) if (rt != null && GetComponent(rt) == null) AddComponent(rt);
-            var c = (Component)Activator.CreateInstance(type);
+            var c = (Component)Activator.CreateInstance(type, true);
             c.go = this; components.Add(c);
             Messages.Added(c);
             return c;
@@ -136,8 +136,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) { foreach (var c in components) if (type.IsInstanceOfType(c) && !c.destroyed) return c; return null; }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-        public Component[] GetComponents(Type type) => components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
         internal IEnumerable<GameObject> Tree(bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy) yield break;
@@ -146,18 +144,12 @@ namespace UnityEngine
         }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) { foreach (var g in Tree(includeInactive)) { var c = g.GetComponent<T>(); if (c != null) return c; } return default; }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) { foreach (var g in Tree(includeInactive)) { var c = g.GetComponent(type); if (c != null) return c; } return null; }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { result.Clear(); result.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> result) => GetComponentsInChildren(false, result);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Tree(includeInactive).SelectMany(g => g.GetComponents(type)).ToArray();
         internal IEnumerable<GameObject> Up(bool includeInactive) { for (var t = transform; t != null; t = t.parentT) if (includeInactive || t.go.activeInHierarchy) yield return t.go; }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) { foreach (var g in Up(includeInactive)) { var c = g.GetComponent<T>(); if (c != null) return c; } return default; }
-        public Component GetComponentInParent(Type type, bool includeInactive = false) { foreach (var g in Up(includeInactive)) { var c = g.GetComponent(type); if (c != null) return c; } return null; }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => Up(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInParent<T>(includeInactive)); }
 
 
         public static GameObject Find(string name)
@@ -177,8 +169,7 @@ namespace UnityEngine
         {
             if (destroyed) return;
             foreach (var c in transform.children.ToArray()) c.go.DestroyTree();
-            var wasActive = activeInHierarchy;
-            foreach (var c in components.ToArray().Reverse()) if (c is not Transform) c.DestroyComponent(false);
+            foreach (var c in components.ToArray().Reverse()) if (c is not Transform) c.DestroyComponent();
             transform.SetParentRaw(null);
             destroyed = true; transform.destroyed = true; all.Remove(id); all.Remove(transform.id);
         }
@@ -190,31 +181,21 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
         public override string name { get => go?.name; set { if (go != null) go.name = value; } }
-        public string tag { get => go.tag; set => go.tag = value; }
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => go.GetComponents(results);
-        public Component[] GetComponents(Type type) => go.GetComponents(type);
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type t, bool includeInactive = false) => go.GetComponentInChildren(t, includeInactive);
         public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => go.GetComponentsInChildren(includeInactive, result);
-        public void GetComponentsInChildren<T>(List<T> result) => go.GetComponentsInChildren(false, result);
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) => go.GetComponentsInChildren(t, includeInactive);
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => go.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type t, bool includeInactive = false) => go.GetComponentInParent(t, includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => go.GetComponentsInParent<T>(includeInactive);
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => go.GetComponentsInParent(includeInactive, results);
 
         internal bool awoken, notifiedEnabled, started;
         internal Action updateFn, lateFn, fixedFn;
         internal virtual bool EnabledFlag => true;
-        internal void DestroyComponent(bool immediate)
+        internal void DestroyComponent()
         {
             if (destroyed) return;
             if (this is MonoBehaviour mb) mb.StopAllCoroutines();
@@ -243,7 +224,6 @@ namespace UnityEngine
             co.Step(); return co;
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null && routine.owner == this) routine.Stop(); }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in routines.ToArray()) if (c.stack.Count > 0 && c.stack.First() == routine || c.Root == routine) c.Stop(); }
         public void StopAllCoroutines() { foreach (var c in routines.ToArray()) c.Stop(); }
     }
 
@@ -252,7 +232,7 @@ namespace UnityEngine
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
         public static ScriptableObject CreateInstance(Type type)
         {
-            var so = (ScriptableObject)Activator.CreateInstance(type);
+            var so = (ScriptableObject)Activator.CreateInstance(type, true);
             Messages.Call(so, "Awake"); Messages.Call(so, "OnEnable");
             return so;
         }
@@ -350,7 +330,7 @@ namespace UnityEngine
             foreach (var c in src.components.Skip(1))
             {
                 if (c.destroyed) continue;
-                var n = (Component)Activator.CreateInstance(c.GetType()); n.go = g; g.components.Add(n);
+                var n = (Component)Activator.CreateInstance(c.GetType(), true); n.go = g; g.components.Add(n);
                 map[c] = n; pairs.Add((c, n));
             }
             foreach (var ch in src.transform.children.ToArray()) { var cg = Build(ch.go, map, pairs); cg.transform.SetParentRaw(t); }

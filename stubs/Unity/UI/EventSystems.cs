@@ -137,11 +137,7 @@ namespace UnityEngine.EventSystems
     public class EventSystem : UIBehaviour
     {
         static readonly List<EventSystem> systems = new();
-        public static EventSystem current
-        {
-            get => systems.Count > 0 ? systems[systems.Count - 1] : null;
-            set { if (value == null) return; systems.Remove(value); systems.Add(value); }
-        }
+        public static EventSystem current => systems.Count > 0 ? systems[systems.Count - 1] : null;
         GameObject selected;
         bool selecting;
         public GameObject currentSelectedGameObject => selected;
