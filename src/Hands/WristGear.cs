@@ -31,7 +31,7 @@ internal sealed class WristGear : MonoBehaviour
 
     /// <summary>A shrine's flashback is running: the game raised the amulet, hides the gun, blocks weapon changes.</summary>
     public static bool InFlashback => flashbackBy != null;
-    /// <summary>A shrine's refill keeps the amulet up, until the game lowers it (ShrineHold at most).</summary>
+    /// <summary>A shrine's refill keeps the amulet up, until the game lowers it.</summary>
     public static bool AtShrine => shrineBy != null;
 
     private const float Centre = 0.45f;        // the bracer's middle, behind the wrist
@@ -39,7 +39,6 @@ internal sealed class WristGear : MonoBehaviour
     private const float PlateLift = 0.285f;    // the plate's face above the forearm's axis
     private const float FlyTime = 0.3f;        // medallion wrist <-> amulet
     private const float OutScale = 2f;         // the medallion in front of the eyes, times its wrist size
-    private const float ShrineHold = 15f;      // a refill the game never lowers lets go after this
 
     private static AmuletHelper flashbackBy, shrineBy;
     private static float shrineAt;
@@ -118,10 +117,10 @@ internal sealed class WristGear : MonoBehaviour
 
     private void Update()
     {
-        // A refill the game never lowers, or an amulet gone with its object, lets go.
-        if (shrineBy is not null && (shrineBy == null || !shrineBy.isActiveAndEnabled || Time.unscaledTime - shrineAt > ShrineHold))
+        // An amulet gone with its object lets go.
+        if (shrineBy is not null && (shrineBy == null || !shrineBy.isActiveAndEnabled))
         {
-            Plugin.Log.LogInfo($"[amulet] the shrine's refill is over ({(shrineBy == null || !shrineBy.isActiveAndEnabled ? "the amulet went" : $"not lowered after {ShrineHold:0} s")}).");
+            Plugin.Log.LogInfo("[amulet] the shrine's refill is over (the amulet went).");
             shrineBy = null;
         }
         if (flashbackBy is not null && flashbackBy == null) flashbackBy = null;

@@ -22,7 +22,7 @@ namespace PerfectRandom.Sulfur.Core.UI
         {
             if (levelRoot != null) levelRoot.SetActive(false);
             if (menuRoot != null) { Find(menuRoot, "Canvas/MainMenu").SetActive(true); return; }
-            if (EventSystem.current == null) UnityEngine.Object.DontDestroyOnLoad(new GameObject("EventSystem", typeof(EventSystem)));
+            if (EventSystem.current == null) UnityEngine.Object.DontDestroyOnLoad(new GameObject("EventSystem", typeof(EventSystem), typeof(UnityEngine.InputSystem.UI.InputSystemUIInputModule)));
             menuRoot = new GameObject("UI");
             UnityEngine.Object.DontDestroyOnLoad(menuRoot);
             var uim = StaticInstance<UIManager>.Instance;

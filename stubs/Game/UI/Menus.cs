@@ -101,6 +101,7 @@ namespace PerfectRandom.Sulfur.Gameplay
     public class CanvasManager : StaticInstance<CanvasManager>
     {
         public PauseMenu pauseMenu;
+        bool wasPaused;
 
         void Update()
         {
@@ -114,7 +115,8 @@ namespace PerfectRandom.Sulfur.Gameplay
                 else if (paused && (a.UI.Cancel.WasPressedThisFrame() || a.OnFoot.TogglePause.WasPressedThisFrame())) gm.PauseGame(false);
                 paused = gm.gameState == GameState.PauseMenu;
             }
-            if (pauseMenu.gameObject.activeSelf != paused) pauseMenu.gameObject.SetActive(paused);
+            // Shown and hidden as the pause begins and ends; a menu opened over it may hide it meanwhile.
+            if (paused != wasPaused) pauseMenu.gameObject.SetActive(wasPaused = paused);
         }
     }
 }

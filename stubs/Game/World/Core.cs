@@ -191,6 +191,17 @@ namespace PerfectRandom.Sulfur.Core
             UnityEngine.Object.DontDestroyOnLoad(root);
             var assets = root.AddComponent<AsyncAssetLoading>();
             assets.itemDatabase = GameLevel.BuildDatabase(assets);
+            // The controller prompt icon fonts and their style sheets, loaded as the game loads them at start.
+            UnityEngine.AddressableAssets.AssetReference Ref<T>(string name) where T : ScriptableObject
+            {
+                var a = ScriptableObject.CreateInstance<T>();
+                a.name = name;
+                return new UnityEngine.AddressableAssets.AssetReference { Asset = a };
+            }
+            assets.xBoxIconSetRef = Ref<TMPro.TMP_FontAsset>("XboxIcons");
+            assets.ps5IconSetRef = Ref<TMPro.TMP_FontAsset>("PS5Icons");
+            assets.xboxIconStyleSheetRef = Ref<TMPro.TMP_StyleSheet>("XboxIconStyles");
+            assets.playstationIconStyleSheetRef = Ref<TMPro.TMP_StyleSheet>("PlayStationIconStyles");
             var gm = root.AddComponent<GameManager>();
             root.AddComponent<ProjectileSystem>();
             root.AddComponent<RailgunSystem>();

@@ -149,7 +149,7 @@ namespace PerfectRandom.Sulfur.Core
             w.weaponOffsetADSPosition = new Vector3(0f, -0.07f, 0.22f);
             var rig = Node("Armature", go.transform, Vector3.zero);
             Arm(go.transform, rig, false, new Vector3(0.0f, -0.06f, -0.06f), new Vector3(0f, 0.3f, 1f), Vector3.up);
-            if (twoHanded) Arm(go.transform, rig, true, new Vector3(-0.02f, -0.01f, length * 0.55f), new Vector3(0.3f, 0.1f, 1f), Vector3.up);
+            if (twoHanded) Arm(go.transform, rig, true, new Vector3(-0.02f, -0.01f, Mathf.Min(length * 0.55f, 0.25f)), new Vector3(0.3f, 0.1f, 1f), Vector3.up);
             else Arm(go.transform, rig, true, new Vector3(-0.06f, -0.09f, -0.04f), new Vector3(0.6f, 0.4f, 1f), Vector3.up);
             def.prefab = go;
             return w;

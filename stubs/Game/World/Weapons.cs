@@ -107,8 +107,6 @@ namespace PerfectRandom.Sulfur.Core.Weapons
             aimAtPosition = Physics.Raycast(cam.position, cam.forward, out RaycastHit hit, 200f, mask, QueryTriggerInteraction.Ignore)
                 ? hit.point : cam.position + cam.forward * 200f;
             AimAtGeometryPosition = aimAtPosition;
-            var assist = StaticInstance<AimAssist>.Instance;
-            if (assist != null) aimAtPosition = assist.GetMagnetizedAimPoint(aimAtPosition, aimPosition, aimRotation);
             UpdateStats();
         }
 
@@ -171,7 +169,10 @@ namespace PerfectRandom.Sulfur.Core.Weapons
             var def = weaponDefinition;
             int pellets = def != null ? Mathf.Max(1, def.pelletCount) : 1;
             Vector3 from = BarrelPosition;
-            Vector3 dir = (aimAtPosition - from).sqrMagnitude > 1e-6f ? (aimAtPosition - from).normalized : (barrelTransform != null ? barrelTransform.forward : transform.forward);
+            // The aim assist pulls each shot's aim point toward an enemy near the aim line.
+            var assist = StaticInstance<AimAssist>.Instance;
+            Vector3 aimAt = assist != null ? assist.GetMagnetizedAimPoint(aimAtPosition, aimPosition, aimRotation) : aimAtPosition;
+            Vector3 dir = (aimAt - from).sqrMagnitude > 1e-6f ? (aimAt - from).normalized : (barrelTransform != null ? barrelTransform.forward : transform.forward);
             var p = PlayerOwner;
             int ownerId = p != null && p.hitboxCollider != null ? p.hitboxCollider.GetInstanceID() : owner != null ? owner.GetInstanceID() : 0;
             float speed = def != null ? def.projectileSpeed : 200f;

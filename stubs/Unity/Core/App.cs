@@ -8,8 +8,6 @@ using UnityEngine.SceneManagement;
 namespace UnityEngine
 {
     public enum LogType { Error, Assert, Warning, Log, Exception }
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }
-    public enum CursorLockMode { None, Locked, Confined }
 
     public static class Application
     {
@@ -23,11 +21,8 @@ namespace UnityEngine
         public static int targetFrameRate { get; set; } = -1;
         public static string version { get; set; } = "1.0";
         public static string unityVersion { get; set; } = "6000.0.0f1";
-        public static RuntimePlatform platform { get; set; } = RuntimePlatform.WindowsPlayer;
-        static string data, streaming, persistent;
-        public static string dataPath { get => data ??= Path.Combine(Environment.CurrentDirectory, "Game_Data"); set => data = value; }
-        public static string streamingAssetsPath { get => streaming ?? Path.Combine(dataPath, "StreamingAssets"); set => streaming = value; }
-        public static string persistentDataPath { get => persistent ??= Path.Combine(Path.GetTempPath(), "Game"); set => persistent = value; }
+        static string streaming;
+        public static string streamingAssetsPath { get => streaming ?? Path.Combine(Environment.CurrentDirectory, "Game_Data", "StreamingAssets"); set => streaming = value; }
         public static void Quit() => Engine.QuitRequested = true;
     }
 
@@ -35,17 +30,12 @@ namespace UnityEngine
     {
         static void Write(LogType t, string msg, string stack = "")
         {
-            (t == LogType.Log ? Console.Out : Console.Error).WriteLine(t == LogType.Log ? msg : $"[{t}] {msg}");
+            (t == LogType.Log ? Console.Out : Console.Error).WriteLine(t == LogType.Log ? msg : $"[{t}] {msg}" + (stack.Length > 0 ? "\n" + stack : ""));
             Application.Log(msg, stack, t);
         }
-        public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null");
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null");
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null");
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => Write(LogType.Exception, $"{exception?.GetType().Name}: {exception?.Message}", exception?.StackTrace ?? "");
-        public static void LogException(Exception exception, Object context) => LogException(exception);
     }
 
     public static class Random
@@ -69,30 +59,9 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
     }
 
-    public static class Cursor
-    {
-        public static CursorLockMode lockState { get; set; }
-        public static bool visible { get; set; } = true;
-    }
-
     public static class SystemInfo
     {
         public static Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } = Rendering.GraphicsDeviceType.Direct3D11;
-    }
-
-    public static class PlayerPrefs
-    {
-        static readonly Dictionary<string, object> prefs = new();
-        public static bool HasKey(string key) => prefs.ContainsKey(key);
-        public static void DeleteKey(string key) => prefs.Remove(key);
-        public static void DeleteAll() => prefs.Clear();
-        public static void Save() { }
-        public static void SetInt(string key, int value) => prefs[key] = value;
-        public static void SetFloat(string key, float value) => prefs[key] = value;
-        public static void SetString(string key, string value) => prefs[key] = value;
-        public static int GetInt(string key, int defaultValue = 0) => prefs.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
-        public static float GetFloat(string key, float defaultValue = 0) => prefs.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
-        public static string GetString(string key, string defaultValue = "") => prefs.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
     }
 
     public static class QualitySettings
@@ -135,17 +104,12 @@ namespace UnityEngine.SceneManagement
         internal int handle;
         internal SceneManager.Data D => SceneManager.Get(handle);
         public string name => D?.name;
-        public string path => D == null ? "" : "Assets/Scenes/" + D.name + ".unity";
-        public int buildIndex => D?.buildIndex ?? -1;
-        public bool isLoaded => D?.loaded ?? false;
-        public int rootCount => GetRootGameObjects().Length;
         public bool IsValid() => D != null;
         public GameObject[] GetRootGameObjects()
         {
             var h = handle;
             return Object.all.Values.OfType<GameObject>().Where(g => !g.destroyed && g.transform.parent == null && g.sceneRef.handle == h).ToArray();
         }
-        public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(GetRootGameObjects()); }
         public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
         public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
         public bool Equals(Scene o) => handle == o.handle;
@@ -188,7 +152,7 @@ namespace UnityEngine.SceneManagement
                 var (name, mode) = pending[0]; pending.RemoveAt(0);
                 if (mode == LoadSceneMode.Single) foreach (var d in scenes.ToArray()) Unload(d);
                 var s = CreateScene(name);
-                if (mode == LoadSceneMode.Single) { SetActiveScene(s); Time.levelStart = Time.timeRaw; }
+                if (mode == LoadSceneMode.Single) { SetActiveScene(s); }
                 Engine.BuildScene(s);
                 sceneLoaded?.Invoke(s, mode);
             }

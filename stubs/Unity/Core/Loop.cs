@@ -7,7 +7,6 @@ using UnityEngine.SceneManagement;
 namespace UnityEngine
 {
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeReference : Attribute { }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public int order { get; } public DefaultExecutionOrder(int order) { this.order = order; } }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute
     {
@@ -16,10 +15,6 @@ namespace UnityEngine
         public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
         public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
     }
-    [AttributeUsage(AttributeTargets.Field)] public class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
-    [AttributeUsage(AttributeTargets.Field)] public class TooltipAttribute : Attribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
-    [AttributeUsage(AttributeTargets.Field)] public class RangeAttribute : Attribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
-    [AttributeUsage(AttributeTargets.Field)] public class HideInInspector : Attribute { }
 
     public static class Engine
     {
@@ -29,13 +24,6 @@ namespace UnityEngine
         internal static event Action Render;
         public static event Action<Scene> SceneContent;
         internal static void BuildScene(Scene s) => SceneContent?.Invoke(s);
-        // A prefab asset: in no scene (scene.IsValid() is false), never active in the hierarchy, no messages until instantiated.
-        public static GameObject CreatePrefab(string name, params Type[] components)
-        {
-            var g = new GameObject(name); g.sceneRef = default;
-            foreach (var t in components) g.AddComponent(t);
-            return g;
-        }
         public static void RunFrames(int n) { for (int i = 0; i < n; i++) RunFrame(); }
         public static void RunFrame()
         {
@@ -43,12 +31,11 @@ namespace UnityEngine
             Time.Advance(FrameDelta);
             Safe(InputUpdate);
             Loop.StartPass();
-            while (Time.fixedTimeRaw + Time.fixedDeltaTime <= Time.timeRaw + 1e-6f && Time.timeScale > 0)
+            while (Time.fixedTimeRaw + Time.fixedDeltaTime <= Time.timeRaw + 1e-6f && Time.timeScale > 0 && Time.fixedDeltaTime > 0)
             {
                 Time.fixedTimeRaw += Time.fixedDeltaTime; Time.inFixed = true;
                 Loop.Each(c => c.fixedFn);
                 if (Physics.simulationMode == SimulationMode.FixedUpdate) Physics.Simulate(Time.fixedDeltaTime);
-                Loop.Resume(Loop.Phase.Fixed);
                 Time.inFixed = false;
             }
             Loop.StartPass();
@@ -70,7 +57,7 @@ namespace UnityEngine
 
     internal static class Loop
     {
-        internal enum Phase { Update, Fixed, EndOfFrame }
+        internal enum Phase { Update, EndOfFrame }
         internal static readonly List<(Object obj, float due)> pendingDestroy = new();
         internal static readonly List<Coroutine> coroutines = new();
         internal static void StartPass()
@@ -118,7 +105,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        internal static float timeRaw, fixedTimeRaw, levelStart; internal static bool inFixed;
+        internal static float timeRaw, fixedTimeRaw; internal static bool inFixed;
         static float dt, udt;
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
@@ -127,8 +114,6 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime => udt;
         public static float fixedTime => fixedTimeRaw;
-        public static float realtimeSinceStartup => unscaledTime;
-        public static float timeSinceLevelLoad => timeRaw - levelStart;
         public static int frameCount { get; private set; }
         internal static void Advance(float frame)
         {
@@ -156,15 +141,13 @@ namespace UnityEngine
         {
             get
             {
-                if (until < 0) until = Time.realtimeSinceStartup + waitTime;
-                if (Time.realtimeSinceStartup < until) return true;
+                if (until < 0) until = Time.unscaledTime + waitTime;
+                if (Time.unscaledTime < until) return true;
                 until = -1; return false;
             }
         }
         public override void Reset() => until = -1;
     }
-    public sealed class WaitUntil : CustomYieldInstruction { readonly Func<bool> p; public WaitUntil(Func<bool> predicate) { p = predicate; } public override bool keepWaiting => !p(); }
-    public sealed class WaitWhile : CustomYieldInstruction { readonly Func<bool> p; public WaitWhile(Func<bool> predicate) { p = predicate; } public override bool keepWaiting => p(); }
     public class AsyncOperation : YieldInstruction { public bool isDone => true; }
 
     public sealed class Coroutine : YieldInstruction

@@ -106,7 +106,7 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public Scene scene => sceneRef;
         public bool activeSelf => active;
-        public bool activeInHierarchy { get { if (sceneRef.handle == 0) return false; for (var t = transform; t != null; t = t.parentT) if (!t.go.active) return false; return !destroyed; } }
+        public bool activeInHierarchy { get { for (var t = transform; t != null; t = t.parentT) if (!t.go.active) return false; return !destroyed; } }
         public void SetActive(bool value)
         {
             if (active == value || destroyed) return;
@@ -342,7 +342,7 @@ namespace UnityEngine
             if (d == typeof(Object) || d == typeof(Component) || d == typeof(MonoBehaviour) || d == typeof(Transform) || d == typeof(GameObject)) return true;
             if (f.IsStatic || f.IsDefined(typeof(NonSerializedAttribute)) || typeof(Delegate).IsAssignableFrom(f.FieldType)) return true;
             if (d.Assembly == typeof(Object).Assembly) return false;
-            return f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true) || f.IsDefined(typeof(SerializeReference), true));
+            return f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true));
         }
         internal static void CopyFields(object s, object d, Dictionary<Object, Object> map)
         {

@@ -16,8 +16,6 @@ namespace UnityEngine
         public float dynamicFriction { get; set; } = 0.6f;
         public float staticFriction { get; set; } = 0.6f;
         public PhysicsMaterialCombine frictionCombine { get; set; }
-        public PhysicsMaterial() { }
-        public PhysicsMaterial(string name) { this.name = name; }
     }
 
     public struct RaycastHit
@@ -86,26 +84,29 @@ namespace UnityEngine
     {
         internal static readonly List<Rigidbody> bodies = new();
         public Rigidbody() { bodies.Add(this); }
-        Vector3 v, w, accel, dv, torque, dw; bool sleeping; Vector3? movePos; Quaternion? moveRot;
+        Vector3 v, w, accel, dv, torque, dw; bool sleeping;
         public Vector3 linearVelocity { get => v; set { v = value; sleeping = false; } }
         public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get => w; set { w = value; sleeping = false; } }
         public float mass { get; set; } = 1f;
         public float linearDamping { get; set; }
-        public float angularDamping { get; set; } = 0.05f;
-        public float maxAngularVelocity { get; set; } = 7f;
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
         public bool freezeRotation { get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation; }
         public RigidbodyConstraints constraints { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public Vector3 inertiaTensor { get; set; } = Vector3.one;
+        // The colliders' volume-weighted centre, as Unity's automatic centre of mass.
+        public Vector3 worldCenterOfMass
+        {
+            get
+            {
+                Vector3 sum = default; float w = 0;
+                foreach (var c in GetComponentsInChildren<Collider>()) if (!c.isTrigger && c.attachedRigidbody == this) { var b = c.bounds; float vol = b.size.x * b.size.y * b.size.z + 1e-6f; sum += b.center * vol; w += vol; }
+                return w > 0 ? sum / w : transform.position;
+            }
+        }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 position) => movePos = position;
-        public void MoveRotation(Quaternion rot) => moveRot = rot;
         public void WakeUp() => sleeping = false;
         public bool IsSleeping() => sleeping;
         public Vector3 GetPointVelocity(Vector3 worldPoint) => v + Vector3.Cross(w, worldPoint - worldCenterOfMass);
@@ -119,36 +120,33 @@ namespace UnityEngine
         public void AddTorque(Vector3 t, ForceMode mode)
         {
             if (isKinematic) return; sleeping = false;
-            var i = Vector3.Scale(t, new Vector3(1 / inertiaTensor.x, 1 / inertiaTensor.y, 1 / inertiaTensor.z));
-            switch (mode) { case ForceMode.Force: torque += i; break; case ForceMode.Acceleration: torque += t; break; case ForceMode.Impulse: dw += i; break; default: dw += t; break; }
+            switch (mode) { case ForceMode.Force: case ForceMode.Acceleration: torque += t; break; default: dw += t; break; }
         }
         internal void Step(float dt)
         {
-            if (movePos.HasValue) { transform.position = movePos.Value; movePos = null; }
-            if (moveRot.HasValue) { transform.rotation = moveRot.Value; moveRot = null; }
             if (isKinematic || sleeping) { accel = dv = torque = dw = Vector3.zero; return; }
             v += accel * dt + dv; if (useGravity) v += Physics.gravity * dt;
             v *= 1f / (1f + dt * linearDamping);
-            w += torque * dt + dw; w *= 1f / (1f + dt * angularDamping); w = Vector3.ClampMagnitude(w, maxAngularVelocity);
+            w += torque * dt + dw; w *= 1f / (1f + dt * 0.05f); w = Vector3.ClampMagnitude(w, 7f);
             accel = dv = torque = dw = Vector3.zero;
             var c = constraints;
             if ((c & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0; if ((c & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0; if ((c & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0;
             if ((c & RigidbodyConstraints.FreezeRotationX) != 0) w.x = 0; if ((c & RigidbodyConstraints.FreezeRotationY) != 0) w.y = 0; if ((c & RigidbodyConstraints.FreezeRotationZ) != 0) w.z = 0;
             transform.position += v * dt;
             if (w.sqrMagnitude > 1e-12f) transform.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w) * transform.rotation;
+            sleeping = 0.5f * (v.sqrMagnitude + w.sqrMagnitude) < 0.005f;
         }
     }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = ~4, AllLayers = -1;
+        const int DefaultRaycastLayers = ~4, AllLayers = -1;
         public static Vector3 gravity { get; set; } = new(0, -9.81f, 0);
         public static SimulationMode simulationMode { get; set; }
-        public static bool queriesHitTriggers { get; set; } = true;
         public static bool queriesHitBackfaces { get; set; }
         static readonly HashSet<(int, int)> ignored = new();
         static readonly bool[,] layerIgnore = new bool[32, 32];
-        public static void Simulate(float step)
+        internal static void Simulate(float step)
         {
             foreach (var rb in Rigidbody.bodies.ToArray())
             {
@@ -165,7 +163,7 @@ namespace UnityEngine
 
         internal static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
         {
-            bool triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
+            bool triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal;
             Collider.live.RemoveAll(c => c.destroyed);
             foreach (var c in Collider.live.ToArray())
                 if (!c.destroyed && c.enabled && (triggers || !c.isTrigger) && c.gameObject.activeInHierarchy && (mask & (1 << c.gameObject.layer)) != 0) yield return c;
@@ -201,13 +199,10 @@ namespace UnityEngine
                     l.Add(t <= 0 ? new RaycastHit { collider = c, distance = 0, point = Vector3.zero, normal = -d } : new RaycastHit { collider = c, distance = t, point = p, normal = n });
             return Sorted(l);
         }
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => SweepAll(Geo.Shape.Sphere(origin, radius), direction, maxDistance, layerMask, queryTriggerInteraction);
+        static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => SweepAll(Geo.Shape.Sphere(origin, radius), direction, maxDistance, layerMask, queryTriggerInteraction);
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(SphereCastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => First(SphereCastAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => SweepAll(Geo.Shape.Capsule(point1, point2, radius), direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(CapsuleCastAll(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => First(CapsuleCastAll(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        public static RaycastHit[] BoxCastAll(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => SweepAll(Geo.Shape.Box(center, Q(orientation), Collider.Abs(halfExtents)), direction, maxDistance, layerMask, queryTriggerInteraction);
+        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(SweepAll(Geo.Shape.Capsule(point1, point2, radius), direction, maxDistance, layerMask, queryTriggerInteraction), results);
+        static RaycastHit[] BoxCastAll(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => SweepAll(Geo.Shape.Box(center, Q(orientation), Collider.Abs(halfExtents)), direction, maxDistance, layerMask, queryTriggerInteraction);
         public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => BoxCastAll(center, halfExtents, direction, orientation, maxDistance, layerMask, queryTriggerInteraction).Length > 0;
         static Quaternion Q(Quaternion q) => q.x == 0 && q.y == 0 && q.z == 0 && q.w == 0 ? Quaternion.identity : q;
 
@@ -215,9 +210,9 @@ namespace UnityEngine
         static Collider[] OverlapAll(Geo.Shape s, int layerMask, QueryTriggerInteraction q) => Candidates(layerMask, q).Where(c => Geo.Overlap(s, Geo.Of(c))).ToArray();
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapAll(Geo.Shape.Sphere(position, radius), layerMask, queryTriggerInteraction);
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapAll(Geo.Shape.Capsule(point0, point1, radius), layerMask, queryTriggerInteraction);
+        static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapAll(Geo.Shape.Capsule(point0, point1, radius), layerMask, queryTriggerInteraction);
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(OverlapCapsule(point0, point1, radius, layerMask, queryTriggerInteraction), results);
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapAll(Geo.Shape.Box(center, Q(orientation), Collider.Abs(halfExtents)), layerMask, queryTriggerInteraction);
+        static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapAll(Geo.Shape.Box(center, Q(orientation), Collider.Abs(halfExtents)), layerMask, queryTriggerInteraction);
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(OverlapBox(center, halfExtents, orientation, mask, queryTriggerInteraction), results);
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
