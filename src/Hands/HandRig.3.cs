@@ -488,8 +488,11 @@ internal sealed partial class HandRig : MonoBehaviour
     {
         // A failed build is not retried for 2 seconds.
         nextOwnTry = Time.unscaledTime + 2f;
+        var old = own;
         own = OwnHands.TryBuild(TargetLength);
         if (own != null) ownLength = TargetLength;
+        // A rebuild replaces the old hands: a blade on them goes back first.
+        if (own != null && old != null) { GiveBladeBack(); Destroy(old.Right.Wrist.root.gameObject); }
     }
 
     private bool PlaceOwn(bool left)

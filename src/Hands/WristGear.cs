@@ -48,6 +48,7 @@ internal sealed class WristGear : MonoBehaviour
     private GameObject bracer;
     private int meshLayer = -1, placedFrame = -1;
     private float nextBuild, fly, upSign = -1f;
+    private int flyFrame = -1;
     private Vector3 seatPos, farPos;
     private Quaternion seatRot = Quaternion.identity, farRot = Quaternion.identity;
     private float seatLen = 0.098f;
@@ -208,7 +209,9 @@ internal sealed class WristGear : MonoBehaviour
             if (!seated) fly = 1f;
         }
         float was = fly;
-        fly = Mathf.MoveTowards(fly, outNow ? 1f : 0f, Time.unscaledDeltaTime / FlyTime);
+        // HandRig places several times a frame (LateUpdate, before render...): the flight steps once.
+        if (flyFrame != Time.frameCount) fly = Mathf.MoveTowards(fly, outNow ? 1f : 0f, Time.unscaledDeltaTime / FlyTime);
+        flyFrame = Time.frameCount;
         if (was > 0f && fly <= 0f)
         {
             AmuletStow.MedallionHome();
