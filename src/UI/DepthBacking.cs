@@ -108,7 +108,7 @@ namespace SulfurVR.UI
                 Place(Vector2.zero, Vector2.zero, false);
                 return;
             }
-            if (shape == parent) { Place(new Vector2(r.xMin, r.yMin), new Vector2(r.xMax, r.yMax) * 0.5f); return; }
+            if (shape == parent) { Place(new Vector2(r.xMin, r.yMin), new Vector2(r.xMax, r.yMax)); return; }
             // Min and max after the transform: a flipped axis swaps the corners.
             Vector2 a = parent.InverseTransformPoint(shape.TransformPoint(new Vector3(r.xMin, r.yMin, 0f)));
             Vector2 b = parent.InverseTransformPoint(shape.TransformPoint(new Vector3(r.xMax, r.yMax, 0f)));

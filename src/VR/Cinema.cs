@@ -138,7 +138,7 @@ namespace SulfurVR.VR
             // A camera destroyed with its scene compares equal to null: nothing to give back.
             if (shown != null)
             {
-                
+                shown.targetTexture = shownTarget;
                 shown.stereoTargetEye = shownEye;
                 Plugin.Log.LogInfo($"[cinema] {shown.name} given back its own view.");
             }

@@ -31,7 +31,7 @@ namespace SulfurVR.VR
                 cachedKey = !string.IsNullOrEmpty(name) && Enum.TryParse(name, true, out Key k) ? k : Key.None;
             }
             if (cachedKey != Key.None && kb[cachedKey].wasPressedThisFrame)
-                { }
+                Switch(!On, "hotkey " + cachedKey);
         }
 
         public static void Switch(bool on, string why)

@@ -19,7 +19,7 @@ namespace SulfurVR.VR
         public static void Apply(Harmony h)
         {
             var m = AccessTools.Method(typeof(EquipmentManager), "SetWeaponRenderingDisabled", new[] { typeof(bool) });
-            if (m == null) h.Patch(m, prefix: new HarmonyMethod(typeof(ComfortPatches), nameof(KeepPassOff)));
+            if (m != null) h.Patch(m, prefix: new HarmonyMethod(typeof(ComfortPatches), nameof(KeepPassOff)));
             else Plugin.Log.LogWarning("EquipmentManager.SetWeaponRenderingDisabled not found: the weapon pass is only kept off each frame, and a held item the game hides stays in the hand.");
         }
 

@@ -137,7 +137,7 @@ namespace UnityEngine
             }
         }
 
-        void OnEnable() { live.Add(this); Place(); }
+        void OnEnable() => live.Add(this);   // placed at the next canvas update, as screen space needs
         void OnDisable() => live.Remove(this);
 
         internal void Place()

@@ -1,0 +1,294 @@
+using System.Linq;
+using PerfectRandom.Sulfur.Core;
+using PerfectRandom.Sulfur.Core.Stats;
+using PerfectRandom.Sulfur.Core.Units;
+using PerfectRandom.Sulfur.Core.Weapons;
+using PerfectRandom.Sulfur.Core.World;
+using SulfurVR.Dev;
+using SulfurVR.VR;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
+using Valve.VR;
+using Xunit;
+
+namespace SulfurVR.Tests
+{
+    [Collection("game")]
+    public sealed class VRTests
+    {
+        readonly Game game;
+        public VRTests(Game game) => this.game = game;
+
+        static readonly Vector3 Stand = new Vector3(0f, 1.7f, 0f);
+        static string Run(string line) => DevCommands.RunLine(line);
+        static float Angle(Quaternion a, Quaternion b) => Quaternion.Angle(a, b);
+        static void Head(Vector3 pos, Quaternion rot) { OpenVRStandIn.Head.Set(pos, rot); Game.Frames(2); }
+        static GameObject Part(string name) => UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+            .First(t => t.name == name).gameObject;
+
+        [Fact]
+        public void HeadPoseDrivesTheViewRecenterAndTurn()
+        {
+            var p = game.Manager.PlayerScript;
+            var cam = p.playerCamera.transform;
+            float yaw = p.playerCamController.GetCurrentYAngle();
+            try
+            {
+                Assert.Equal(0.03f, p.playerCamera.nearClipPlane);
+                Assert.False(p.weaponCamera.enabled);
+                Head(new Vector3(0f, 1.5f, 0f), Quaternion.Euler(-10f, 30f, 0f));
+                Assert.Equal(1.4f, cam.position.y, 2);   // the stand eye 1.6 m, 20 cm lower
+                Assert.True(Angle(Quaternion.Euler(-10f, 30f, 0f), cam.rotation) < 0.5f);
+
+                Run("recenter");
+                Game.Frames(2);
+                Assert.Equal(1.6f, cam.position.y, 2);
+                Assert.True(Angle(Quaternion.Euler(-10f, 0f, 0f), cam.rotation) < 0.5f); // heading zeroed, pitch kept
+
+                Run("turn 45");
+                Game.Frames(2);
+                Assert.Equal(yaw + 45f, p.playerCamController.GetCurrentYAngle(), 1);
+                Assert.True(Angle(Quaternion.Euler(-10f, 45f, 0f), cam.rotation) < 0.5f);
+            }
+            finally
+            {
+                Run("turn -45");
+                Head(Stand, Quaternion.identity);
+                Run("recenter");
+                Game.Frames(2);
+            }
+        }
+
+        [Fact]
+        public void BodyFollowsALeanAndTheGameSeesFromTheHead()
+        {
+            var p = game.Manager.PlayerScript;
+            var rb = p.movement.GetComponent<Rigidbody>();
+            var start = rb.position;
+            try
+            {
+                Head(Stand + new Vector3(0.3f, 0f, 0f), Quaternion.identity);
+                Game.Frames(60);
+                Assert.Equal(start.x + 0.3f, rb.position.x, 2);
+                Assert.Equal(start.x + 0.3f, p.playerCamera.transform.position.x, 2);
+                Assert.True(Vector3.Distance(p.playerCamera.transform.position, game.Manager.PlayerUnit.EyesPosition) < 0.01f);
+            }
+            finally
+            {
+                Head(Stand, Quaternion.identity);
+                Game.Frames(60);
+            }
+            Assert.Equal(start.x, rb.position.x, 2);
+        }
+
+        // Movement locked: the body stays, and a lean 30-50 cm past its side fades the view.
+        [Theory]
+        [InlineData(0.6f, 0f)]
+        [InlineData(0.9f, 1f)]
+        public void ALeanPastAStuckBodyFadesTheView(float lean, float fade)
+        {
+            var rb = game.Manager.PlayerScript.movement.GetComponent<Rigidbody>();
+            var start = rb.position;
+            game.Manager.locks.Add(GameManager.PlayerLocks.Movement);
+            try
+            {
+                Head(Stand + new Vector3(lean, 0f, 0f), Quaternion.identity);
+                Game.Frames(20);
+                Assert.Equal(start, rb.position);
+                Assert.Equal(fade, BodyFollow.ViewFade, 2);
+                Assert.Equal(fade > 0f, Part("SulfurVR Fade").activeSelf);
+            }
+            finally
+            {
+                Head(Stand, Quaternion.identity);
+                Game.Frames(30);
+                game.Manager.locks.Remove(GameManager.PlayerLocks.Movement);
+            }
+        }
+
+        [Theory]
+        [InlineData(EffectsLevel.Full, true)]
+        [InlineData(EffectsLevel.Reduced, false)]
+        public void AHitFlashesTheRedRingAndBuzzesBothHands(EffectsLevel level, bool flash)
+        {
+            var unit = game.Manager.PlayerUnit;
+            var was = VRConfig.ScreenEffects.Value;
+            VRConfig.ScreenEffects.Value = level;
+            int pulses = OpenVRStandIn.Haptics.Count;
+            try
+            {
+                unit.TakeDamage(10f, null);
+                Game.Frames(2);
+                Assert.Equal(flash, Part("SulfurVR Hurt").activeSelf);
+                var buzz = OpenVRStandIn.Haptics.Skip(pulses).Where(h => Mathf.Approximately(h.Duration, 0.08f)).Select(h => h.Hand).ToList();
+                Assert.Equal(flash ? 2 : 0, buzz.Distinct().Count());
+            }
+            finally
+            {
+                VRConfig.ScreenEffects.Value = was;
+                unit.Stats.SetStatus(EntityAttributes.Health, unit.Stats.GetAttribute(EntityAttributes.Max_Health), false);
+                Game.Frames(60);
+            }
+        }
+
+        [Theory]
+        [InlineData(VignetteLevel.Light, 46f)]
+        [InlineData(VignetteLevel.Medium, 36f)]
+        [InlineData(VignetteLevel.Strong, 27f)]
+        public void TheVignetteNarrowsToTheLevelsHole(VignetteLevel level, float half)
+        {
+            var was = VRConfig.Vignette.Value;
+            try
+            {
+                Run("vignette 1 " + level);
+                Game.Frames(80);
+                var ring = Part("SulfurVR Vignette");
+                Assert.True(ring.activeSelf);
+                Assert.Equal(10f * Mathf.Tan(half * Mathf.Deg2Rad), ring.transform.localScale.x, 1);
+            }
+            finally
+            {
+                VRConfig.Vignette.Value = was;
+                Game.Frames(450);
+            }
+            Assert.False(Part("SulfurVR Vignette").activeSelf);
+        }
+
+        [Fact]
+        public void TheGamesFlatHurtEffectsStayMuted()
+        {
+            var unit = game.Manager.PlayerUnit;
+            var fx = FullscreenEffects.instance;
+            try
+            {
+                unit.TakeDamage(10f, null);
+                Game.Frames(1);
+                Assert.True(fx.hurtEffect.mute && fx.lowHealthEffect.mute && fx.overlayColorEffect.mute);
+                Assert.Equal(0f, game.Manager.PlayerScript.hurtEffect.weight);
+            }
+            finally
+            {
+                unit.Stats.SetStatus(EntityAttributes.Health, unit.Stats.GetAttribute(EntityAttributes.Max_Health), false);
+                Game.Frames(60);
+            }
+        }
+
+        // The enemy stands to the right; the body faces ahead, the head and the gun face the enemy.
+        [Fact]
+        public void EnemiesReactToTheBarrelAndTheHeadNotTheBody()
+        {
+            var gm = game.Manager;
+            var weapon = (Weapon)gm.EquipmentManager.CurrentHoldable;
+            var parry = weapon.activeParryTypes;
+            Npc npc = null;
+            try
+            {
+                Head(Stand, Quaternion.Euler(0f, 90f, 0f));
+                OpenVRStandIn.Right.Set(new Vector3(0.2f, 1.4f, 0.3f), Quaternion.Euler(-40f, 90f, 0f));
+                Run("enemyreact spawn");
+                npc = gm.aliveNpcs.Last();
+                npc.AiAgent.navMeshAgent.isStopped = true;
+                var mod = npc.AiAgent.navMeshAgent.velocityModifier;
+                bool dodged = false;
+                for (int i = 0; i < 120 && !dodged; i++) { Game.Frames(1); dodged = mod.isDodging; }
+                Assert.True(dodged);
+                Assert.True(npc.AiAgent.playerLooking);
+
+                weapon.currentParries = 1;
+                weapon.activeParryTypes = MeleeParryTypes.Melee;
+                Assert.True(gm.PlayerUnit.TryParryWithWeapon(npc.transform.position, MeleeParryTypes.Melee, npc));
+            }
+            finally
+            {
+                (weapon.currentParries, weapon.activeParryTypes) = (0, parry);
+                if (npc != null) npc.TakeDamage(1e9f, null);
+                OpenVRStandIn.Right.Set(new Vector3(0.2f, 1.4f, 0.3f), Quaternion.identity);   // the hand keeps its last pose when untracked
+                Game.Frames(2);
+                OpenVRStandIn.Right.Connected = OpenVRStandIn.Right.Tracked = false;
+                Head(Stand, Quaternion.identity);
+                Game.Frames(200);
+            }
+        }
+
+        // Body 135 deg off the ladder, head and stick toward it: the flat game's reading goes down.
+        [Fact]
+        public void LaddersClimbWhereTheHeadPushesTheStick()
+        {
+            var p = game.Manager.PlayerScript;
+            var start = p.transform.position;
+            var go = new GameObject("Test Ladder");
+            go.transform.SetPositionAndRotation(start + Vector3.up * 2f, Quaternion.Euler(0f, 135f, 0f));
+            var box = go.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = new Vector3(1f, 4f, 1f);
+            go.AddComponent<Ladder>();
+            try
+            {
+                Head(Stand, Quaternion.Euler(0f, 135f, 0f));
+                OpenVRStandIn.Axes["/actions/main/in/move"] = new Vector2(0f, 1f);
+                Game.Frames(30);
+                Assert.True(p.isUsingLadder);
+                Assert.True(p.transform.position.y > start.y + 0.5f);
+                Assert.Contains("[ladder] reached Test Ladder", game.Log);
+            }
+            finally
+            {
+                OpenVRStandIn.Axes["/actions/main/in/move"] = Vector2.zero;
+                UnityEngine.Object.Destroy(go);
+                Game.Frames(5);
+                game.Manager.PlayerUnit.TeleportTo(start);
+                Head(Stand, Quaternion.identity);
+                Game.Frames(30);
+            }
+            Assert.False(p.isUsingLadder);
+            Assert.Equal(start, p.transform.position);
+        }
+
+        [Fact]
+        public void F8TogglesTheSpectatorCameraOnTheHead()
+        {
+            var kb = Keyboard.current;
+            void F8() { InputSystem.QueueStateEvent(kb, new KeyboardState(Key.F8)); Game.Frames(1); InputSystem.QueueStateEvent(kb, new KeyboardState()); Game.Frames(1); }
+            try
+            {
+                F8();
+                Assert.True(SpectatorView.On);
+                Assert.Equal(200f, SpectatorView.Camera.depth);
+                Assert.True(SpectatorView.Camera.enabled);
+                Assert.False(UnityEngine.XR.XRSettings.showDeviceView);
+                Assert.True(Vector3.Distance(HeadRig.HeadWorldPosition, SpectatorView.Camera.transform.position) < 0.01f);
+                F8();
+                Assert.False(SpectatorView.On);
+                Assert.False(SpectatorView.Camera.enabled);
+                Assert.True(UnityEngine.XR.XRSettings.showDeviceView);
+            }
+            finally { Run("spectator off"); }
+        }
+
+        [Theory]
+        [InlineData("landscape", 1f, 76f, 0f, false)]
+        [InlineData("portrait", 0.5625f / (16f / 9f), 76f, 0f, true)]
+        [InlineData("portraitturned", 1f, 47.4f, 90f, false)]
+        public void SpectatorFormatsFitTheWindow(string format, float width, float fov, float roll, bool bars)
+        {
+            try
+            {
+                Run("spectator on");
+                Run("spectator format " + format);
+                Game.Frames(2);
+                var c = SpectatorView.Camera;
+                Assert.Equal(width, c.rect.width, 2);
+                Assert.Equal(0.5f, c.rect.center.x, 2);
+                Assert.Equal(fov, c.fieldOfView, 1);
+                Assert.Equal(roll, c.transform.eulerAngles.z, 1);
+                Assert.Equal(bars, SpectatorView.ClearCamera.enabled);
+            }
+            finally
+            {
+                Run("spectator format landscape");
+                Run("spectator off");
+            }
+        }
+    }
+}
