@@ -58,6 +58,9 @@ namespace SulfurVR.Input
 
         private float amuletUntil;
         private bool simAmuletWas;
+        // Jump that closed the VR menu stays off the pad until it is let go, so the game menu it
+        // returns to is not left at once by B.
+        private bool jumpFromMenu;
 
         // A fast swing of the free hand while the blade is out counts as a strike.
         private Vector3 lastFree;
@@ -230,6 +233,7 @@ namespace SulfurVR.Input
 
             bool ui = UiMode();
             bool vrmenu = VRMenu.Open;
+            if (vrmenu) jumpFromMenu = true; else if (!SteamVRInput.Jump.Down) jumpFromMenu = false;
             try { TwoHand.Tick(ui); }
             catch (Exception e) { HookFailed("two-handed hold", e); }
 
@@ -305,7 +309,7 @@ namespace SulfurVR.Input
                 state = state
                     .WithButton(GamepadButton.A, SteamVRInput.Interact.Down || SteamVRInput.Reload.Down
                         || Sim("interact") || Sim("reload"))
-                    .WithButton(GamepadButton.B, !vrmenu && (SteamVRInput.Jump.Down || Sim("jump") || Sim("back")))
+                    .WithButton(GamepadButton.B, !vrmenu && !jumpFromMenu && (SteamVRInput.Jump.Down || Sim("jump") || Sim("back")))
                     .WithButton(GamepadButton.X, !vrmenu && (SteamVRInput.Inventory.Down || Sim("inventory")))
                     .WithButton(GamepadButton.Y, !vrmenu && (SteamVRInput.Drop.Down || Sim("drop")))
                     .WithButton(GamepadButton.RightShoulder, !vrmenu && (rotate || Sim("rotate")))

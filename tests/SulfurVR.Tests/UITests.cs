@@ -130,8 +130,8 @@ namespace SulfurVR.Tests
             Stick(1f, 0f);                      // and one step on
             Assert.NotEqual(snap, VRConfig.SnapTurnAngle.Value);
 
-            // A one-frame tap: a held B reaches the game once the menu has closed and resumes play.
-            Press("jump", 1);                   // B leaves the VR menu for the pause menu
+            // A held B leaves the VR menu for the pause menu, which stays (B reaches the game only once let go).
+            Press("jump");                      // B leaves the VR menu for the pause menu
             Assert.False(VRMenu.Open);
             Assert.True(pause.gameObject.activeSelf);
             (VRConfig.TurnMode.Value, VRConfig.SnapTurnAngle.Value, VRConfig.Preset.Value) = (turn, snap, preset);
