@@ -24,12 +24,10 @@ namespace SulfurVR.Hands
             {
                 climbSpeed = recoil.climbSpeed;
                 decaySpeed = recoil.decaySpeed;
-                // A zero settle time would divide by zero in StepChannel: the last good one stays.
-                if (recoil.fullDecay > 0f) fullDecay = recoil.fullDecay;
+                fullDecay = recoil.fullDecay;
             }
 
-            // The test is negated so a NaN amount kicks nothing.
-            float k = !(recoilAmount > 0f) ? 0f : recoilAmount * BaseScale * Strength * (braced ? TwoHand.RecoilFactor : 1f);
+            float k = recoilAmount * BaseScale * Strength * (braced ? TwoHand.RecoilFactor : 1f);
             // Within the cap: what is already up plus what is still to come stays under MaxClimb.
             float add = Mathf.Min(k, Mathf.Max(0f, MaxClimb - ch.Climb - ch.ToApply));
             ch.ToApply += add;

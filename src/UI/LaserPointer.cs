@@ -49,8 +49,6 @@ namespace SulfurVR.UI
     [DefaultExecutionOrder(10030)]
     internal sealed class LaserPointer : MonoBehaviour
     {
-        public static LaserPointer Instance { get; private set; }
-
         private const float Reach = 20f;      // m; the panel farther than this is not hit
         private const float Stub = 0.5f;      // m of beam when it misses the panel
         private const int RingPoints = 32;
@@ -68,7 +66,6 @@ namespace SulfurVR.UI
 
         private void Awake()
         {
-            Instance = this;
             left = VRConfig.LeftHanded;
             Build();
         }
