@@ -726,6 +726,7 @@ namespace SulfurVR.Hands
                     // trail do not start back behind the wall.
                     for (int i = 0; i < projState.positions.Length; i++)
                         projState.positions[i] = (float3)safe;
+                    projState.position = (float3)safe;
                     projState.lastPosition = (float3)safe;
                     projState.previousLastTrailPosition = (float3)safe;
                     projState.barrelPosition = (float3)safe;

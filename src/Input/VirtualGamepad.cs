@@ -180,7 +180,7 @@ namespace SulfurVR.Input
                 return true; // In menus there is no current player.
             var s = gm.gameState;
             return s == GameState.PauseMenu || s == GameState.Inventory
-                   || s == GameState.WorkBench || s == GameState.MainMenu;
+                   || s == GameState.WorkBench || s == GameState.MainMenu || s == GameState.MenuInUI;
         }
 
         private void Feed()
@@ -333,8 +333,8 @@ namespace SulfurVR.Input
                     .WithButton(GamepadButton.A, SteamVRInput.Reload.Down || SteamVRInput.Interact.Down
                         || Sim("reload") || Sim("interact"))
                     .WithButton(GamepadButton.B, SteamVRInput.Jump.Down || Sim("jump"))
-                    .WithButton(GamepadButton.RightStick, SteamVRInput.Crouch.Down
-                        || Sim("crouch") || PhysicalCrouchPulse())
+                    .WithButton(GamepadButton.RightStick, PhysicalCrouchPulse()
+                        || SteamVRInput.Crouch.Down || Sim("crouch"))
                     .WithButton(GamepadButton.X, SteamVRInput.Inventory.Down
                         || Sim("inventory"))
                     .WithButton(GamepadButton.RightShoulder, (MeleeGrip(weapon) || Sim("melee"))

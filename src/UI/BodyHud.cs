@@ -479,8 +479,8 @@ namespace SulfurVR.UI
             {
                 return;
             }
-            int stored = player.Stats.GetWorldResourceStash(WorldResources.BossSoulFragments);
-            WorldResource def = AssetAccess.GetAsset(WorldResources.BossSoulFragments);
+            int stored = player.Stats.GetWorldResourceStash(WorldResources.Amulet);
+            WorldResource def = AssetAccess.GetAsset(WorldResources.Amulet);
             // 5 stands in when the definition is missing or gives no positive maximum.
             int ceiling = def != null && def.maxAmountStored > 0 ? def.maxAmountStored : 5;
             if (stored == shownCharge && ceiling == shownMax)

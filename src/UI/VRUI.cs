@@ -181,7 +181,7 @@ namespace SulfurVR.UI
             var gm = StaticInstance<GameManager>.Instance;
             // With no GameManager or no player, the panel is placed as a menu.
             if (gm == null || gm.PlayerScript == null) return true;
-            return gm.gameState is GameState.MenuInUI or GameState.PauseMenu or GameState.ReadFile or GameState.Loading;
+            return gm.gameState is GameState.MenuInUI or GameState.PauseMenu or GameState.ReadFile or GameState.Loading or GameState.Inventory or GameState.WorkBench;
         }
 
         private void Update()

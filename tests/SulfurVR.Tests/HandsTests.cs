@@ -224,8 +224,11 @@ namespace SulfurVR.Tests
                 Put(R, 0.2f, -0.3f, 0.7f);
                 Game.Frames(3);
                 Assert.True(((Weapon)HandRig.Held).BarrelPosition.z > wall.transform.position.z);
+                var shots = StaticInstance<ProjectileSystem>.Instance._projectiles;
+                int n = shots.Length;
                 var shot = Fire();
                 Assert.True(((Vector3)shot.barrelPosition).z < wall.transform.position.z - 0.025f);
+                Assert.Equal(wall.transform.position.z - 0.025f, ((Vector3)shots[n].position).z, 3);   // lands on its front
                 Assert.Contains("BLOCKED by HandsTestWall", game.Log);
             }
             finally { UnityEngine.Object.Destroy(wall); }

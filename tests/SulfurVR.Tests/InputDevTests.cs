@@ -184,6 +184,15 @@ namespace SulfurVR.Tests
             OpenVRStandIn.Head.Set(new Vector3(0f, 1.7f, 0f), Quaternion.identity);
             Game.Frames(60);   // the next pulse waits 0.5 s
             Assert.False(walker.isCrouching);
+            // The crouch button drops the view to the game's crouch height; the next press stands.
+            float stand = HeadRig.HeadWorldPosition.y;
+            for (int i = 0; i < 2; i++)
+            {
+                Press("crouch"); Game.Frames(3);
+                Press("crouch", false); Game.Frames(3);
+                Assert.Equal(i == 0, walker.isCrouching);
+                Assert.Equal(i == 0, HeadRig.HeadWorldPosition.y < stand - 0.3f);
+            }
         }
 
         [Fact]

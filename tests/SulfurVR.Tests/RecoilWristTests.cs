@@ -140,7 +140,9 @@ namespace SulfurVR.Tests
             var plate = WristGear.Plate;
             Assert.True(plate.gameObject.activeInHierarchy && plate.IsChildOf(gear));
             Assert.True(plate.Find("Health").childCount > 0);
-            Assert.NotEmpty(plate.Find("Charge").GetComponent<TMPro.TMP_Text>().text);
+            DevCommands.RunLine("bench amulet");
+            Game.Frames(2);
+            Assert.Equal("Return ready", plate.Find("Charge").GetComponent<TMPro.TMP_Text>().text);
             Assert.NotEmpty(plate.Find("Coins/Count").GetComponent<TMPro.TMP_Text>().text);
 
             // Out: the medallion leaves the wrist for the amulet's pivot.

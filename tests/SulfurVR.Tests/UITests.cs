@@ -1,10 +1,12 @@
 using System;
 using System.Linq;
+using NodeCanvas.DialogueTrees;
 using PerfectRandom.Sulfur.Core;
 using PerfectRandom.Sulfur.Core.Items;
 using PerfectRandom.Sulfur.Core.UI;
 using PerfectRandom.Sulfur.Core.Weapons;
 using PerfectRandom.Sulfur.Gameplay;
+using PerfectRandom.Sulfur.Gameplay.Items;
 using SulfurVR.Dev;
 using SulfurVR.Hands;
 using SulfurVR.UI;
@@ -108,6 +110,13 @@ namespace SulfurVR.Tests
             Assert.Equal(1.25f / 1920f, VRUI.Panel.localScale.x, 6);
             Press("menu");
             Assert.Equal(GameState.Playing, Gm.gameState);
+            Press("inventory", 60);
+            Assert.Equal(1.35f, Away(), 2);
+            VRConfig.InventoryHandGrab.Value = true;
+            Game.Frames(3);
+            Assert.Equal(0.5f, Away(), 2);
+            VRConfig.InventoryHandGrab.Value = false;
+            Press("inventory", 60);
         }
 
         [Fact]
@@ -317,6 +326,39 @@ namespace SulfurVR.Tests
             Game.Frames(300);
             Assert.False(Em.IsAmuletSelected);
             Assert.True(HandRig.Held is Weapon);
+        }
+
+        sealed class Speaker : IDialogueActor { }
+
+        // In the amulet's dialogue the free grip takes its leave choice.
+        [Fact]
+        public void FreeGripTakesLeaveInTheAmuletsDialogue()
+        {
+            Press("gripleft", 30);
+            var helper = Em.CurrentHoldable.GetComponent<AmuletHelper>();
+            var (dialog, speaker) = (helper.dialog, helper.dialogSpeaker);
+            var ask = new MultipleChoiceNode();
+            ask.choices.Add(new Statement { text = "Leave" });
+            ask.ConnectTo(new FinishNode());
+            helper.dialog = helper.gameObject.AddComponent<DialogueTreeController>();
+            helper.dialog.startNode = ask;
+            helper.dialogSpeaker = new Speaker();
+            try
+            {
+                helper.TriggerDialog();
+                Game.Frames(3);
+                Press("gripleft", 30);
+                Assert.Contains("[amulet] choice \"Leave\" taken by L1", game.Log);
+                Assert.False(helper.dialog.isRunning);
+            }
+            finally
+            {
+                Gm.SetInDialog(false);
+                UnityEngine.Object.Destroy(helper.dialog);
+                (helper.dialog, helper.dialogSpeaker) = (dialog, speaker);
+                if (Em.IsAmuletSelected) Em.SelectLastUsedWeapon();
+                Game.Frames(60);
+            }
         }
 
         [Fact]
