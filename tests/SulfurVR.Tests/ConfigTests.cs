@@ -16,9 +16,9 @@ namespace SulfurVR.Tests
         public ConfigTests(Game game) => this.game = game;
         public void Dispose() => VRConfig.Bind(Chainloader.PluginInfos[Plugin.Guid].Instance.Config);
 
-        static void BindFile(string text)
+        void BindFile(string text)
         {
-            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".cfg");
+            var path = Path.Combine(game.Root, Guid.NewGuid().ToString("N") + ".cfg");
             File.WriteAllText(path, text);
             VRConfig.Bind(new ConfigFile(path, true, null));
         }

@@ -11,8 +11,8 @@ using Xunit;
 namespace SulfurVR.Tests
 {
     // One boot for the whole run, made the way the start makes it: a dev install in a temporary
-    // root, VR on, the game continued into its first level.
-    public sealed class Game
+    // root, VR on, the game continued into its first level. The root goes when the run ends.
+    public sealed class Game : IDisposable
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), "SulfurVR.Tests." + Guid.NewGuid().ToString("N"));
         public readonly GameManager Manager;
@@ -47,6 +47,7 @@ namespace SulfurVR.Tests
         public string ConfigText => File.ReadAllText(Path.Combine(Root, "BepInEx", "config", Plugin.Guid + ".cfg"));
 
         public static void Frames(int n = 1) => Engine.RunFrames(n);
+        public void Dispose() => Directory.Delete(Root, true);
     }
 
     [CollectionDefinition("game")]

@@ -1,8 +1,11 @@
 using System;
+using System.IO;
 using System.Linq;
+using BepInEx;
 using PerfectRandom.Sulfur.Core;
 using PerfectRandom.Sulfur.Core.Weapons;
 using PerfectRandom.Sulfur.Core.Items;
+using SulfurVR.Dev;
 using SulfurVR.Hands;
 using UnityEngine;
 using Valve.VR;
@@ -115,16 +118,15 @@ namespace SulfurVR.Tests
             return shot;
         }
 
-        // Job: the game's camera recoil is skipped in VR and an unbraced shot's rumble goes to the weapon hand as one pulse.
+        // Job: an unbraced shot's rumble goes to the weapon hand as one pulse (the skipped camera recoil: RecoilWristTests).
         [Fact]
-        public void OneHandedShotSkipsCameraRecoilAndRumblesTheWeaponHand()
+        public void OneHandedShotRumblesTheWeaponHand()
         {
             Put(R, 0.2f, -0.3f, 0.35f);
             Game.Frames(3);
             var player = StaticInstance<GameManager>.Instance.PlayerScript;
             player.rumble.low = 0f;
             Fire();
-            Assert.Equal(0f, player.cameraRecoil.toApply);
             Assert.Equal(0.6f, player.rumble.high);
             Assert.Equal(0f, player.rumble.low);
             Assert.Contains("all on the weapon hand", game.Log);
@@ -282,6 +284,46 @@ namespace SulfurVR.Tests
             knives.iAmmoCurrent = stack;
             Assert.True(shots.Length > before);
             Assert.InRange(Yaw((Vector3)shots[before].velocity), -20f, 20f);
+        }
+
+        // Job: the hold checks: holdcheck judges the held gun's grip, holdcheck all writes every gallery
+        // weapon's; a mesh posed away from a throwable's palm is learnt as a stray, listed, and forgotten.
+        [Fact]
+        public void HoldChecksJudgeTheGripAndStraysAreListedAndForgotten()
+        {
+            Put(R, 0.2f, -0.3f, 0.35f);
+            Em.ChangeWeapon(InventorySlot.Weapon2, true, true);
+            Game.Frames(60);
+            Assert.EndsWith("HOLD OK", DevCommands.RunLine("holdcheck"));
+            var tsv = Path.Combine(game.Root, "hold.tsv");
+            Assert.Contains("9 weapons (5 guns)", DevCommands.RunLine("holdcheck all " + tsv));
+            Assert.Contains("Weapon_Breacher8\tBreacher 8\tShotgun\tLR", File.ReadAllText(tsv));
+
+            Em.ChangeWeapon(InventorySlot.Gadget1, true, true);
+            var grenade = (Weapon)Em.CurrentHoldable;
+            var stray = new GameObject("TestStray", typeof(MeshRenderer), typeof(MeshFilter));
+            stray.GetComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, Vector3.one * 0.05f) };
+            stray.transform.SetParent(grenade.transform, false);
+            stray.transform.localPosition = new Vector3(0f, 0.3f, -0.3f);
+            // The palm is judged once the throwable rests in its looping idle, as the game's do.
+            grenade.animatorRef = grenade.gameObject.AddComponent<Animator>();
+            grenade.animatorRef.runtimeAnimatorController = new RuntimeAnimatorController { animationClips = new[] { new AnimationClip { name = "Idle", isLooping = true } } };
+            try
+            {
+                Game.Frames(120);
+                var file = Path.Combine(Paths.ConfigPath, "SulfurVR.handstrays.test");
+                Assert.Matches("^Weapon_PineappleGrenade/.*/TestStray:", DevCommands.RunLine("handstrays"));
+                Assert.Matches("stray Weapon_PineappleGrenade/.*/TestStray:", File.ReadAllText(file));
+                Assert.EndsWith("forgotten, file deleted", DevCommands.RunLine("handstrays clear"));
+                Assert.False(File.Exists(file));
+                Assert.StartsWith("none remembered", DevCommands.RunLine("handstrays"));
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(grenade.animatorRef);
+                grenade.animatorRef = null;
+                UnityEngine.Object.Destroy(stray);
+            }
         }
     }
 }

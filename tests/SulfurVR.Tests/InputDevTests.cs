@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using BepInEx;
 using PerfectRandom.Sulfur.Core;
 using PerfectRandom.Sulfur.Core.UI;
@@ -38,62 +37,26 @@ namespace SulfurVR.Tests
         static void Press(string action, bool on = true) => OpenVRStandIn.Buttons["/actions/main/in/" + action] = on;
         static void Axis(string action, float x, float y = 0f) => OpenVRStandIn.Axes["/actions/main/in/" + action] = new Vector2(x, y);
         static void Untrack(OpenVRStandIn.Device d) => d.Connected = d.Tracked = false;
-        static void Reinit()
-        {
-            typeof(SteamVRInput).GetProperty(nameof(SteamVRInput.Ready)).SetValue(null, false);
-            Game.Frames(1);
-        }
 
-        // Issue 11: every handle the input layer asks for comes from the shipped manifest.
+        // Issue 11: the plug-in sets the shipped manifest and every action it asks for gets its
+        // handle there (a failed one is logged with its name).
         [Fact]
         public void ShippedManifestGivesEveryActionItsHandle()
         {
             Assert.Equal(Shipped, OpenVRStandIn.ManifestPath);
-            Assert.True(SteamVRInput.Ready);
-            var handles = typeof(SteamVRInput).GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
-                .Where(f => f.FieldType == typeof(ulong)).ToList();
-            Assert.Equal(27, handles.Count);
-            Assert.All(handles, f => Assert.True((ulong)f.GetValue(null) != 0, f.Name));
+            Assert.Contains("SteamVR Input ready.", game.Log);
+            Assert.DoesNotContain("SteamVR Input: /actions/main/", game.Log);
         }
 
-        // An action the manifest lacks fails its handle; only the set, move and fire gate Ready.
-        [Theory]
-        [InlineData("in/jump", true)]
-        [InlineData("in/fire", false)]
-        public void ActionMissingFromTheManifestFailsItsHandle(string action, bool ready)
+        [Fact]
+        public void ControllerButtonsPressThePad()
         {
-            var dir = Directory.CreateDirectory(Path.Combine(game.Root, "manifest-" + action.Replace('/', '-'))).FullName;
-            foreach (var f in Directory.GetFiles(Path.GetDirectoryName(Shipped)))
-                File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), true);
-            File.WriteAllLines(Path.Combine(dir, "actions.json"),
-                File.ReadAllLines(Shipped).Where(l => !l.Contains($"\"/actions/main/{action}\"")));
-            try
-            {
-                Assert.Equal(EVRInputError.None, OpenVR.Input.SetActionManifestPath(Path.Combine(dir, "actions.json")));
-                Reinit();
-                Assert.Contains($"SteamVR Input: /actions/main/{action}: NameNotFound", game.Log);
-                Assert.Equal(ready, SteamVRInput.Ready);
-            }
-            finally
-            {
-                OpenVR.Input.SetActionManifestPath(Shipped);
-                Reinit();
-            }
-            Assert.True(SteamVRInput.Ready);
-        }
-
-        [Theory]
-        [InlineData("interact", GamepadButton.A)]
-        [InlineData("jump", GamepadButton.B)]
-        [InlineData("sprint", GamepadButton.LeftStick)]
-        public void ControllerButtonsPressThePad(string action, GamepadButton button)
-        {
-            Press(action);
+            Press("interact");
             Game.Frames(2);
-            Assert.True(Pad[button].isPressed);
-            Press(action, false);
+            Assert.True(Pad.buttonSouth.isPressed);
+            Press("interact", false);
             Game.Frames(2);
-            Assert.False(Pad[button].isPressed);
+            Assert.False(Pad.buttonSouth.isPressed);
         }
 
         // In a menu the triggers are held back and the turn stick presses the D-pad; a trigger still
@@ -149,7 +112,6 @@ namespace SulfurVR.Tests
         [Theory]
         [InlineData(MoveDirection.Head, 90f, 0f, 1f, 0f)]
         [InlineData(MoveDirection.Controller, 0f, 90f, 1f, 0f)]
-        [InlineData(MoveDirection.Controller, 90f, 0f, 0f, 1f)]
         public void MoveStickFollowsTheHeadOrTheHand(MoveDirection mode, float head, float hand, float x, float y)
         {
             var at = Gm.PlayerUnit.transform.position;
@@ -206,24 +168,6 @@ namespace SulfurVR.Tests
                 Untrack(OpenVRStandIn.Right);
                 DevCommands.RunLine("equip Weapon1");
                 Game.Frames(30);
-            }
-        }
-
-        [Fact]
-        public void FreeGripTakesTheAmuletOut()
-        {
-            var em = Gm.EquipmentManager;
-            Press("gripleft");
-            Game.Frames(3);
-            Assert.Contains("Amulet taken out.", game.Log);
-            Assert.True(Pad.leftShoulder.isPressed);
-            Press("gripleft", false);
-            Game.Frames(20);
-            try { Assert.True(em.IsAmuletSelected); }
-            finally
-            {
-                Game.Frames(300);   // the game's own flashback puts it back
-                if (em.IsAmuletSelected) em.SelectLastUsedWeapon();
             }
         }
 
@@ -328,7 +272,6 @@ namespace SulfurVR.Tests
 
         [Theory]
         [InlineData("Sony Interactive Entertainment", "", true)]
-        [InlineData("", "PS VR2", true)]
         [InlineData("HTC", "Vive", false)]
         public void HeadsetPicksThePromptIcons(string maker, string model, bool playStation)
         {

@@ -5,7 +5,6 @@ using PerfectRandom.Sulfur.Core.Items;
 using PerfectRandom.Sulfur.Core.Units;
 using PerfectRandom.Sulfur.Core.Weapons;
 using PerfectRandom.Sulfur.Gameplay.Items;
-using SulfurVR.Dev;
 using SulfurVR.Hands;
 using UnityEngine;
 using Valve.VR;
@@ -50,8 +49,9 @@ namespace SulfurVR.Tests
         }
 
         // One trigger pull of the held gun; returns the peak lift of the placed weaponsRoot over
-        // the next frames (degrees, up positive) and the lift left a second and a half later.
-        (float peak, float after) Shot()
+        // the next frames (degrees, up positive), the lift left a second and a half later, and
+        // the peak of the game's camera recoil over those frames.
+        (float peak, float after, float view) Shot()
         {
             var gun = (Weapon)HandRig.Held;
             int ammo = gun.iAmmoCurrent;
@@ -59,16 +59,17 @@ namespace SulfurVR.Tests
             Vector3 fwd = P.weaponsRoot.forward;
             float Lift() => Vector3.Angle(P.weaponsRoot.forward, fwd) * Mathf.Sign(P.weaponsRoot.forward.y - fwd.y + 1e-6f);
             OpenVRStandIn.Axes["/actions/main/in/fire"] = new Vector2(1f, 0f);
-            float peak = 0f;
+            float peak = 0f, view = 0f;
             for (int i = 0; i < 30; i++)
             {
                 Game.Frames(1);
                 if (i == 2) OpenVRStandIn.Axes["/actions/main/in/fire"] = Vector2.zero;
                 peak = Mathf.Max(peak, Lift());
+                view = Mathf.Max(view, P.cameraRecoil.toApply + P.cameraRecoil.applied);
             }
             Game.Frames(120);
             gun.iAmmoCurrent = ammo;
-            return (peak, Lift());
+            return (peak, Lift(), view);
         }
 
         // Issue 10, the job: the shot lifts the gun in the hand and settles, thumps the weapon
@@ -78,15 +79,12 @@ namespace SulfurVR.Tests
         {
             Put(R, 0.2f, -0.3f, 0.35f);
             Game.Frames(10);
-            var cam = P.playerCamera.transform;
-            Quaternion view = cam.rotation;
             int pulses = OpenVRStandIn.Haptics.Count;
-            var (peak, after) = Shot();
+            var (peak, after, view) = Shot();
             Assert.InRange(peak, 1.2f, 1.45f);   // the game's 2 x 0.7
             Assert.Equal(0f, after, 2);
             Assert.Contains(OpenVRStandIn.Haptics.Skip(pulses), h => h.Hand == "right" && h.Frequency == 90f);
-            Assert.True(Quaternion.Angle(view, cam.rotation) < 0.01f);
-            Assert.Equal(0f, P.cameraRecoil.toApply + P.cameraRecoil.applied);
+            Assert.Equal(0f, view);
             Assert.Contains("[recoil] Snut38", game.Log);
 
             float was = VRConfig.RecoilStrength.Value;
@@ -99,28 +97,23 @@ namespace SulfurVR.Tests
         }
 
         // Issue 10, the rule: a two-handed gun braced with both hands kicks half as high.
-        [Theory]
-        [InlineData(false, 1.4f)]
-        [InlineData(true, 0.7f)]
-        public void BothHandsOnATwoHandedGunHalveTheKick(bool braced, float lift)
+        [Fact]
+        public void BothHandsOnATwoHandedGunHalveTheKick()
         {
-            bool fake = HandRig.FakeHands;
             Em.ChangeWeapon(InventorySlot.Weapon2, true, true);
-            Put(R, 0.2f, -0.3f, 0.35f);
-            Game.Frames(10);
-            try
+            Put(R, 0.2f, -0.3f, 0.35f); Put(L, -0.1f, -0.3f, 0.6f);
+            Game.Frames(70);   // the game's off-hand glove is read on the front after the draw
+            for (int i = 0; i < 4; i++)   // the free palm onto the front, then its grip held
             {
-                if (braced) DevCommands.RunLine("twohand on");
-                Game.Frames(60);
-                Assert.Equal(braced, TwoHand.Braced);
-                var (peak, _) = Shot();
-                Assert.Equal(lift, peak, 1);
+                HandRig.SupportPoint(out Vector3 front, out _);
+                HandRig.Palm(true, out Vector3 palm);
+                L.Position += front - palm;
+                Game.Frames(2);
             }
-            finally
-            {
-                DevCommands.RunLine("twohand off");
-                HandRig.FakeHands = fake;
-            }
+            Press("gripleft", true);
+            Game.Frames(15);
+            Assert.True(TwoHand.Braced);
+            Assert.Equal(0.7f, Shot().peak, 1);
         }
 
         // Issue 7: the bracer and its plate ride the free forearm with BodyHud's rows on it; the

@@ -139,6 +139,38 @@ namespace SulfurVR.Tests
             Assert.Equal(GameState.Playing, Gm.gameState);
         }
 
+        // The first start opens the Controls page over the main menu once, 2 s after its buttons
+        // show; its cards name each control's job; backing out shows the main menu again.
+        [Fact]
+        public void ControlsPageOpensOnceOverTheMainMenu()
+        {
+            var main = UnityEngine.Object.FindFirstObjectByType<MenuManager>(FindObjectsInactive.Include).mainMenu;
+            var shown = VRConfig.ControlsShown.Value;
+            TMP_Text Card(string name) => Resources.FindObjectsOfTypeAll<TMP_Text>().First(t => t.name == name);
+            main.SetActive(true);               // the main menu on view
+            try
+            {
+                R("controls first");
+                Game.Frames(240);
+                Assert.True(VRMenu.Open);
+                Assert.False(main.activeSelf);
+                Assert.True(VRConfig.ControlsShown.Value);
+                Assert.True(Card("Action L1").gameObject.activeInHierarchy);
+                Assert.Equal("Amulet: out and back", Card("Action L1").text);
+                Assert.Equal("Fire", Card("Action R2").text);
+                R("controls back"); R("controls back");
+                Assert.True(main.activeSelf);
+                Game.Frames(240);
+                Assert.False(VRMenu.Open);      // once
+            }
+            finally
+            {
+                R("vrmenu close");
+                main.SetActive(false);
+                VRConfig.ControlsShown.Value = shown;
+            }
+        }
+
         [Fact]
         public void FirstReadyHintShowsOnceAndIsRemembered()
         {
@@ -190,8 +222,9 @@ namespace SulfurVR.Tests
             Game.Frames(30);
         }
 
+        // The hand carries an item to a cell; L1 sends a carried item to its first free quick slot.
         [Fact]
-        public void HandGrabCarriesAnItemAndNumbersTheWeaponSlots()
+        public void HandGrabCarriesAnItemAndL1QuickSlotsIt()
         {
             VRConfig.InventoryHandGrab.Value = true;
             Press("inventory", 60);
@@ -213,8 +246,12 @@ namespace SulfurVR.Tests
             Assert.Null(slot.itemInSlot);
             Assert.Contains("[inv] place Weapon_PineappleGrenade on cell", game.Log);
             Assert.True(OpenVRStandIn.Haptics.Count > pulses);
-            Carry("item:Pineapple", "slot:Gadget1");
+            HandAt(At("item:Pineapple"));
+            Hold("gripright", true); Game.Frames(20);
+            Press("gripleft");                  // L1
+            Hold("gripright", false); Game.Frames(30);
             Assert.Same(item, slot.itemInSlot);
+            Assert.Contains("[inv] assign Weapon_PineappleGrenade -> quick slot 3 (Gadget1)", game.Log);
 
             Dispose();
             Press("inventory", 60);
@@ -303,20 +340,6 @@ namespace SulfurVR.Tests
             Assert.InRange(Vector3.Distance(root.position, HeadRig.HeadWorldPosition), 0.4f, 1.3f);
             Game.Frames((int)(BodyHud.Hud.notificationDuration * 90) + 30);
             Assert.Contains("loot lines: none shown", R("ammohud"));
-        }
-
-        [Fact]
-        public void FreeGripTakesOutTheAmuletAndPutsItAway()
-        {
-            Press("gripleft", 30);
-            Assert.True(Em.IsAmuletSelected);
-            Assert.Contains("[amulet] out", game.Log);
-            Game.Frames(180);                   // past its first second
-            Press("gripleft", 30);
-            Assert.Contains("[amulet] stow: L1,", game.Log);
-            Game.Frames(300);
-            Assert.False(Em.IsAmuletSelected);
-            Assert.True(HandRig.Held is Weapon);
         }
 
         [Fact]

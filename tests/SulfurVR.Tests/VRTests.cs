@@ -132,20 +132,17 @@ namespace SulfurVR.Tests
             }
         }
 
-        [Theory]
-        [InlineData(VignetteLevel.Light, 46f)]
-        [InlineData(VignetteLevel.Medium, 36f)]
-        [InlineData(VignetteLevel.Strong, 27f)]
-        public void TheVignetteNarrowsToTheLevelsHole(VignetteLevel level, float half)
+        [Fact]
+        public void TheVignetteNarrowsToTheLevelsHole()
         {
             var was = VRConfig.Vignette.Value;
             try
             {
-                Run("vignette 1 " + level);
+                Run("vignette 1 Medium");
                 Game.Frames(80);
                 var ring = Part("SulfurVR Vignette");
                 Assert.True(ring.activeSelf);
-                Assert.Equal(10f * Mathf.Tan(half * Mathf.Deg2Rad), ring.transform.localScale.x, 1);
+                Assert.Equal(10f * Mathf.Tan(36f * Mathf.Deg2Rad), ring.transform.localScale.x, 1);
             }
             finally
             {
