@@ -180,7 +180,7 @@ namespace SulfurVR.Input
                 return true; // In menus there is no current player.
             var s = gm.gameState;
             return s == GameState.PauseMenu || s == GameState.Inventory
-                   || s == GameState.WorkBench || s == GameState.MainMenu;
+                   || s == GameState.WorkBench || s == GameState.MainMenu || s == GameState.MenuInUI;
         }
 
         private void Feed()
@@ -299,10 +299,12 @@ namespace SulfurVR.Input
 
             if (ui)
             {
-                bool rotate = SteamVRInput.GripRight.Down && !rightClaimed;
-                bool quickslot = SteamVRInput.GripLeft.Down && !leftClaimed;
                 var amuletGrip = lh ? SteamVRInput.GripRight : SteamVRInput.GripLeft;
                 bool amuletChoice = amuletGrip.Pressed && !(lh ? rightClaimed : leftClaimed) && !vrmenu;
+                // The press that works the amulet's dialogue is not its shoulder button too: a choice that
+                // ends the dialogue is back in play at once, where L1 would raise the amulet again.
+                bool rotate = SteamVRInput.GripRight.Down && !rightClaimed && !(lh && amuletChoice);
+                bool quickslot = SteamVRInput.GripLeft.Down && !leftClaimed && !(!lh && amuletChoice);
                 if (amuletChoice || simAmuletPress)
                     try { AmuletStow.DialogPress(); }
                     catch (Exception e) { HookFailed("amulet's leave choice", e); }

@@ -1,6 +1,5 @@
 using System.Linq;
 using PerfectRandom.Sulfur.Core;
-using PerfectRandom.Sulfur.Core.World;
 using SulfurVR.Dev;
 using SulfurVR.Hands;
 using SulfurVR.UI;
@@ -39,20 +38,19 @@ namespace SulfurVR.Tests
             Game.Frames(3);
         }
 
-        // Issue 4: a cutscene the game begins plays on the cinema screen; its end gives the camera back.
+        // Issue 4: entering the caves plays their cutscene on the cinema screen; `skip` ends it and gives the
+        // camera back. Then the game brings the amulet out and it speaks: the free grip takes its "Leave".
+        // Setting off: no screen, the cutscene camera keeps its own view.
         [Fact]
-        public void ACutscenePlaysOnTheCinemaScreen()
+        public void EnteringTheCavesPlaysItsCutsceneOnTheScreenThenTheAmuletSpeaks()
         {
-            var go = new GameObject("Cutscene");
-            var cam = go.AddComponent<Camera>();
-            cam.enabled = false;
-            var cut = go.AddComponent<CinematicHandler>();
-            cut.cinematicCamera = cam;
+            var gm = game.Manager;
             var screen = Part("SulfurVR Cinema Screen");
+            void Enter(string where) { Run("bench " + where); Game.Frames(3); Run("vrpress interact"); Game.Frames(10); }
             try
             {
-                cut.StartCinematic();
-                Game.Frames(2);
+                Enter("caves");
+                var cam = gm.currentCamera;
                 Assert.True(Cinema.Active);
                 Assert.Same(Cinema.Theater, HeadRig.RenderCamera);
                 Assert.True(Cinema.Theater.enabled && screen.activeSelf);
@@ -66,24 +64,39 @@ namespace SulfurVR.Tests
                 Assert.Null(cam.targetTexture);
                 Assert.Equal(StereoTargetEyeMask.Both, cam.stereoTargetEye);
                 Assert.False(screen.activeSelf);
-                Assert.Same(game.Manager.PlayerScript.playerCamera, HeadRig.RenderCamera);
+                Assert.Same(gm.PlayerScript.playerCamera, HeadRig.RenderCamera);
 
-                // Setting off: no screen, the cutscene camera keeps its own view.
+                Game.Frames(60);
+                var dc = gm.PlayerScript.dialogController;
+                Assert.True(dc.InChoices);
+                Assert.Equal(new[] { "Take me back to the church", "Leave" }, dc.cachedButtons.Keys.Select(b => b.GetComponentInChildren<TMPro.TMP_Text>().text));
+                OpenVRStandIn.Buttons["/actions/main/in/gripleft"] = true;
+                Game.Frames(3);
+                OpenVRStandIn.Buttons.Clear();
+                Game.Frames(30);
+                Assert.Contains("[amulet] choice \"Leave\" taken by L1", game.Log);
+                Assert.False(gm.EquipmentManager.IsAmuletSelected);
+                Assert.Equal(GameState.Playing, gm.gameState);
+
                 VRConfig.CinemaScreen.Value = false;
-                cut.hasEnded = false;
-                cut.StartCinematic();
-                Game.Frames(2);
+                Enter("caves");
+                Assert.Equal(GameState.Cutscene, gm.gameState);
                 Assert.False(Cinema.Active);
-                Assert.Null(cam.targetTexture);
+                Assert.Null(gm.currentCamera.targetTexture);
             }
             finally
             {
-                cut.DeactivateCinematic();
                 VRConfig.CinemaScreen.Value = true;
-                Object.Destroy(go);
-                Game.Frames(2);
+                Run("skip");
+                Game.Frames(60);
+                OpenVRStandIn.Buttons["/actions/main/in/gripleft"] = true;
+                Game.Frames(3);
+                OpenVRStandIn.Buttons.Clear();
+                Enter("hub");
+                Game.Frames(30);
             }
-            Assert.Equal(GameState.Playing, game.Manager.gameState);
+            Assert.Equal(WorldEnvironmentIds.Church, gm.currentEnvironment.id);
+            Assert.Equal(GameState.Playing, gm.gameState);
         }
 
         // Issue 5: the weapon pass stays off; the game's wish to hide the held item is kept and obeyed.

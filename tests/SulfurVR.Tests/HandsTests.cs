@@ -231,29 +231,39 @@ namespace SulfurVR.Tests
             finally { UnityEngine.Object.Destroy(wall); }
         }
 
-        // Job: a hand swept through a loose prop pushes it along, with a haptic tick.
+        // Job: a hand swept low through the level's crate (ahead on the left) pushes it along, with a
+        // haptic tick; it comes to rest on the ground.
         [Fact]
-        public void HandSweepPushesAProp()
+        public void HandSweepPushesTheCrateAndItComesToRest()
         {
-            Vector3 head = VR.HeadRig.HeadWorldPosition;
-            var prop = new GameObject("HandsTestCrate") { layer = LayerMask.NameToLayer("Breakable") };
-            prop.transform.position = head + new Vector3(-0.2f, -0.4f, 0.5f);
-            prop.AddComponent<BoxCollider>().size = Vector3.one * 0.2f;
-            var rb = prop.AddComponent<Rigidbody>();
-            rb.mass = 5f; rb.useGravity = false;
+            var rb = GameObject.Find("Crate").GetComponent<Rigidbody>();
+            var (at, turn) = (rb.position, rb.rotation);
             int ticks = OpenVRStandIn.Haptics.Count;
+            OpenVRStandIn.Head.Set(new Vector3(0f, 1.4f, 0f), Quaternion.identity);   // bent over it
             try
             {
                 for (int i = 0; i < 30; i++)
                 {
-                    Put(L, -0.2f, -0.4f, 0.15f + i * 0.025f);
+                    Put(L, -0.5f, -0.85f, 0.3f + i * 0.025f);
                     L.Velocity = new Vector3(0f, 0f, 2.25f);
                     Game.Frames(1);
                 }
                 Assert.True(rb.linearVelocity.z > 0.3f);
                 Assert.True(OpenVRStandIn.Haptics.Count > ticks);
+                L.Velocity = Vector3.zero;
+                Untrack(L);
+                Game.Frames(90);
+                Assert.True(rb.IsSleeping());
+                Assert.True(rb.position.z > at.z + 0.1f);
+                Assert.Equal(0f, rb.GetComponent<Collider>().bounds.min.y, 1);
             }
-            finally { L.Velocity = Vector3.zero; UnityEngine.Object.Destroy(prop); }
+            finally
+            {
+                L.Velocity = Vector3.zero;
+                OpenVRStandIn.Head.Set(new Vector3(0f, 1.7f, 0f), Quaternion.identity);
+                rb.transform.SetPositionAndRotation(at, turn);
+                rb.linearVelocity = rb.angularVelocity = Vector3.zero;
+            }
         }
 
         // Job: throwing by hand: trigger closes the hand, a quick forward swing and release throws the knife along the swing.

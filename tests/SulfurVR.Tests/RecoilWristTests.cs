@@ -164,14 +164,25 @@ namespace SulfurVR.Tests
             Assert.Matches(@"medallion back on the wrist \(clac\), \+0\.3\d s after the stow", game.Log.Substring(log));   // its 0.3 s flight
             Assert.True(Vector3.Distance(medallion.position, plate.position) < 0.1f);
 
-            // A shrine's refill keeps it up until the game lowers it.
-            Grip();
-            helper.UseShrine();
+            // The level's shrine, one snap turn right: used, the game raises the amulet and refills it;
+            // the free grip leaves it up until the game lowers it.
+            OpenVRStandIn.Axes["/actions/main/in/turn"] = new Vector2(1f, 0f);
+            Game.Frames(3);
+            OpenVRStandIn.Axes.Clear();
+            Press("interact", true);
+            Game.Frames(3);
+            Press("interact", false);
             Game.Frames(30);
-            Assert.True(WristGear.AtShrine);
-            helper.PutDownAmulet();
-            Game.Frames(1);
-            Assert.False(WristGear.AtShrine);
+            try
+            {
+                Assert.True(WristGear.AtShrine && Em.IsAmuletSelected);
+                Grip();
+                Assert.True(Em.IsAmuletSelected);
+                Assert.Contains("[amulet] L1: a shrine's refill, the amulet stays up.", game.Log);
+                Game.Frames(270);
+                Assert.False(WristGear.AtShrine || Em.IsAmuletSelected);
+            }
+            finally { DevCommands.RunLine("turn -45"); }
         }
     }
 }

@@ -2,8 +2,6 @@ using System.Linq;
 using PerfectRandom.Sulfur.Core;
 using PerfectRandom.Sulfur.Core.Stats;
 using PerfectRandom.Sulfur.Core.Units;
-using PerfectRandom.Sulfur.Core.Weapons;
-using PerfectRandom.Sulfur.Core.World;
 using SulfurVR.Dev;
 using SulfurVR.VR;
 using UnityEngine;
@@ -60,8 +58,9 @@ namespace SulfurVR.Tests
             }
         }
 
+        // The level's wall is 1.2 m behind the spawn, its 20 cm step 0.6 m to the left.
         [Fact]
-        public void BodyFollowsALeanAndTheGameSeesFromTheHead()
+        public void BodyFollowsALeanButNotIntoTheWallOrUpTheStep()
         {
             var p = game.Manager.PlayerScript;
             var rb = p.movement.GetComponent<Rigidbody>();
@@ -73,6 +72,18 @@ namespace SulfurVR.Tests
                 Assert.Equal(start.x + 0.3f, rb.position.x, 2);
                 Assert.Equal(start.x + 0.3f, p.playerCamera.transform.position.x, 2);
                 Assert.True(Vector3.Distance(p.playerCamera.transform.position, game.Manager.PlayerUnit.EyesPosition) < 0.01f);
+
+                Head(Stand + new Vector3(0f, 0f, -1.35f), Quaternion.identity);
+                Game.Frames(60);
+                Assert.InRange(rb.position.z, -0.9f, -0.8f);
+                Assert.Equal(1f, BodyFollow.ViewFade, 2);
+                Assert.True(Part("SulfurVR Fade").activeSelf);
+
+                Head(Stand + new Vector3(-0.8f, 0f, 0f), Quaternion.identity);
+                Game.Frames(60);
+                Assert.InRange(rb.position.x, -0.65f, -0.4f);
+                Assert.Equal(start.y, rb.position.y, 3);
+                Assert.Contains("blocked by a step up", Run("headbody"));
             }
             finally
             {
@@ -175,12 +186,12 @@ namespace SulfurVR.Tests
         }
 
         // The enemy stands to the right; the body faces ahead, the head and the gun face the enemy.
+        // Then it comes in at the Dirk in hand: a strike just before its attack parries it.
         [Fact]
         public void EnemiesReactToTheBarrelAndTheHeadNotTheBody()
         {
             var gm = game.Manager;
-            var weapon = (Weapon)gm.EquipmentManager.CurrentHoldable;
-            var parry = weapon.activeParryTypes;
+            var unit = gm.PlayerUnit;
             Npc npc = null;
             try
             {
@@ -195,14 +206,30 @@ namespace SulfurVR.Tests
                 Assert.True(dodged);
                 Assert.True(npc.AiAgent.playerLooking);
 
-                weapon.currentParries = 1;
-                weapon.activeParryTypes = MeleeParryTypes.Melee;
-                Assert.True(gm.PlayerUnit.TryParryWithWeapon(npc.transform.position, MeleeParryTypes.Melee, npc));
+                // It comes in while the head looks away; the head turns to it and the Dirk strikes just
+                // before it attacks: parried by the head's facing, the body turned away.
+                Run("equip MeleeWeapon");
+                OpenVRStandIn.Right.Set(new Vector3(0.2f, 1.2f, 0.3f), Quaternion.Euler(-80f, 0f, 0f));   // the blade up, off its line
+                Head(Stand, Quaternion.Euler(0f, -90f, 0f));
+                npc.AiAgent.navMeshAgent.isStopped = false;
+                float hp = unit.GetCurrentHealth();
+                float Away() => Vector3.Distance(npc.transform.position, unit.transform.position);
+                for (int i = 0; i < 400 && Away() > 3f; i++) Game.Frames(1);
+                Vector3 to = npc.transform.position - unit.transform.position;
+                Head(Stand, Quaternion.LookRotation(new Vector3(to.x, 0f, to.z)));
+                for (int i = 0; i < 100 && Away() > 2.3f; i++) Game.Frames(1);
+                OpenVRStandIn.Axes["/actions/main/in/fire"] = new Vector2(1f, 0f);
+                Game.Frames(3);
+                OpenVRStandIn.Axes["/actions/main/in/fire"] = Vector2.zero;
+                Game.Frames(40);
+                Assert.Equal(hp, unit.GetCurrentHealth());
+                Assert.Matches(@"\[enemyreact\] parry: Melee attack by GoblinSpearman \d deg off the head's facing, \d+ deg off the body's; cone \+-60 deg \(Dirk\): parried\.", game.Log);
             }
             finally
             {
-                (weapon.currentParries, weapon.activeParryTypes) = (0, parry);
                 if (npc != null) npc.TakeDamage(1e9f, null);
+                Run("equip Weapon1");
+                unit.Stats.SetStatus(EntityAttributes.Health, unit.Stats.GetAttribute(EntityAttributes.Max_Health), false);
                 OpenVRStandIn.Right.Set(new Vector3(0.2f, 1.4f, 0.3f), Quaternion.identity);   // the hand keeps its last pose when untracked
                 Game.Frames(2);
                 OpenVRStandIn.Right.Connected = OpenVRStandIn.Right.Tracked = false;
@@ -211,34 +238,24 @@ namespace SulfurVR.Tests
             }
         }
 
-        // Body 135 deg off the ladder, head and stick toward it: the flat game's reading goes down.
+        // The level's ladder, body 135 deg off it, head and stick toward it: the flat game's reading goes down.
         [Fact]
         public void LaddersClimbWhereTheHeadPushesTheStick()
         {
             var p = game.Manager.PlayerScript;
             var start = p.transform.position;
-            var go = new GameObject("Test Ladder");
-            go.transform.SetPositionAndRotation(start + Vector3.up * 2f, Quaternion.Euler(0f, 135f, 0f));
-            var box = go.AddComponent<BoxCollider>();
-            box.isTrigger = true;
-            box.size = new Vector3(1f, 4f, 1f);
-            go.AddComponent<Ladder>();
+            float yaw = p.playerCamController.GetCurrentYAngle();
             try
             {
-                Head(Stand, Quaternion.Euler(0f, 135f, 0f));
-                OpenVRStandIn.Axes["/actions/main/in/move"] = new Vector2(0f, 1f);
-                Game.Frames(30);
-                Assert.True(p.isUsingLadder);
-                Assert.True(p.transform.position.y > start.y + 0.5f);
-                Assert.Contains("[ladder] reached Test Ladder", game.Log);
+                Run("ladder test 135 1");
+                Game.Frames(220);
+                Assert.Contains("[ladder] reached Ladder", game.Log);
+                Assert.Matches(@"\[ladder\] test \d+ result: CLIMBED.*head 135 deg off the body", game.Log);
             }
             finally
             {
-                OpenVRStandIn.Axes["/actions/main/in/move"] = Vector2.zero;
-                UnityEngine.Object.Destroy(go);
-                Game.Frames(5);
                 game.Manager.PlayerUnit.TeleportTo(start);
-                Head(Stand, Quaternion.identity);
+                p.playerCamController.SetRotationAngles(0f, yaw);
                 Game.Frames(30);
             }
             Assert.False(p.isUsingLadder);

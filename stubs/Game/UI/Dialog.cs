@@ -38,7 +38,8 @@ namespace NodeCanvas.Tasks.Actions
     {
         public MethodInfo targetMethod;
         public object target;
-        public override void Execute() => targetMethod?.Invoke(targetMethod.IsStatic ? null : target, null);
+        public object[] args;
+        public override void Execute() => targetMethod?.Invoke(targetMethod.IsStatic ? null : target, args);
     }
 }
 
@@ -47,6 +48,7 @@ namespace NodeCanvas.DialogueTrees
     using NodeCanvas.Framework;
 
     public interface IDialogueActor { }
+    public class DialogueActor : MonoBehaviour, IDialogueActor { }
     public interface IStatement { string text { get; } }
     public class Statement : IStatement { public string text { get; set; } }
 

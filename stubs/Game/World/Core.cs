@@ -138,6 +138,7 @@ namespace PerfectRandom.Sulfur.Core
             var level = new GameObject("Level");
             effectRoot = new GameObject("Effects").transform;
             GameLevel.Build(this, level.transform);
+            GameLevel.BuildContent(this, level.transform);
             GameUiStandIn.BuildLevelUi();
             PlayerScript.dialogController = FindFirstObjectByType<DialogController>();
             if (freshGame || !kitGiven) GameLevel.GiveStartingKit(this);

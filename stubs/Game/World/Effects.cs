@@ -1,4 +1,5 @@
 // Stand-in for the game (PerfectRandom.Sulfur.Core, .Effects, .Gameplay.Items, .DevTools): its render features, screen effects, casings, arms, amulet, pickups and dev tools (written from the plug-in's calls; not the game's code).
+using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using PerfectRandom.Sulfur.Core;
@@ -384,6 +385,24 @@ namespace PerfectRandom.Sulfur.Gameplay.Items
         {
             var em = Em;
             if (em != null && em.IsAmuletSelected) em.SelectLastUsedWeapon();
+        }
+    }
+
+    // A shrine: used, the game raises the amulet and refills it, and lowers it when the refill is over.
+    public class Shrine : Interactable
+    {
+        public float refillTime = 3f;
+
+        public override void Interact(Player by) => StartCoroutine(Refill(by.equipmentManager));
+
+        IEnumerator Refill(EquipmentManager em)
+        {
+            em.ChangeWeapon(InventorySlot.Amulet);
+            var helper = em.IsAmuletSelected ? em.CurrentHoldable.GetComponent<AmuletHelper>() : null;
+            if (helper == null) yield break;
+            helper.UseShrine();
+            yield return new WaitForSeconds(refillTime);
+            helper.PutDownAmulet();
         }
     }
 }

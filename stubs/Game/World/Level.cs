@@ -212,6 +212,7 @@ namespace PerfectRandom.Sulfur.Core
             {
                 var d = Def(db, field, display, WeaponTypes.Melee, SlotType.Melee, CaliberTypes.None, WorldResources.None, 0, 90f);
                 d.damage = 35f;
+                d.parryEffectPrefab = Prefab("ParryFlash");
                 var go = Prefab(field.Substring(7));
                 var w = go.AddComponent<Weapon>();
                 w.weaponDefinition = d;
@@ -265,6 +266,8 @@ namespace PerfectRandom.Sulfur.Core
             var helper = am.AddComponent<AmuletHelper>();
             helper.animator = am.AddComponent<Animator>();
             helper.loop = am.AddComponent<AudioSource>();
+            helper.dialog = am.AddComponent<NodeCanvas.DialogueTrees.DialogueTreeController>();
+            helper.dialogSpeaker = am.AddComponent<NodeCanvas.DialogueTrees.DialogueActor>();
             var amRig = Node("Armature", am.transform, Vector3.zero);
             Arm(am.transform, amRig, true, new Vector3(-0.05f, -0.1f, 0.25f), new Vector3(0f, 1f, 0.3f), Vector3.right);
             var root = Node("AmuletRootBone", am.transform, new Vector3(-0.05f, 0.02f, 0.3f));
@@ -349,6 +352,23 @@ namespace PerfectRandom.Sulfur.Core
             so.prefab = go;
             so.maxHealth = health;
             return so;
+        }
+
+        // The held amulet's dialogue: its choices, back to the church or "Leave"; either ends the dialogue.
+        public static NodeCanvas.DialogueTrees.DTNode AmuletDialogue(AmuletHelper helper)
+        {
+            var gm = StaticInstance<GameManager>.Instance;
+            NodeCanvas.Tasks.Actions.ExecuteFunction_Multiplatform Call(object target, string method, params object[] args) =>
+                new NodeCanvas.Tasks.Actions.ExecuteFunction_Multiplatform { target = target, targetMethod = target.GetType().GetMethod(method), args = args };
+            NodeCanvas.DialogueTrees.ActionNode Then(string method) => new NodeCanvas.DialogueTrees.ActionNode
+                { action = new NodeCanvas.Framework.ActionList { actions = { Call(gm, nameof(GameManager.SetInDialog), false), Call(helper, method) } } };
+            var choices = new NodeCanvas.DialogueTrees.MultipleChoiceNode();
+            var end = new NodeCanvas.DialogueTrees.FinishNode();
+            choices.choices.Add(new NodeCanvas.DialogueTrees.Statement { text = "Take me back to the church" });
+            choices.ConnectTo(Then(nameof(AmuletHelper.DoneChanneling))).ConnectTo(end);
+            choices.choices.Add(new NodeCanvas.DialogueTrees.Statement { text = "Leave" });
+            choices.ConnectTo(Then(nameof(AmuletHelper.PutDownAmulet))).ConnectTo(end);
+            return choices;
         }
 
         // ---- the level
@@ -456,6 +476,42 @@ namespace PerfectRandom.Sulfur.Core
             renderer.rendererFeatures.Add(FullscreenEffects.instance);
             asset.renderers.Add(renderer);
             GraphicsSettings.defaultRenderPipeline = asset;
+        }
+
+        // What the level holds around the spawn (the player at the origin, facing +z): a wall behind, a step on
+        // the left, loose props ahead on the left, a ladder on the wall, a shrine ahead on the right; the caves'
+        // first level opens with a cutscene.
+        public static void BuildContent(GameManager gm, Transform level)
+        {
+            Part("Wall", level, new Vector3(0f, 1.5f, -1.35f), new Vector3(6f, 3f, 0.3f), 0, true).isStatic = true;
+            Part("Step", level, new Vector3(-1.6f, 0.1f, -0.45f), new Vector3(2f, 0.2f, 1.5f), 0, true).isStatic = true;
+            foreach (var (name, at, size, mass) in new[] { ("Crate", new Vector3(-0.5f, 0.3f, 0.95f), new Vector3(0.6f, 0.6f, 0.6f), 10f),
+                ("Barrel", new Vector3(-1.3f, 0.45f, 1.1f), new Vector3(0.5f, 0.9f, 0.5f), 30f), ("Bottle", new Vector3(-0.95f, 0.15f, 0.65f), new Vector3(0.08f, 0.3f, 0.08f), 0.5f) })
+                Part(name, level, at, size, Layer("Breakable"), true).AddComponent<Rigidbody>().mass = mass;
+
+            // Climbed looking at the wall; its reach is the trigger.
+            var ladder = Node("Ladder", level, new Vector3(2f, 1.25f, -1f));
+            ladder.localRotation = Quaternion.Euler(0f, 180f, 0f);
+            var reach = ladder.gameObject.AddComponent<BoxCollider>();
+            reach.isTrigger = true;
+            reach.size = new Vector3(0.8f, 2.5f, 0.4f);
+            ladder.gameObject.AddComponent<World.Ladder>();
+            Part("Rails", ladder, new Vector3(0f, 0f, 0.15f), new Vector3(0.5f, 2.5f, 0.05f), 0);
+
+            var shrine = Node("Shrine", level, new Vector3(1.3f, 1f, 1.3f)).gameObject.AddComponent<Shrine>();
+            Part("Altar", shrine.transform, new Vector3(0f, -0.5f, 0f), new Vector3(0.5f, 1f, 0.5f), 0);
+            var im = StaticInstance<InteractionManager>.Instance;
+            im._allInteractables.Add(shrine);
+            im._activeInteractables.Add(shrine);
+
+            if (gm.currentEnvironment.id != WorldEnvironmentIds.Caves || gm.currentLevelIndex != 0) return;
+            var cut = Node("Cutscene", level, new Vector3(0f, 3f, 6f));
+            cut.localRotation = Quaternion.Euler(20f, 180f, 0f);
+            var cam = cut.gameObject.AddComponent<Camera>();
+            cam.enabled = false;
+            var cinematic = cut.gameObject.AddComponent<World.CinematicHandler>();
+            cinematic.cinematicCamera = cam;
+            cut.gameObject.AddComponent<World.LevelIntro>().cinematic = cinematic;
         }
 
         // A new game's kit: two guns, a blade, throwables, the amulet, ammunition and charges.

@@ -1,4 +1,5 @@
 // Stand-in for the asset-store character controller the game carries (CMF) and the game's walker and ladders (written from the plug-in's calls; not CMF's or the game's code).
+using System.Collections;
 using System.Runtime.CompilerServices;
 using PerfectRandom.Sulfur.Core;
 using PerfectRandom.Sulfur.Core.Units;
@@ -283,6 +284,30 @@ namespace PerfectRandom.Sulfur.Core.World
                 gm.gameState = GameState.Playing;
                 gm.currentCamera = gm.PlayerScript != null ? gm.PlayerScript.playerCamera : null;
             }
+        }
+    }
+
+    // A level's opening: its cutscene plays as play starts and ends by itself after its length (or when skipped);
+    // then the game brings the amulet out and it speaks.
+    public class LevelIntro : MonoBehaviour
+    {
+        public CinematicHandler cinematic;
+        public float length = 8f;
+
+        IEnumerator Start()
+        {
+            var gm = StaticInstance<GameManager>.Instance;
+            while (gm.gameState != GameState.Playing) yield return null;
+            cinematic.StartCinematic();
+            for (float t = 0f; t < length && !cinematic.hasEnded; t += Time.deltaTime) yield return null;
+            cinematic.DeactivateCinematic();
+            var em = gm.EquipmentManager;
+            em.ChangeWeapon(InventorySlot.Amulet);
+            yield return new WaitForSeconds(0.5f);
+            if (!em.IsAmuletSelected) yield break;
+            var amulet = em.CurrentHoldable.GetComponent<Gameplay.Items.AmuletHelper>();
+            amulet.dialog.startNode = GameLevel.AmuletDialogue(amulet);
+            amulet.TriggerDialog();
         }
     }
 }

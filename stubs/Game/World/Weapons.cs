@@ -62,7 +62,7 @@ namespace PerfectRandom.Sulfur.Core.Weapons
         public bool bIsTriggerActive, bWasTriggerActive, isReloading, isBeamgun, firstTimeEquip, InAlternativeState;
         public int iAmmoCurrent, currentParries;
         public MeleeParryTypes activeParryTypes;
-        public float ParryAngle = 120f;
+        public float ParryAngle = 120f, parryWindow = 0.4f, parryUntil;
         public ItemStats ItemStats = new ItemStats();
         public WeaponState animationType;
 
@@ -86,6 +86,7 @@ namespace PerfectRandom.Sulfur.Core.Weapons
         protected override void Update()
         {
             if (owner == null) return;
+            if (currentParries > 0 && Time.time >= parryUntil) currentParries = 0;
             UpdatePose();
             UpdateBarrelAndAim();
             if (hitStopTimer > 0f) hitStopTimer -= Time.deltaTime;
@@ -187,10 +188,13 @@ namespace PerfectRandom.Sulfur.Core.Weapons
             }
         }
 
-        // A blade's hit: the units in reach in front of the barrel take damage.
+        // A blade's hit: the units in reach in front of the barrel take damage, and its parry window opens for a moment.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DoDamageAroundYou()
         {
+            currentParries = 1;
+            activeParryTypes = MeleeParryTypes.Melee;
+            parryUntil = Time.time + parryWindow;
             Vector3 at = BarrelPosition;
             float dmg = weaponDefinition != null ? weaponDefinition.damage : 10f;
             foreach (var c in Physics.OverlapSphere(at, weaponDefinition != null ? weaponDefinition.meleeRange : 1.5f, LayerMask.GetMask("Entities", "Breakable"), QueryTriggerInteraction.Collide))

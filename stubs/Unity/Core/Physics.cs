@@ -132,9 +132,40 @@ namespace UnityEngine
             var c = constraints;
             if ((c & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0; if ((c & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0; if ((c & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0;
             if ((c & RigidbodyConstraints.FreezeRotationX) != 0) w.x = 0; if ((c & RigidbodyConstraints.FreezeRotationY) != 0) w.y = 0; if ((c & RigidbodyConstraints.FreezeRotationZ) != 0) w.z = 0;
+            // A body stops on what is below it; there the ground's friction (Unity's default 0.6) brakes its sliding and turning.
+            if (v.y <= 0 && Below(-v.y * dt, out float drop, out float r))
+            {
+                float brake = 0.6f * Physics.gravity.magnitude * dt;
+                v = Vector3.MoveTowards(new Vector3(v.x, 0, v.z), Vector3.zero, brake);
+                w = Vector3.MoveTowards(w, Vector3.zero, brake / r);
+                transform.position += Vector3.down * drop;
+            }
             transform.position += v * dt;
             if (w.sqrMagnitude > 1e-12f) transform.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w) * transform.rotation;
             sleeping = 0.5f * (v.sqrMagnitude + w.sqrMagnitude) < 0.005f;
+        }
+        // Whether one of the body's colliders meets another below it within reach: how far it drops first, and the body's half width.
+        bool Below(float reach, out float drop, out float r)
+        {
+            drop = reach; r = 0.05f; bool found = false;
+            foreach (var c in GetComponentsInChildren<Collider>())
+            {
+                if (c.isTrigger || !c.enabled || c.attachedRigidbody != this) continue;
+                var s = Geo.Of(c); var b = s.Aabb();
+                r = MathF.Max(r, MathF.Max(b.extents.x, b.extents.z));
+                int mask = 0;
+                for (int l = 0; l < 32; l++) if (!Physics.GetIgnoreLayerCollision(c.gameObject.layer, l)) mask |= 1 << l;
+                foreach (var o in Physics.Candidates(mask, QueryTriggerInteraction.Ignore))
+                {
+                    if (o.attachedRigidbody == this || Physics.GetIgnoreCollision(c, o)) continue;
+                    var os = Geo.Of(o);
+                    if (!Geo.Cast(s, Vector3.down, reach, os, out float t, out _, out _)) continue;
+                    // Touching at the start counts only for what lies under the body, not beside it.
+                    if (t <= 0 && os.Support(Vector3.up) > b.min.y + 0.02f) continue;
+                    found = true; drop = MathF.Min(drop, MathF.Max(0, t));
+                }
+            }
+            return found;
         }
     }
 
