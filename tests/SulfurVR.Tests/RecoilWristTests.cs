@@ -5,6 +5,7 @@ using PerfectRandom.Sulfur.Core.Items;
 using PerfectRandom.Sulfur.Core.Units;
 using PerfectRandom.Sulfur.Core.Weapons;
 using PerfectRandom.Sulfur.Gameplay.Items;
+using SulfurVR.Dev;
 using SulfurVR.Hands;
 using UnityEngine;
 using Valve.VR;
@@ -133,7 +134,7 @@ namespace SulfurVR.Tests
             var plate = WristGear.Plate;
             Assert.True(plate.gameObject.activeInHierarchy && plate.IsChildOf(gear));
             Assert.True(plate.Find("Health").childCount > 0);
-            SulfurVR.Dev.DevCommands.RunLine("bench amulet");
+            DevCommands.RunLine("bench amulet");
             Game.Frames(2);
             Assert.Equal("Return ready", plate.Find("Charge").GetComponent<TMPro.TMP_Text>().text);
             Assert.NotEmpty(plate.Find("Coins/Count").GetComponent<TMPro.TMP_Text>().text);
