@@ -67,6 +67,43 @@ namespace SulfurVR.Tests
             finally { VRConfig.SnapTurnAngle.Value = angle; }
         }
 
+        // Job: in the pause menu the beam presses the game's own buttons (with either HUD mode) and
+        // VR Options beside them; the rebind page strips the VR layout and Back puts it back.
+        [Fact]
+        public void BeamPressesThePauseMenusButtons()
+        {
+            var gm = StaticInstance<GameManager>.Instance;
+            var pause = StaticInstance<PerfectRandom.Sulfur.Gameplay.CanvasManager>.Instance.pauseMenu.transform;
+            var options = UnityEngine.Object.FindFirstObjectByType<OptionsScreen>(FindObjectsInactive.Include);
+            string Pause() => gm.InputActions.OnFoot.TogglePause.bindings.Single(b => b.path == "<Gamepad>/select").effectivePath;
+            void Press(Transform parent, string name)
+            {
+                Aim(VRUI.PixelRect((RectTransform)parent.Find(name)).center);
+                Click(true); Game.Frames(3);
+                Click(false); Game.Frames(3);
+            }
+            var hud = VRConfig.Hud.Value;
+            foreach (var mode in new[] { HudMode.Panel, HudMode.Wrist })
+            {
+                VRConfig.Hud.Value = mode;
+                OpenVRStandIn.Buttons["/actions/main/in/menu"] = true; Game.Frames(6);
+                OpenVRStandIn.Buttons["/actions/main/in/menu"] = false; Game.Frames(60);
+                Press(pause, "Options");
+                Assert.True(options.gameObject.activeSelf);
+                Press(options.transform, "Controls");
+                Assert.Equal("<Gamepad>/select", Pause());
+                Press(options.transform, "Back");
+                Assert.False(options.gameObject.activeSelf);
+                Assert.Equal("<Gamepad>/start", Pause());
+                Press(pause, "SulfurVR Options");
+                Assert.True(VRMenu.Open);
+                DevCommands.RunLine("vrmenu close"); Game.Frames(10);
+                Press(pause, "Resume");
+                Assert.Equal(GameState.Playing, gm.gameState);
+            }
+            VRConfig.Hud.Value = hud;
+        }
+
         // Job: with the inventory open, a press on an item takes it, a release on another cell
         // places it there (the grid shows the move); the beam off the panel shows no ring.
         [Fact]

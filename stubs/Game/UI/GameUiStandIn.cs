@@ -34,7 +34,7 @@ namespace PerfectRandom.Sulfur.Core.UI
             Stretch((RectTransform)options.transform);
             options.rebindContent = Text("RebindContent", options.transform, "Controls", 30f).gameObject;
             MenuButton("Controls", options.transform, 700f, () => options.ShowRebindContent(true));
-            MenuButton("Back", options.transform, 600f, () => options.gameObject.SetActive(false));
+            MenuButton("Back", options.transform, 600f, () => { options.ShowRebindContent(false); options.gameObject.SetActive(false); });
             options.gameObject.SetActive(false);
 
             var main = Rect("MainMenu", canvas.transform);
@@ -43,6 +43,7 @@ namespace PerfectRandom.Sulfur.Core.UI
             menu.mainMenu = main.gameObject;
             var buttons = Rect("ButtonsContainer", main);
             Stretch(buttons);
+            buttons.gameObject.AddComponent<ButtonColumn>();
             MenuButton("Continue", buttons, 640f, () => menu.LaunchGameForSlot(1, false, null, null));
             MenuButton("NewGame", buttons, 560f, () => menu.LaunchGameForSlot(0, true, null, null));
             MenuButton("Options", buttons, 480f, options.Open);
@@ -50,6 +51,7 @@ namespace PerfectRandom.Sulfur.Core.UI
 
             var pause = Rect("PauseMenu", canvas.transform).gameObject.AddComponent<PauseMenu>();
             Stretch((RectTransform)pause.transform);
+            pause.gameObject.AddComponent<ButtonColumn>().top = 600f;
             MenuButton("Resume", pause.transform, 600f, () => StaticInstance<GameManager>.Instance?.PauseGame(false));
             pause.optionsButton = MenuButton("Options", pause.transform, 520f, options.Open).gameObject;
             pause.gameObject.SetActive(false);
@@ -344,5 +346,17 @@ namespace PerfectRandom.Sulfur.Core.UI
         }
 
         internal static bool Contains(RectTransform r, Vector2 screen) => RectTransformUtility.RectangleContainsScreenPoint(r, screen, Cam(r));
+    }
+
+    // A menu's buttons, laid out top-down in their order, 80 px apart (the inactive ones take no row).
+    sealed class ButtonColumn : MonoBehaviour
+    {
+        public float top = 640f;
+        void LateUpdate()
+        {
+            float y = top;
+            foreach (RectTransform r in transform)
+                if (r.gameObject.activeSelf) { r.anchoredPosition = new Vector2(r.anchoredPosition.x, y); y -= 80f; }
+        }
     }
 }

@@ -162,16 +162,30 @@ namespace UnityEngine.EventSystems
             finally { selecting = false; }
         }
 
-        // Every active raycaster's hits: higher canvas sorting first, then the nearer-drawn graphic, then distance.
+        // Every active raycaster's hits: the deeper event camera, then higher sort priority, then higher canvas sorting
+        // first; the nearer-drawn graphic only within one root canvas; then distance, then raycaster order.
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
             foreach (var r in BaseRaycaster.live.ToArray())
                 if (r != null && r.IsActive()) r.Raycast(eventData, raycastResults);
-            var sorted = raycastResults.OrderByDescending(h => h.module.sortOrderPriority).ThenByDescending(h => h.sortingOrder)
-                .ThenByDescending(h => h.depth).ThenBy(h => h.distance).ToList();
-            raycastResults.Clear(); raycastResults.AddRange(sorted);
+            raycastResults.Sort(Compare);
         }
+
+        static int Compare(RaycastResult a, RaycastResult b)
+        {
+            if (a.module != b.module)
+            {
+                Camera ca = a.module.eventCamera, cb = b.module.eventCamera;
+                if (ca != null && cb != null && ca.depth != cb.depth) return cb.depth.CompareTo(ca.depth);
+                if (a.module.sortOrderPriority != b.module.sortOrderPriority) return b.module.sortOrderPriority.CompareTo(a.module.sortOrderPriority);
+            }
+            if (a.sortingOrder != b.sortingOrder) return b.sortingOrder.CompareTo(a.sortingOrder);
+            if (a.depth != b.depth && RootOf(a.module) == RootOf(b.module)) return b.depth.CompareTo(a.depth);
+            if (a.distance != b.distance) return a.distance.CompareTo(b.distance);
+            return a.index.CompareTo(b.index);
+        }
+        static Component RootOf(BaseRaycaster m) => m.GetComponent<Canvas>() is Canvas c ? c.rootCanvas : m;
 
         void Update()
         {

@@ -193,7 +193,8 @@ namespace UnityEngine.UI
     }
 
     // Hits the raycast-target graphics of its canvas (not of nested canvases with their own raycaster) whose rect
-    // holds the point as seen by the canvas camera; later-drawn (deeper in hierarchy order) first.
+    // holds the point as seen by the canvas camera (a rect that can't be inverted holds none); later-drawn (deeper
+    // in hierarchy order) first.
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
@@ -221,7 +222,7 @@ namespace UnityEngine.UI
                 bool blocked = false;
                 foreach (var grp in CanvasGroup.Chain(g.transform)) if (!grp.blocksRaycasts) { blocked = true; break; }
                 if (blocked || !RectTransformUtility.ScreenPointToWorldPointInRectangle(g.rectTransform, pos, cam, out var world)) continue;
-                if (!g.rectTransform.rect.Contains((Vector2)g.rectTransform.InverseTransformPoint(world))) continue;
+                if (g.rectTransform.localToWorldMatrix.determinant == 0f || !g.rectTransform.rect.Contains((Vector2)g.rectTransform.InverseTransformPoint(world))) continue;
                 float dist = 0f;
                 if (cam != null)
                 {
