@@ -275,19 +275,17 @@ namespace SulfurVR.Tests
         }
 
         [Fact]
-        public void AimDotLandsWhereTheBarrelPoints()
+        public void AimDotLandsOnTheGroundTheBarrelPoints()
         {
-            var barrel = ((Weapon)HandRig.Held).BarrelTransform;
-            var wall = new GameObject("Test Wall", typeof(BoxCollider));
-            wall.transform.SetPositionAndRotation(barrel.position + barrel.forward * 3f, Quaternion.LookRotation(barrel.forward));
-            wall.transform.localScale = new Vector3(6f, 6f, 0.1f);
+            Rc.Set(OpenVRStandIn.Head.Position + new Vector3(0.2f, -0.3f, 0.35f), Quaternion.Euler(40f - VRConfig.GripPitch.Value, 0f, 0f));
             VRConfig.AimHelp.Value = AimHelper.Dot;
             Game.Frames(10);
+            var barrel = ((Weapon)HandRig.Held).BarrelTransform;
+            var ground = barrel.position - barrel.forward * (barrel.position.y / barrel.forward.y);
             var dot = GameObject.Find("SulfurVR Aim Dot");
             Assert.NotNull(dot);
-            Assert.InRange(Vector3.Distance(dot.transform.position, barrel.position), 2.8f, 3.1f);
+            Assert.InRange(Vector3.Distance(dot.transform.position, ground), 0f, 0.1f);
             VRConfig.AimHelp.Value = AimHelper.Off;
-            UnityEngine.Object.Destroy(wall);
             Game.Frames(5);
             Assert.Null(GameObject.Find("SulfurVR Aim Dot"));
         }

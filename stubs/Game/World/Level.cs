@@ -363,7 +363,6 @@ namespace PerfectRandom.Sulfur.Core
 
             var root = new GameObject("Player");
             root.layer = Layer("Player");
-            root.transform.SetParent(level, false);
             var rb = root.AddComponent<Rigidbody>();
             rb.useGravity = false;
             rb.freezeRotation = true;
