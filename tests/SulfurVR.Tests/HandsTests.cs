@@ -130,14 +130,14 @@ namespace SulfurVR.Tests
             Assert.Contains("all on the weapon hand", game.Log);
         }
 
-        // Job: dual pistols fire from the side whose trigger was pulled, the rumble on that hand.
+        // Job: dual pistols fire from the side whose trigger was pulled, along that hand, the rumble on that hand.
         [Fact]
         public void DualPistolsFireFromThePulledSide()
         {
             var item = Give(ItemIds.Weapon_StarAndWitness);
             try
             {
-                Put(R, 0.2f, -0.3f, 0.35f); Put(L, -0.2f, -0.3f, 0.35f);
+                Put(R, 0.2f, -0.3f, 0.35f, 20f); Put(L, -0.2f, -0.3f, 0.35f, -20f);
                 Game.Frames(3);
                 var sw = (StarAndWitness)HandRig.Held;
                 Assert.True(HandRig.IsDual);
@@ -146,11 +146,13 @@ namespace SulfurVR.Tests
                 var shot = Fire(left: true);
                 Assert.Equal(WeaponSide.Left, HandRig.DualSide);
                 Assert.True(Vector3.Distance(sw.barrelLeft.position, (Vector3)shot.barrelPosition) < 0.1f);
+                Assert.InRange(Yaw((Vector3)shot.velocity), -22f, -18f);
                 Assert.Equal(0.6f, rumble.low);
                 Assert.Equal(0f, rumble.high);
                 shot = Fire();
                 Assert.Equal(WeaponSide.Right, HandRig.DualSide);
                 Assert.True(Vector3.Distance(sw.barrelRight.position, (Vector3)shot.barrelPosition) < 0.1f);
+                Assert.InRange(Yaw((Vector3)shot.velocity), 18f, 22f);
             }
             finally { Take(item); }
         }

@@ -207,6 +207,9 @@ namespace PerfectRandom.Sulfur.Core
             var left = sw.transform.Find("Armature/UpperArm.L");
             if (left != null) Object.DestroyImmediate(left.gameObject);
             Arm(sw.transform, sw.transform.Find("Armature"), true, new Vector3(-0.25f, -0.1f, -0.06f), new Vector3(0f, 0.3f, 1f), Vector3.up);
+            var wristL = sw.transform.Find("Armature/UpperArm.L/ForeArm.L/Wrist.L");   // the left pistol hangs under the left wrist
+            sw.transform.Find("BodyLeft").SetParent(wristL, true);
+            sw.barrelLeft.SetParent(wristL, true);
 
             foreach (var (field, display, len) in new[] { ("Weapon_Dirk", "Dirk", 0.25f), ("Weapon_Katana", "Katana", 0.9f) })
             {
