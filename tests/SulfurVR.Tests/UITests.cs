@@ -303,9 +303,18 @@ namespace SulfurVR.Tests
             Assert.Contains("loot lines: none shown", R("ammohud"));
         }
 
+        // A tap of fire on the charged amulet runs the return to its teleport; then the free grip
+        // takes it out and puts it away.
         [Fact]
         public void FreeGripTakesOutTheAmuletAndPutsItAway()
         {
+            R("bench amulet");
+            Press("gripleft", 30);
+            OpenVRStandIn.Axes["/actions/main/in/fire"] = Vector2.right; Game.Frames(3);
+            OpenVRStandIn.Axes["/actions/main/in/fire"] = Vector2.zero;
+            for (int i = 0; i < 600 && !Gm.awaitingStartLevel; i++) Game.Frames(1);
+            Gm.ContinueFromTransition();
+            Game.Frames(30);
             Press("gripleft", 30);
             Assert.True(Em.IsAmuletSelected);
             Assert.Contains("[amulet] out", game.Log);

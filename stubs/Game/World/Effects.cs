@@ -278,14 +278,13 @@ namespace PerfectRandom.Sulfur.Gameplay.Items
             if (animator != null) animator.SetBool("Raised", true);
         }
 
-        // Held up: the fire button starts channeling a return when charged.
+        // Held up: the fire button starts channeling a return when charged; once started it runs to the teleport.
         void Update()
         {
             var gm = StaticInstance<GameManager>.Instance;
             if (gm == null || gm.gameState != GameState.Playing) return;
             var a = gm.InputActions.OnFoot;
             if (!channeling && a.Fire.WasPressedThisFrame() && Charges > 0) StartChanneling();
-            if (channeling && !a.Fire.IsPressed()) StopAmuletLoop();
             if (channeling && Time.time - channelAt >= channelTime) DoneChanneling();
         }
 
