@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using SulfurVR.Dev;
 using UnityEngine;
 using Xunit;
 
@@ -21,12 +23,21 @@ namespace SulfurVR.Tests
             Assert.DoesNotContain("[Error", log);
             Assert.DoesNotContain(log.Split('\n'), l => l.Contains("Sanctum VR]") && l.Contains("Exception"));
 
+            // A recorded session: after `quit` its folder holds the log and every row.
+            var recorder = Plugin.Host.AddComponent<SessionRecorder>();
             var file = Path.Combine(game.Root, "BepInEx", "config", "SulfurVR.devcmd");
             File.WriteAllText(file, "state\nquit\n");
-            Game.Frames(60);
+            int frames = 0;
+            for (; frames < 60 && !Engine.QuitRequested; frames++) Game.Frames(1);
             Assert.Contains("[devcmd] done state:", game.Log);
             Assert.True(Engine.QuitRequested);
             Engine.QuitRequested = false;
+            Object.Destroy(recorder);
+            Game.Frames(1);
+            var dir = Directory.GetDirectories(Path.Combine(game.Root, "BepInEx", "SulfurVR-sessions")).Max();
+            Assert.True(File.Exists(Path.Combine(dir, "LogOutput.log")));
+            Assert.Equal(1 + frames, File.ReadAllLines(Path.Combine(dir, "motion.csv")).Length);
+            Directory.Delete(dir, true);
         }
     }
 }

@@ -47,7 +47,14 @@ namespace UnityEngine
             Safe(Render);
             Loop.Resume(Loop.Phase.EndOfFrame);
             Loop.DestroyPending();
+            // Application.Quit: the live behaviours hear OnApplicationQuit once, before the loop ends.
+            if (QuitRequested && !quitSent)
+            {
+                quitSent = true;
+                foreach (var b in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None)) Messages.Call(b, "OnApplicationQuit");
+            }
         }
+        static bool quitSent;
         static void Safe(Action a)
         {
             if (a == null) return;
