@@ -321,19 +321,17 @@ namespace SulfurVR.Tests
         }
 
         [Fact]
-        public void AimDotLandsWhereTheBarrelPoints()
+        public void AimDotLandsOnTheGroundTheBarrelPoints()
         {
-            var barrel = ((Weapon)HandRig.Held).BarrelTransform;
-            var wall = new GameObject("Test Wall", typeof(BoxCollider));
-            wall.transform.SetPositionAndRotation(barrel.position + barrel.forward * 3f, Quaternion.LookRotation(barrel.forward));
-            wall.transform.localScale = new Vector3(6f, 6f, 0.1f);
+            Rc.Set(OpenVRStandIn.Head.Position + new Vector3(0.2f, -0.3f, 0.35f), Quaternion.Euler(40f - VRConfig.GripPitch.Value, 0f, 0f));
             VRConfig.AimHelp.Value = AimHelper.Dot;
             Game.Frames(10);
+            var barrel = ((Weapon)HandRig.Held).BarrelTransform;
+            var ground = barrel.position - barrel.forward * (barrel.position.y / barrel.forward.y);
             var dot = GameObject.Find("SulfurVR Aim Dot");
             Assert.NotNull(dot);
-            Assert.InRange(Vector3.Distance(dot.transform.position, barrel.position), 2.8f, 3.1f);
+            Assert.InRange(Vector3.Distance(dot.transform.position, ground), 0f, 0.1f);
             VRConfig.AimHelp.Value = AimHelper.Off;
-            UnityEngine.Object.Destroy(wall);
             Game.Frames(5);
             Assert.Null(GameObject.Find("SulfurVR Aim Dot"));
         }
@@ -351,37 +349,27 @@ namespace SulfurVR.Tests
             Assert.Contains("loot lines: none shown", R("ammohud"));
         }
 
-        sealed class Speaker : IDialogueActor { }
-
-        // In the amulet's dialogue the free grip takes its leave choice.
+        // A tap of fire on the charged amulet runs the return to its teleport; then the free grip
+        // takes it out and puts it away.
         [Fact]
-        public void FreeGripTakesLeaveInTheAmuletsDialogue()
+        public void TapOfFireRunsTheReturnAndTheAmuletPutsAwayAfter()
         {
+            R("bench amulet");
             Press("gripleft", 30);
-            var helper = Em.CurrentHoldable.GetComponent<AmuletHelper>();
-            var (dialog, speaker) = (helper.dialog, helper.dialogSpeaker);
-            var ask = new MultipleChoiceNode();
-            ask.choices.Add(new Statement { text = "Leave" });
-            ask.ConnectTo(new FinishNode());
-            helper.dialog = helper.gameObject.AddComponent<DialogueTreeController>();
-            helper.dialog.startNode = ask;
-            helper.dialogSpeaker = new Speaker();
-            try
-            {
-                helper.TriggerDialog();
-                Game.Frames(3);
-                Press("gripleft", 30);
-                Assert.Contains("[amulet] choice \"Leave\" taken by L1", game.Log);
-                Assert.False(helper.dialog.isRunning);
-            }
-            finally
-            {
-                Gm.SetInDialog(false);
-                UnityEngine.Object.Destroy(helper.dialog);
-                (helper.dialog, helper.dialogSpeaker) = (dialog, speaker);
-                if (Em.IsAmuletSelected) Em.SelectLastUsedWeapon();
-                Game.Frames(60);
-            }
+            OpenVRStandIn.Axes["/actions/main/in/fire"] = Vector2.right; Game.Frames(3);
+            OpenVRStandIn.Axes["/actions/main/in/fire"] = Vector2.zero;
+            for (int i = 0; i < 600 && !Gm.awaitingStartLevel; i++) Game.Frames(1);
+            Gm.ContinueFromTransition();
+            Game.Frames(30);
+            Press("gripleft", 30);
+            Assert.True(Em.IsAmuletSelected);
+            Assert.Contains("[amulet] out", game.Log);
+            Game.Frames(180);                   // past its first second
+            Press("gripleft", 30);
+            Assert.Contains("[amulet] stow: L1,", game.Log);
+            Game.Frames(300);
+            Assert.False(Em.IsAmuletSelected);
+            Assert.True(HandRig.Held is Weapon);
         }
 
         [Fact]
