@@ -53,10 +53,10 @@ namespace BepInEx.Bootstrap
                         found.Add((t, meta, file));
             }
             log.LogInfo($"{found.Count} plugins to load");
-            foreach (var (type, meta, location) in found.OrderBy(p => p.meta.GUID, StringComparer.Ordinal))
+            foreach (var (type, meta, _) in found.OrderBy(p => p.meta.GUID, StringComparer.Ordinal))
             {
                 if (PluginInfos.ContainsKey(meta.GUID)) { log.LogWarning($"Skipping [{meta.Name} {meta.Version}]: GUID {meta.GUID} is already loaded"); continue; }
-                var info = new PluginInfo { Metadata = meta, Location = location };
+                var info = new PluginInfo { Metadata = meta };
                 PluginInfos[meta.GUID] = info;
                 log.LogInfo($"Loading [{info}]");
                 try

@@ -50,9 +50,6 @@ namespace PerfectRandom.Sulfur.Gameplay.Input
             Loading = new LoadingActions(asset.FindActionMap("Loading"));
         }
 
-        public void Enable() => asset.Enable();
-        public void Disable() => asset.Disable();
-
         // A map and its actions, each InputAction field filled from the action of the same name.
         public abstract class Actions
         {
@@ -66,13 +63,12 @@ namespace PerfectRandom.Sulfur.Gameplay.Input
             public bool enabled => map.enabled;
             public void Enable() => map.Enable();
             public void Disable() => map.Disable();
-            public InputActionMap Get() => map;
         }
 
         public sealed class OnFootActions : Actions
         {
-            public InputAction Move, Look, Fire, Aim, Jump, AltJump, Crouch, Sprint, Interact, Reload, MeleeFire, MeleeFireAlternative,
-                TurnAround, SelectAmulet, OpenInventory, TogglePause, LastUsedSlot, NextSlot, PreviousSlot;
+            public InputAction Move, Look, Fire, Aim, Jump, Crouch, Interact, Reload, MeleeFire,
+                SelectAmulet, OpenInventory, TogglePause, LastUsedSlot, NextSlot, PreviousSlot;
             public OnFootActions(InputActionMap m) : base(m) { }
         }
 
@@ -84,7 +80,7 @@ namespace PerfectRandom.Sulfur.Gameplay.Input
 
         public sealed class UIActions : Actions
         {
-            public InputAction Navigate, Submit, Cancel;
+            public InputAction Cancel;
             public UIActions(InputActionMap m) : base(m) { }
         }
 

@@ -94,7 +94,7 @@ namespace PerfectRandom.Sulfur.Core
                 foreach (var o in new[] { up * 0.01f, -up * 0.01f, forward * 0.01f })
                 {
                     verts.Add(p + o);
-                    weights.Add(new BoneWeight { boneIndex0 = i, weight0 = 1f });
+                    weights.Add(new BoneWeight { boneIndex0 = i });
                 }
             }
             var mesh = new Mesh { name = hand.name };

@@ -16,7 +16,6 @@ namespace UnityEngine
         internal static Delegate[] BeforeRenderList => onBeforeRender?.GetInvocationList() ?? Array.Empty<Delegate>();
         public static event LogCallback logMessageReceived;
         internal static void Log(string msg, string stack, LogType t) => logMessageReceived?.Invoke(msg, stack, t);
-        public static bool isPlaying => true;
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         public static string version { get; set; } = "1.0";
@@ -49,8 +48,6 @@ namespace UnityEngine
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Query(typeof(T), true, true).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.Query(type, true, true).ToArray();
-        public static AsyncOperation UnloadUnusedAssets() => new();
     }
 
     public static class Screen
@@ -110,8 +107,6 @@ namespace UnityEngine.SceneManagement
             var h = handle;
             return Object.all.Values.OfType<GameObject>().Where(g => !g.destroyed && g.transform.parent == null && g.sceneRef.handle == h).ToArray();
         }
-        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
-        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
         public bool Equals(Scene o) => handle == o.handle;
         public override bool Equals(object o) => o is Scene s && s.handle == handle;
         public override int GetHashCode() => handle;
@@ -119,13 +114,13 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        internal class Data { public int handle, buildIndex; public string name; public bool loaded; }
+        internal class Data { public int handle; public string name; public bool loaded; }
         static readonly List<Data> scenes = new();
         static readonly List<(string name, LoadSceneMode mode)> pending = new();
         static Data ddol; static int active, nextHandle = 1;
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         internal static Data Get(int h) => h == 0 ? null : ddol?.handle == h ? ddol : scenes.FirstOrDefault(s => s.handle == h && s.loaded);
-        internal static Scene DontDestroyScene => new() { handle = (ddol ??= new Data { handle = nextHandle++, name = "DontDestroyOnLoad", buildIndex = -1, loaded = true }).handle };
+        internal static Scene DontDestroyScene => new() { handle = (ddol ??= new Data { handle = nextHandle++, name = "DontDestroyOnLoad", loaded = true }).handle };
         public static Scene GetActiveScene() { if (Get(active) == null) active = CreateScene("Main").handle; return new() { handle = active }; }
         public static bool SetActiveScene(Scene scene)
         {
@@ -134,7 +129,7 @@ namespace UnityEngine.SceneManagement
         }
         public static Scene CreateScene(string sceneName)
         {
-            var d = new Data { handle = nextHandle++, name = sceneName, buildIndex = scenes.Count, loaded = true };
+            var d = new Data { handle = nextHandle++, name = sceneName, loaded = true };
             scenes.Add(d); return new Scene { handle = d.handle };
         }
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);

@@ -11,7 +11,6 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         [NonSerialized] internal List<Delegate> calls = new();
-        public void RemoveAllListeners() => calls.Clear();
         internal void Fire(Action<Delegate> each) { foreach (var d in calls.ToArray()) try { each(d); } catch (Exception e) { Debug.LogException(e); } }
     }
     [Serializable]

@@ -24,8 +24,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public Transform transform { get { var rb = rigidbody; return rb != null ? rb.transform : collider != null ? collider.transform : null; } }
     }
 
     public class Collider : Component
@@ -158,7 +156,6 @@ namespace UnityEngine
         static (int, int) Key(Collider a, Collider b) { int x = a.GetInstanceID(), y = b.GetInstanceID(); return x < y ? (x, y) : (y, x); }
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { if (collider1 == null || collider2 == null) return; if (ignore) ignored.Add(Key(collider1, collider2)); else ignored.Remove(Key(collider1, collider2)); }
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => collider1 != null && collider2 != null && ignored.Contains(Key(collider1, collider2));
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { layerIgnore[layer1, layer2] = ignore; layerIgnore[layer2, layer1] = ignore; }
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => layerIgnore[layer1 & 31, layer2 & 31];
 
         internal static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)

@@ -23,14 +23,6 @@ namespace UnityEngine.InputSystem
     // (0.5) or the value changes.
     public sealed class InputAction
     {
-        public struct CallbackContext
-        {
-            public InputAction action { get; internal set; }
-            public InputControl control { get; internal set; }
-            public InputActionPhase phase { get; internal set; }
-            public TValue ReadValue<TValue>() where TValue : struct => action == null ? default : action.ReadValue<TValue>();
-        }
-
         public string name { get; }
         public InputActionType type { get; }
         public InputActionMap actionMap { get; internal set; }
@@ -39,11 +31,9 @@ namespace UnityEngine.InputSystem
         public InputControl activeControl { get; private set; }
         public InputActionPhase phase { get; private set; }
         public bool enabled { get; private set; }
-        public bool triggered => enabled && performedAt == InputSystem.update;
-        public event Action<CallbackContext> started, performed, canceled;
         object value;
         bool pressed, actuated;
-        int pressedAt = -1, performedAt = -1;
+        int pressedAt = -1;
 
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null)
         {
@@ -113,9 +103,6 @@ namespace UnityEngine.InputSystem
         void Fire(InputActionPhase p)
         {
             phase = p;
-            if (p == InputActionPhase.Performed) performedAt = InputSystem.update;
-            var ctx = new CallbackContext { action = this, control = activeControl, phase = p };
-            (p == InputActionPhase.Started ? started : p == InputActionPhase.Performed ? performed : canceled)?.Invoke(ctx);
             InputSystem.Changed(this, p == InputActionPhase.Started ? InputActionChange.ActionStarted
                 : p == InputActionPhase.Performed ? InputActionChange.ActionPerformed : InputActionChange.ActionCanceled);
         }
@@ -139,7 +126,6 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputActionAsset asset { get; internal set; }
         readonly List<InputAction> list = new();
-        public ReadOnlyArray<InputAction> actions => new(list.ToArray());
         public bool enabled => list.Count > 0 && list.TrueForAll(a => a.enabled);
         public InputActionMap(string name = null) { this.name = name; }
         public InputAction AddAction(string name, InputActionType type = InputActionType.Value, string binding = null)
@@ -183,7 +169,5 @@ namespace UnityEngine.InputSystem
             if (a == null && throwIfNotFound) throw new ArgumentException("No action '" + actionNameOrId + "'");
             return a;
         }
-        public void Enable() { foreach (var m in maps) m.Enable(); }
-        public void Disable() { foreach (var m in maps) m.Disable(); }
     }
 }

@@ -9,7 +9,6 @@ namespace UnityEngine.InputSystem
     public abstract class InputControl
     {
         public string name { get; internal set; }
-        public string displayName { get; internal set; }
         public InputDevice device { get; internal set; }
         public InputControl parent { get; internal set; }
         internal readonly List<InputControl> kids = new();
@@ -20,7 +19,7 @@ namespace UnityEngine.InputSystem
         internal virtual void Save() { }
         internal T Add<T>(string n, T c, string use = null) where T : InputControl
         {
-            c.name = n; c.displayName = InputControlPath.Display(n); c.parent = this; c.usage = use; kids.Add(c);
+            c.name = n; c.parent = this; c.usage = use; kids.Add(c);
             return c;
         }
         // The control a path names below this one ("dpad/up", "{Menu}"), case-insensitive.
@@ -111,17 +110,13 @@ namespace UnityEngine.InputSystem.Controls
     // Up, down, left and right read the stick's axes past the press point.
     public class StickControl : Vector2Control
     {
-        public ButtonControl up { get; internal set; }
-        public ButtonControl down { get; internal set; }
-        public ButtonControl left { get; internal set; }
-        public ButtonControl right { get; internal set; }
         internal StickControl Build()
         {
             Axes();
-            up = Add("up", new ButtonControl { source = () => Mathf.Max(0f, y.value) });
-            down = Add("down", new ButtonControl { source = () => Mathf.Max(0f, -y.value) });
-            left = Add("left", new ButtonControl { source = () => Mathf.Max(0f, -x.value) });
-            right = Add("right", new ButtonControl { source = () => Mathf.Max(0f, x.value) });
+            Add("up", new ButtonControl { source = () => Mathf.Max(0f, y.value) });
+            Add("down", new ButtonControl { source = () => Mathf.Max(0f, -y.value) });
+            Add("left", new ButtonControl { source = () => Mathf.Max(0f, -x.value) });
+            Add("right", new ButtonControl { source = () => Mathf.Max(0f, x.value) });
             return this;
         }
     }

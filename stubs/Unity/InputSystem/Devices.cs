@@ -47,7 +47,6 @@ namespace UnityEngine.InputSystem
             leftTrigger, rightTrigger, leftStickButton, rightStickButton, startButton, selectButton;
         public StickControl leftStick, rightStick;
         public DpadControl dpad;
-        internal float lowMotor, highMotor;
         readonly ButtonControl[] bits;
         public Gamepad()
         {
@@ -82,11 +81,7 @@ namespace UnityEngine.InputSystem
         public override void MakeCurrent() { current = this; if (!pads.Contains(this)) pads.Add(this); }
         internal override void Removed() { pads.Remove(this); if (current == this) current = pads.Count > 0 ? pads[pads.Count - 1] : null; }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public virtual void SetMotorSpeeds(float lowFrequency, float highFrequency)
-        {
-            lowMotor = Mathf.Clamp01(lowFrequency);
-            highMotor = Mathf.Clamp01(highFrequency);
-        }
+        public virtual void SetMotorSpeeds(float lowFrequency, float highFrequency) { }
     }
 
     public enum Key
@@ -119,8 +114,6 @@ namespace UnityEngine.InputSystem
         public override void MakeCurrent() => current = this;
         internal override void Removed() { if (current == this) current = null; }
     }
-
-    public enum MouseButton { Left }
 
     public class Mouse : InputDevice
     {
@@ -169,7 +162,6 @@ namespace UnityEngine.InputSystem
         public static TDevice AddDevice<TDevice>(string name = null) where TDevice : InputDevice, new()
         {
             var d = new TDevice { name = name ?? typeof(TDevice).Name };
-            d.displayName = d.name;
             d.added = true;
             list.Add(d);
             d.MakeCurrent();
@@ -245,12 +237,6 @@ namespace UnityEngine.InputSystem.LowLevel
     {
         public Vector2 position;
         public ushort buttons;
-        public MouseState WithButton(MouseButton button, bool state = true)
-        {
-            int bit = 1 << (int)button;
-            buttons = (ushort)(state ? buttons | bit : buttons & ~bit);
-            return this;
-        }
     }
 }
 
@@ -262,7 +248,6 @@ namespace UnityEngine.InputSystem.Utilities
         public ReadOnlyArray(TValue[] array) { items = array; }
         public int Count => items?.Length ?? 0;
         public TValue this[int index] => items[index];
-        public TValue[] ToArray() => (TValue[])(items ?? Array.Empty<TValue>()).Clone();
         public IEnumerator<TValue> GetEnumerator() => ((IEnumerable<TValue>)(items ?? Array.Empty<TValue>())).GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -26,14 +26,13 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         public int fullPathHash;
-        public float normalizedTime, length, speed;
+        public float normalizedTime;
         public bool loop;
     }
 
     public struct AnimatorClipInfo
     {
         public AnimationClip clip;
-        public float weight;
     }
 
     public class Animator : Behaviour
@@ -65,9 +64,9 @@ namespace UnityEngine
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => state == null ? default : new AnimatorStateInfo
         {
             fullPathHash = StringToHash("Base Layer." + state.name),
-            length = state.length, speed = 1f, loop = state.isLooping, normalizedTime = state.length > 0 ? seconds / state.length : 0f,
+            loop = state.isLooping, normalizedTime = state.length > 0 ? seconds / state.length : 0f,
         };
-        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) => state == null ? Array.Empty<AnimatorClipInfo>() : new[] { new AnimatorClipInfo { clip = state, weight = 1f } };
+        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) => state == null ? Array.Empty<AnimatorClipInfo>() : new[] { new AnimatorClipInfo { clip = state } };
         public AnimatorClipInfo[] GetNextAnimatorClipInfo(int layerIndex) => Array.Empty<AnimatorClipInfo>();
 
         // Unity's name hash: CRC-32 of the UTF-8 name.

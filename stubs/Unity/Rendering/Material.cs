@@ -6,7 +6,6 @@ namespace UnityEngine
     public class Shader : Object
     {
         static readonly Dictionary<string, Shader> found = new();
-        public int renderQueue { get; set; } = 2000;
         // Any shader name resolves to one Shader object per name.
         public static Shader Find(string name)
         {
@@ -22,11 +21,11 @@ namespace UnityEngine
         Dictionary<string, object> table = new();
         Material owner;
         Dictionary<string, object> props { get { if (!ReferenceEquals(owner, this)) { table = new(table); owner = this; } return table; } }
-        int queue = -1;
+        int queue = 2000;
         public Shader shader { get; set; }
         public Material(Shader shader) { owner = this; this.shader = shader; name = shader != null ? shader.name : ""; }
         public Material(Material source) { owner = this; shader = source.shader; name = source.name; queue = source.queue; table = new(source.props); }
-        public int renderQueue { get => queue >= 0 ? queue : shader != null ? shader.renderQueue : 2000; set => queue = value; }
+        public int renderQueue { get => queue; set => queue = value; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public bool HasProperty(string name) => props.ContainsKey(name);

@@ -7,8 +7,7 @@ namespace UnityEngine
 {
     public struct BoneWeight
     {
-        public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
-        public float weight0, weight1, weight2, weight3;
+        public int boneIndex0;
     }
 
     public struct CombineInstance
@@ -100,13 +99,6 @@ namespace UnityEngine
 
     public class MeshFilter : Component
     {
-        Mesh shared, own;
-        public Mesh sharedMesh { get => shared; set { shared = value; own = null; } }
-        // The filter's own copy of its mesh, made on first use.
-        public Mesh mesh
-        {
-            get { if (own == null && shared != null) { own = Instantiate(shared); own.name = shared.name + " Instance"; shared = own; } return shared; }
-            set => sharedMesh = value;
-        }
+        public Mesh sharedMesh { get; set; }
     }
 }

@@ -84,7 +84,6 @@ namespace UnityEngine.Rendering.Universal
     public abstract class ScriptableRendererFeature : ScriptableObject
     {
         public bool isActive { get; private set; } = true;
-        public void SetActive(bool active) => isActive = active;
         public virtual void Create() { }
         void OnEnable() => Create();
         public virtual void AddRenderPasses(ScriptableRenderer renderer, ref RenderingData renderingData) { }
@@ -93,7 +92,6 @@ namespace UnityEngine.Rendering.Universal
     public class UniversalRenderPipelineAsset : RenderPipelineAsset
     {
         public List<ScriptableRenderer> renderers = new();
-        public ScriptableRenderer scriptableRenderer => GetRenderer(-1);
         public ScriptableRenderer GetRenderer(int index)
         {
             if (index < 0) index = 0;

@@ -17,16 +17,10 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
         public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { mats = mats.Length > 0 ? (Material[])mats.Clone() : new Material[1]; mats[0] = value; } }
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])value?.Clone() ?? Array.Empty<Material>(); }
         public Material material { get => Own(0); set { sharedMaterial = value; (own ??= new()).Add(value); } }
-        public Material[] materials
-        {
-            get { for (int i = 0; i < mats.Length; i++) Own(i); return (Material[])mats.Clone(); }
-            set { sharedMaterials = value; foreach (var m in mats) (own ??= new()).Add(m); }
-        }
         Material Own(int i)
         {
             if (i >= mats.Length || mats[i] == null) return null;
@@ -107,7 +101,6 @@ namespace UnityEngine
         public Color endColor { get; set; } = Color.white;
         public int numCapVertices { get; set; }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
         // The box around its points in the world, grown by half its widest width.
         public override Bounds bounds
         {

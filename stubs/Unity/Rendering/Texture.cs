@@ -50,10 +50,9 @@ namespace UnityEngine
     public class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-        public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public bool useMipMap { get; set; }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { w = width; h = height; this.depth = depth; this.format = format; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { w = width; h = height; this.format = format; }
         public bool Create() => true;
         public void Release() => px = null;
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) { var t = new RenderTexture(width, height, depthBuffer, format); t.Create(); return t; }

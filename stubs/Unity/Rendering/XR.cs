@@ -22,7 +22,7 @@ namespace UnityEngine.XR
         public static void DisableAutoXRCameraTracking(Camera camera, bool disabled) { if (camera != null) untracked[camera] = disabled; }
     }
 
-    public interface ISubsystem { bool running { get; } void Start(); void Stop(); void Destroy(); }
+    public interface ISubsystem { void Start(); }
 
     public class XRDisplaySubsystem : ISubsystem
     {
@@ -30,14 +30,12 @@ namespace UnityEngine.XR
         // The headset's refresh rate (set by the loader that made it); 0 when unknown.
         public float refreshRate;
         public void Start() => running = true;
-        public void Stop() => running = false;
-        public void Destroy() => running = false;
         public bool TryGetDisplayRefreshRate(out float refreshRate) { refreshRate = this.refreshRate; return running && refreshRate > 0; }
     }
 
     [Flags] public enum InputDeviceCharacteristics : uint { None = 0, HeadMounted = 1, Camera = 2, HeldInHand = 4, HandTracking = 8, EyeTracking = 16, TrackedDevice = 32, Controller = 64, TrackingReference = 128, Left = 256, Right = 512, Simulated = 1024 }
     public enum XRNode { LeftEye, RightEye, CenterEye, Head, LeftHand, RightHand, GameController, TrackingReference, HardwareTracker }
-    public readonly struct InputFeatureUsage<T> { public readonly string name; public InputFeatureUsage(string usageName) { name = usageName; } }
+    public readonly struct InputFeatureUsage<T> { public InputFeatureUsage(string usageName) { } }
     public static class CommonUsages
     {
         public static readonly InputFeatureUsage<Vector3> devicePosition = new("DevicePosition"), centerEyePosition = new("CenterEyePosition");
@@ -75,7 +73,5 @@ namespace UnityEngine.XR.Management
         protected Dictionary<Type, ISubsystem> m_SubsystemInstanceMap = new();
         public override T GetLoadedSubsystem<T>() => m_SubsystemInstanceMap.TryGetValue(typeof(T), out var s) ? s as T : null;
         protected void StartSubsystem<T>() where T : class, ISubsystem => GetLoadedSubsystem<T>()?.Start();
-        protected void StopSubsystem<T>() where T : class, ISubsystem => GetLoadedSubsystem<T>()?.Stop();
-        protected void DestroySubsystem<T>() where T : class, ISubsystem { GetLoadedSubsystem<T>()?.Destroy(); m_SubsystemInstanceMap.Remove(typeof(T)); }
     }
 }

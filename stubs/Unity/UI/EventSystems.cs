@@ -34,8 +34,6 @@ namespace UnityEngine.EventSystems
     {
         readonly EventSystem system;
         public BaseEventData(EventSystem eventSystem) { system = eventSystem; }
-        public bool used { get; private set; }
-        public void Use() => used = true;
         public GameObject selectedObject
         {
             get => system != null ? system.currentSelectedGameObject : null;
@@ -46,7 +44,6 @@ namespace UnityEngine.EventSystems
     public class AxisEventData : BaseEventData
     {
         public AxisEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public Vector2 moveVector { get; set; }
         public MoveDirection moveDir { get; set; }
     }
 
@@ -68,10 +65,8 @@ namespace UnityEngine.EventSystems
         public GameObject gameObject;
         public BaseRaycaster module;
         public float distance;
-        public float index;
         public int depth;
         public int sortingOrder;
-        public bool isValid => module != null && gameObject != null;
         public override string ToString() => gameObject != null ? gameObject.name : "(none)";
     }
 
@@ -141,7 +136,6 @@ namespace UnityEngine.EventSystems
         GameObject selected;
         bool selecting;
         public GameObject currentSelectedGameObject => selected;
-        public bool alreadySelecting => selecting;
         public BaseInputModule currentInputModule => GetComponent<BaseInputModule>();
 
         protected override void OnEnable() { systems.Remove(this); systems.Add(this); }
@@ -261,7 +255,7 @@ namespace UnityEngine.InputSystem.UI
             {
                 nextMove = Time.unscaledTime + (dir != held ? RepeatDelay : RepeatRate);
                 held = dir;
-                if (sel != null) ExecuteEvents.Execute(sel, new AxisEventData(es) { moveVector = v, moveDir = dir }, ExecuteEvents.moveHandler);
+                if (sel != null) ExecuteEvents.Execute(sel, new AxisEventData(es) { moveDir = dir }, ExecuteEvents.moveHandler);
             }
             sel = es.currentSelectedGameObject;
             if (submit && sel != null) ExecuteEvents.Execute(sel, new BaseEventData(es), ExecuteEvents.submitHandler);

@@ -200,7 +200,6 @@ namespace UnityEngine
         float a = 1f;
         public bool cull { get; set; }
         public float GetAlpha() => a;
-        public void SetAlpha(float alpha) => a = alpha;
         public float GetInheritedAlpha()
         {
             float r = 1f;

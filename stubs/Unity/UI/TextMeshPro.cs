@@ -85,32 +85,18 @@ namespace TMPro
     [RequireComponent(typeof(RectTransform))]
     public class TextMeshProUGUI : TMP_Text { }
 
-    [RequireComponent(typeof(RectTransform))]
-    public class TextMeshPro : TMP_Text { }
-
     public class TMP_SubMeshUI : MaskableGraphic { }
 
     public class TMP_FontAsset : ScriptableObject
     {
         internal readonly HashSet<uint> chars = new();
         public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false) => chars.Contains(character);
-        public bool TryAddCharacters(string characters)
-        {
-            foreach (var c in characters) chars.Add(c);
-            return true;
-        }
     }
 
     [Serializable]
     public class TMP_Style
     {
         public string name { get; }
-        public string styleOpeningDefinition { get; set; }
-        public string styleClosingDefinition { get; set; }
-        public TMP_Style(string styleName, string styleOpeningDefinition, string styleClosingDefinition)
-        {
-            name = styleName; this.styleOpeningDefinition = styleOpeningDefinition; this.styleClosingDefinition = styleClosingDefinition;
-        }
     }
 
     public class TMP_StyleSheet : ScriptableObject

@@ -74,29 +74,17 @@ namespace UnityEngine.UI
         IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
         static readonly List<Selectable> live = new();
-        bool on = true;
-        public bool interactable { get => on; set => on = value; }
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
         public Graphic targetGraphic { get; set; }
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
-        bool hovered, pressed;
 
         protected override void OnEnable() { if (!live.Contains(this)) live.Add(this); }
-        protected override void OnDisable() { live.Remove(this); hovered = pressed = false; }
+        protected override void OnDisable() => live.Remove(this);
 
         public virtual bool IsInteractable()
         {
-            if (!on) return false;
             foreach (var g in CanvasGroup.Chain(transform)) if (!g.interactable) return false;
             return true;
-        }
-
-        public virtual void Select()
-        {
-            var es = EventSystem.current;
-            if (es == null || es.alreadySelecting) return;
-            es.SetSelectedGameObject(gameObject);
         }
 
         public Selectable FindSelectable(Vector3 dir)
@@ -151,11 +139,10 @@ namespace UnityEngine.UI
             if (eventData.button != PointerEventData.InputButton.Left) return;
             if (IsInteractable() && navigation.mode != Navigation.Mode.None && EventSystem.current != null)
                 EventSystem.current.SetSelectedGameObject(gameObject, eventData);
-            pressed = true;
         }
-        public virtual void OnPointerUp(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) pressed = false; }
-        public virtual void OnPointerEnter(PointerEventData eventData) => hovered = true;
-        public virtual void OnPointerExit(PointerEventData eventData) => hovered = false;
+        public virtual void OnPointerUp(PointerEventData eventData) { }
+        public virtual void OnPointerEnter(PointerEventData eventData) { }
+        public virtual void OnPointerExit(PointerEventData eventData) { }
         public virtual void OnSelect(BaseEventData eventData) { }
         public virtual void OnDeselect(BaseEventData eventData) { }
     }
@@ -237,7 +224,7 @@ namespace UnityEngine.UI
                 });
             }
             found.Sort((a, b) => b.depth.CompareTo(a.depth));
-            for (int i = 0; i < found.Count; i++) { var r = found[i]; r.index = resultAppendList.Count; resultAppendList.Add(r); }
+            resultAppendList.AddRange(found);
         }
     }
 }
