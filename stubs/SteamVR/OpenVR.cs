@@ -20,9 +20,9 @@ namespace Valve.VR
     public enum EVRSkeletalMotionRange { WithController = 0 }
     public enum EVRSummaryType { FromDevice = 1 }
 
-    public struct HmdMatrix34_t { public float m0, m1, m2, m3, m4, m5, m6, m7, m8, m9, m10, m11; }
+    public struct HmdMatrix34_t { public float m1, m2, m3, m5, m6, m7, m9, m10, m11; }
     public struct HmdVector3_t { public float v0, v1, v2; }
-    public struct HmdVector4_t { public float v0, v1, v2, v3; }
+    public struct HmdVector4_t { public float v0, v1, v2; }
     public struct TrackedDevicePose_t
     {
         public HmdMatrix34_t mDeviceToAbsoluteTracking;
@@ -224,7 +224,7 @@ namespace Valve.VR
             var d = HandOf(a);
             if (!activeSets.Contains(a.Set) || d == null || !d.Connected || d.Bones == null) return EVRInputError.NoData;
             for (int i = 0; i < 31; i++)
-                pTransformArray[i] = new VRBoneTransform_t { position = new HmdVector4_t { v0 = d.Bones[i].x, v1 = d.Bones[i].y, v2 = -d.Bones[i].z, v3 = 1f } };
+                pTransformArray[i] = new VRBoneTransform_t { position = new HmdVector4_t { v0 = d.Bones[i].x, v1 = d.Bones[i].y, v2 = -d.Bones[i].z } };
             return EVRInputError.None;
         }
         public EVRInputError GetSkeletalSummaryData(ulong action, EVRSummaryType eSummaryType, ref VRSkeletalSummaryData_t pSkeletalSummaryData)

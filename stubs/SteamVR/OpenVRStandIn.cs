@@ -45,12 +45,12 @@ namespace Valve.VR
         internal static HmdMatrix34_t Matrix(Device d)
         {
             // OpenVR's matrix is S*R*S with S = diag(1, 1, -1); the translation has its z negated.
-            Vector3 r = d.Rotation * Vector3.right, u = d.Rotation * Vector3.up, f = d.Rotation * Vector3.forward;
+            Vector3 u = d.Rotation * Vector3.up, f = d.Rotation * Vector3.forward;
             return new HmdMatrix34_t
             {
-                m0 = r.x, m1 = u.x, m2 = -f.x, m3 = d.Position.x,
-                m4 = r.y, m5 = u.y, m6 = -f.y, m7 = d.Position.y,
-                m8 = -r.z, m9 = -u.z, m10 = f.z, m11 = -d.Position.z,
+                m1 = u.x, m2 = -f.x, m3 = d.Position.x,
+                m5 = u.y, m6 = -f.y, m7 = d.Position.y,
+                m9 = -u.z, m10 = f.z, m11 = -d.Position.z,
             };
         }
         internal static TrackedDevicePose_t Pose(Device d) => d == null ? default : new TrackedDevicePose_t

@@ -123,19 +123,14 @@ namespace PerfectRandom.Sulfur.Core
     // Swaps the button prompts' icon font for the device in use.
     public class InputIconsSwitcher : StaticInstance<InputIconsSwitcher>
     {
-        public static TMP_FontAsset currentIconSet, activeFallbackFont;
-        public static TMP_StyleSheet activeStyleSheet;
+        public static TMP_FontAsset currentIconSet;
         public static InputDevice currentDevice;
         public InputIconsSwitcherData fontCodeMappings;
 
         void OnEnable() => InputSystem.onActionChange += HandleDeviceChange;
         void OnDisable() => InputSystem.onActionChange -= HandleDeviceChange;
 
-        public static void SetActiveFallbackFontAsset(TMP_FontAsset font, TMP_StyleSheet sheet)
-        {
-            activeFallbackFont = font;
-            activeStyleSheet = sheet;
-        }
+        public static void SetActiveFallbackFontAsset(TMP_FontAsset font, TMP_StyleSheet sheet) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void HandleDeviceChange(object obj, InputActionChange change)

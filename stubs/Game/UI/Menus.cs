@@ -17,12 +17,11 @@ namespace PerfectRandom.Sulfur.Core.UI
         public List<UiHint> uiHints = new List<UiHint>();
         public List<GameObject> informationDialogsActive = new List<GameObject>();
         public Vector2 inventoryCanvasConversionRatio = Vector2.one;
-        public Vector2 mousePosition;
 
         public Inventory.Paperdoll Paperdoll => InventoryUI != null ? InventoryUI.paperdoll : null;
         public ItemGrid PlayerBackpackGrid => InventoryUI != null ? InventoryUI.bagSpaceItemGrid : null;
 
-        public void UpdateMousePosition(Vector2 screen) => mousePosition = Vector2.Scale(screen, inventoryCanvasConversionRatio);
+        public void UpdateMousePosition(Vector2 screen) { }
     }
 
     // A hint box: one line per term, each naming its action by a style tag that shows the button's icon.

@@ -53,11 +53,9 @@ namespace PerfectRandom.Sulfur.Core
         public Camera currentCamera;
         public Transform effectRoot;
         public bool awaitingStartLevel, transitionExitAllowed, IsOnboarding, IsOnboardingLoopAround, inDialog;
-        public float musicLowPassCutoff = 22000f;
         public PlayerInputActions InputActions;
         public InputReader InputReader;
         public readonly HashSet<PlayerLocks> locks = new HashSet<PlayerLocks>();
-        public int saveSlot;
         public Stats.Stats playerStats = new Stats.Stats();
         GameState beforePause = GameState.Playing;
 
@@ -101,12 +99,11 @@ namespace PerfectRandom.Sulfur.Core
             gameState = state ? GameState.MenuInUI : GameState.Playing;
         }
 
-        public void SetMusicLowPassCutoff(float hz) => musicLowPassCutoff = hz;
+        public void SetMusicLowPassCutoff(float hz) { }
 
         // The main menu's launch: a new game starts in the church hub with the starting kit.
         public void LaunchGame(int slot, bool newGame)
         {
-            saveSlot = slot;
             freshGame = newGame;
             GoToChurchHub(LoadingMode.Fast);
         }

@@ -21,7 +21,6 @@ namespace PerfectRandom.Sulfur.Core
         public class InstancedSet
         {
             public int updates;
-            public List<Matrix4x4> instances = new List<Matrix4x4>();
             public void Update() => updates++;
         }
 
@@ -39,14 +38,12 @@ namespace PerfectRandom.Sulfur.Core
         public static SulfurCustomRendering instance;
         public InstancingPass _instancingPass = new InstancingPass();
         public readonly List<BulletShellDrop> casings = new List<BulletShellDrop>();
-        public Camera lastCamera;
 
         public override void Create() => instance = this;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void AddRenderPasses(ScriptableRenderer renderer, ref RenderingData renderingData)
         {
-            lastCamera = renderingData.cameraData.camera;
             _instancingPass.treeRendering.Update();
             _instancingPass.billboardRendering.Update();
             _instancingPass.tallGrassRendering.Update();
@@ -60,7 +57,6 @@ namespace PerfectRandom.Sulfur.Core
             if (shell == null) return;
             shell.transform.position = WeaponRendering.FOVAdjustedMuzzlePosition_DistanceCorrect(shell.transform.position, out float scale);
             shell.transform.localScale = shell.originalScale * scale;
-            shell.drawnByPass = true;
             casings.Add(shell);
         }
     }
@@ -68,17 +64,10 @@ namespace PerfectRandom.Sulfur.Core
     // Blurs the screen around a raised scope.
     public class ScopeBlurringRendererFeature : ScriptableRendererFeature
     {
-        public float blur;
-        public Camera lastCamera;
         public override void Create() { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void AddRenderPasses(ScriptableRenderer renderer, ref RenderingData renderingData)
-        {
-            var em = StaticInstance<GameManager>.Instance?.EquipmentManager;
-            blur = em != null && em.IsAimingDownSight ? 1f : 0f;
-            lastCamera = renderingData.cameraData.camera;
-        }
+        public override void AddRenderPasses(ScriptableRenderer renderer, ref RenderingData renderingData) { }
     }
 
     // Full-screen overlays for the player's states; each effect can be muted.
@@ -89,7 +78,6 @@ namespace PerfectRandom.Sulfur.Core
             public bool mute;
             public float intensity;
             public Material spriteMaterial;
-            public bool Shown => !mute && intensity > 0f;
         }
 
         public static FullscreenEffects instance;
@@ -97,7 +85,6 @@ namespace PerfectRandom.Sulfur.Core
             oilyEffect = new EffectBase(), frozenEffect = new EffectBase(), burningEffect = new EffectBase(), poisonEffect = new EffectBase(),
             electrocutedEffect = new EffectBase(), charmedEffect = new EffectBase(), soulHurtEffect = new EffectBase(), overlayColorEffect = new EffectBase();
         public EffectBase charmedEffectSettings => charmedEffect;
-        public int shownLastFrame;
 
         public override void Create() => instance = this;
 
@@ -112,11 +99,6 @@ namespace PerfectRandom.Sulfur.Core
                 deathEffect.intensity = unit.UnitState == UnitState.Dead ? 1f : 0f;
                 charmedEffect.intensity = unit.Stats.GetStatus(EntityAttributes.statusSlotFriendly) > 0f ? 1f : 0f;
             }
-            int n = 0;
-            foreach (var e in new[] { hurtEffect, lowHealthEffect, deathEffect, wetEffect, oilyEffect, frozenEffect, burningEffect, poisonEffect,
-                electrocutedEffect, charmedEffect, soulHurtEffect, overlayColorEffect })
-                if (e.Shown) n++;
-            shownLastFrame = n;
         }
     }
 
@@ -221,7 +203,6 @@ namespace PerfectRandom.Sulfur.Core.Effects
     public class BulletShellDrop : MonoBehaviour
     {
         public Vector3 originalScale = Vector3.one, velocity;
-        public bool drawnByPass;
 
         void Update()
         {

@@ -99,7 +99,6 @@ namespace PerfectRandom.Sulfur.Core.Items
         public GameObject prefab;
         public CaliberTypes modifiesCaliber;
         public EnchantmentId appliesEnchantment;
-        public int maxAmountStored = 1;
         public float maxDurability;
         public bool deprecated, HasRank, usableByPlayer = true;
         public Vector2Int inventorySize = new Vector2Int(1, 1);
@@ -127,8 +126,8 @@ namespace PerfectRandom.Sulfur.Core.Items
 
 namespace PerfectRandom.Sulfur.Core.Stats
 {
-    public enum ItemAttributes { None, Durability, MaxDurability, Experience, FULLY_AUTOMATIC, IdRailgun_SoundMultiplier, Damage }
-    public enum EntityAttributes { None, Health, Max_Health, MoveSpeed, statusSlotFriendly, statusBurning }
+    public enum ItemAttributes { None, Durability, MaxDurability, Experience, FULLY_AUTOMATIC, IdRailgun_SoundMultiplier }
+    public enum EntityAttributes { None, Health, Max_Health, statusSlotFriendly }
     public enum WorldResources
     {
         None, Money, Amulet, BossSoulFragments, Resource_Ammo_9mm, Resource_Ammo_12Ga, Resource_Ammo_556, Resource_Ammo_762,

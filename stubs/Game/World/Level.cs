@@ -228,8 +228,6 @@ namespace PerfectRandom.Sulfur.Core
 
             var knives = Def(db, "Weapon_ThrowingKnives", "Throwing Knives", WeaponTypes.Throwable, SlotType.Gadget, CaliberTypes.None, WorldResources.None, 5, 60f);
             var grenade = Def(db, "Weapon_PineappleGrenade", "Pineapple Grenade", WeaponTypes.Throwable, SlotType.Gadget, CaliberTypes.None, WorldResources.None, 3, 60f);
-            knives.maxAmountStored = 5;
-            grenade.maxAmountStored = 3;
             foreach (var d in new[] { knives, grenade })
             {
                 var go = Prefab(d.name.Substring(7));
@@ -274,7 +272,7 @@ namespace PerfectRandom.Sulfur.Core
 
             foreach (var (field, display, cal) in new[] { ("Ammo_9mm", "9mm", CaliberTypes.Cal9mm), ("Ammo_12Ga", "12 gauge", CaliberTypes.Cal12Ga), ("Ammo_556", "5.56", CaliberTypes.Cal556),
                 ("Ammo_762", "7.62", CaliberTypes.Cal762), ("Ammo_50BMG", ".50 BMG", CaliberTypes.Cal50BMG), ("Ammo_EnergyCell", "Energy cell", CaliberTypes.EnergyCell) })
-                Item<ItemDefinition>(db, field, display, SlotType.Utility).maxAmountStored = 60;
+                Item<ItemDefinition>(db, field, display, SlotType.Utility);
             var insurance = Item<ItemDefinition>(db, "Attachment_Insurance", "Insurance", SlotType.Insurance);
             foreach (var (field, display) in new[] { ("Attachment_RedDot", "Red dot"), ("Attachment_Silencer", "Silencer") })
             {

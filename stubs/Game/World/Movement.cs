@@ -92,7 +92,6 @@ namespace CMF
     public abstract class Controller : MonoBehaviour
     {
         public abstract Vector3 GetVelocity();
-        public abstract Vector3 GetMovementVelocity();
         public abstract bool IsGrounded();
     }
 
@@ -102,7 +101,7 @@ namespace CMF
         public Transform cameraTransform;
         public float movementSpeed = 5f, jumpSpeed = 5f, gravity = 20f, slopeLimit = 60f;
         protected Mover mover;
-        protected Vector3 momentum, savedVelocity, savedMovementVelocity;
+        protected Vector3 momentum, savedVelocity;
         protected bool jumpPressed;
 
         protected virtual void Awake() => mover = GetComponent<Mover>();
@@ -123,7 +122,6 @@ namespace CMF
                 if (jumpPressed) { momentum = Vector3.up * jumpSpeed; jumpPressed = false; }
             }
             else momentum += Vector3.down * gravity * Time.fixedDeltaTime;
-            savedMovementVelocity = move;
             savedVelocity = move + momentum;
             mover.SetVelocity(mover.IsGrounded() && momentum.y <= 0f ? move : savedVelocity);
         }
@@ -131,7 +129,6 @@ namespace CMF
         protected virtual void Update() { if (ReadJump()) jumpPressed = true; }
 
         public override Vector3 GetVelocity() => savedVelocity;
-        public override Vector3 GetMovementVelocity() => savedMovementVelocity;
         public override bool IsGrounded() => mover != null && mover.IsGrounded();
     }
 
@@ -141,7 +138,6 @@ namespace CMF
         public float upperVerticalLimit = 80f, lowerVerticalLimit = 80f, cameraSpeed = 180f;
         float currentXAngle, currentYAngle;
 
-        public float GetCurrentXAngle() => currentXAngle;
         public float GetCurrentYAngle() => currentYAngle;
 
         public void SetRotationAngles(float xAngle, float yAngle)
@@ -251,7 +247,6 @@ namespace PerfectRandom.Sulfur.Core.World
     // Something the player can use by looking at it and pressing interact.
     public class Interactable : MonoBehaviour
     {
-        public string prompt = "Use";
         public virtual void Interact(Player by) { }
     }
 

@@ -138,8 +138,7 @@ namespace PerfectRandom.Sulfur.Core.Units
         {
             public ItemDefinition item;
             public int amount;
-            public bool stashed;
-            public PickupNote(ItemDefinition item, int amount, bool stashed) { this.item = item; this.amount = amount; this.stashed = stashed; }
+            public PickupNote(ItemDefinition item, int amount, bool stashed) { this.item = item; this.amount = amount; }
         }
 
         public Camera playerCamera, weaponCamera;
@@ -182,11 +181,10 @@ namespace PerfectRandom.Sulfur.Core.Units
     {
         public AiAgent AiAgent;
         public Collider hitmeshCollider;
-        public bool IsPlayerFaction, IsProtectedNpc, behaviourTreeOn = true;
+        public bool IsPlayerFaction, IsProtectedNpc;
 
         public void ToggleBehaviourTree(bool on)
         {
-            behaviourTreeOn = on;
             if (AiAgent != null) AiAgent.enabled = on;
         }
 
@@ -262,7 +260,6 @@ namespace PerfectRandom.Sulfur.Core.Units.AI
     {
         public float height = 1.8f, speed = 2.5f;
         public AIVelocityModifier velocityModifier;
-        public Vector3 destination;
         public bool isStopped;
     }
 
@@ -272,7 +269,7 @@ namespace PerfectRandom.Sulfur.Core.Units.AI
         public Npc Owner;
         public NavAgent navMeshAgent;
         public LayerMask hitboxMask;
-        public bool targetIsPlayer, playerLooking, ranged;
+        public bool targetIsPlayer, playerLooking;
         public float attackRange = 1.8f, attackDamage = 10f, attackEvery = 1.5f, lookRange = 25f;
         float nextAttack;
 
@@ -281,7 +278,6 @@ namespace PerfectRandom.Sulfur.Core.Units.AI
         public void StopOnCurrentPosition()
         {
             if (navMeshAgent == null) return;
-            navMeshAgent.destination = transform.position;
             navMeshAgent.isStopped = true;
         }
 

@@ -13,7 +13,7 @@ using UnityEngine;
 namespace PerfectRandom.Sulfur.Core.Weapons
 {
     public enum WeaponSide { Left, Right }
-    public enum WeaponState { Idle, Firing, Reloading, Inspecting }
+    public enum WeaponState { Idle, Firing, Reloading }
     public enum HoldableWeightClass { Small, Medium, Large }
     public enum WeaponTypes
     {
@@ -64,7 +64,6 @@ namespace PerfectRandom.Sulfur.Core.Weapons
         public MeleeParryTypes activeParryTypes;
         public float ParryAngle = 120f;
         public ItemStats ItemStats = new ItemStats();
-        public WeaponState animationType;
 
         public Transform BarrelTransform => barrelTransform;
         public Vector3 BarrelPosition => barrelTransform != null ? barrelTransform.position : transform.position;
@@ -78,7 +77,7 @@ namespace PerfectRandom.Sulfur.Core.Weapons
         public Player PlayerOwner => owner != null ? owner.PlayerScript : null;
 
         public bool CanParry(MeleeParryTypes type) => currentParries > 0 && (activeParryTypes & type) != 0;
-        public void SetCurrentAnimationType(WeaponState state) => animationType = state;
+        public void SetCurrentAnimationType(WeaponState state) { }
         public void UpdateStats() => computedSpread = weaponDefinition != null ? weaponDefinition.spread * (bIsAimingDownSight ? 0.3f : 1f) : 0f;
         public int GetStoredAmmo() => owner != null && owner.Stats != null ? owner.Stats.GetWorldResource(usesResource) : 0;
         public void UpdateAmmo() => iAmmoCurrent = Mathf.Clamp(iAmmoCurrent, 0, Mathf.Max(iAmmoMax, iAmmoCurrent));
@@ -446,13 +445,11 @@ namespace PerfectRandom.Sulfur.Core.Weapons
     // A scope or sight on a gun: its lens state from 0 (off) to 1 (sighted).
     public class WeaponAttachmentVisual : MonoBehaviour
     {
-        public float scopeState;
         public GameObject scopeLens;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetScopeState(float value)
         {
-            scopeState = value;
             if (scopeLens != null) scopeLens.SetActive(value > 0.5f);
         }
     }
@@ -530,7 +527,6 @@ namespace PerfectRandom.Sulfur.Core
         bool firePressed;
         public float meleeInputCooldown, compensationModifier = 0.05f, targetFOV = 75f, baseFOV = 75f, adsZoom = 1.3f, idleTimer;
 
-        public Unit PlayerUnit => player != null ? player.playerUnit : null;
         public InventorySlot CurrentInventorySlot => weaponCurrentSlot;
         public bool IsAmuletSelected => weaponCurrentSlot == InventorySlot.Amulet;
         public GameObject AmuletHoldable => GetInstancedInventoryItem(GetItemAtSlot(InventorySlot.Amulet));
