@@ -4,7 +4,7 @@ using System.IO;
 
 namespace BepInEx.Logging
 {
-    [Flags] public enum LogLevel { Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
+    [Flags] public enum LogLevel { Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
 
     public class ManualLogSource
     {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 namespace UnityEngine
 {
-    public enum SimulationMode { FixedUpdate, Update, Script }
+    public enum SimulationMode { FixedUpdate, Update }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
     public enum PhysicsMaterialCombine { Average, Minimum, Multiply, Maximum }

@@ -5,7 +5,7 @@ using UnityEngine.InputSystem.Utilities;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputActionType { Value, Button }
     public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
     public enum InputActionChange { ActionStarted = 4, ActionPerformed, ActionCanceled }
 
@@ -94,7 +94,6 @@ namespace UnityEngine.InputSystem
                     else if (moved && !Equals(v, value)) Fire(InputActionPhase.Performed);
                     else if (!moved && actuated) Fire(InputActionPhase.Canceled);
                 }
-                else if (!Equals(v, value)) Fire(InputActionPhase.Performed);
             }
             value = v; pressed = now; actuated = moved;
             if (!quiet && phase == InputActionPhase.Canceled) phase = InputActionPhase.Waiting;

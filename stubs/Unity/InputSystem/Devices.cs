@@ -138,7 +138,7 @@ namespace UnityEngine.InputSystem
 
     public class InputSettings
     {
-        public enum BackgroundBehavior { ResetAndDisableNonBackgroundDevices, ResetAndDisableAllDevices, IgnoreFocus }
+        public enum BackgroundBehavior { ResetAndDisableNonBackgroundDevices, IgnoreFocus }
         public BackgroundBehavior backgroundBehavior { get; set; }
     }
 
@@ -212,7 +212,7 @@ namespace UnityEngine.InputSystem.LowLevel
 {
     public interface IInputStateTypeInfo { }
 
-    public enum GamepadButton { DpadUp, DpadDown, DpadLeft, DpadRight, Y, B, A, X, LeftStick, RightStick, LeftShoulder, RightShoulder, Start, Select }
+    public enum GamepadButton { DpadUp, DpadDown, DpadLeft, DpadRight, Y, B, A, X, LeftStick, RightStick, LeftShoulder, RightShoulder, Start }
 
     public struct GamepadState : IInputStateTypeInfo
     {

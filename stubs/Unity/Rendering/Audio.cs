@@ -2,7 +2,7 @@
 using UnityEngine.Audio;
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic, Custom }
 
     public class AudioClip : Object
     {

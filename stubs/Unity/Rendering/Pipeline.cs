@@ -5,7 +5,7 @@ using System.Linq;
 using UnityEngine.Rendering.Universal;
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On, ShadowsOnly }
     public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
     public enum IndexFormat { UInt16, UInt32 }
     public enum RenderQueue { Transparent = 3000 }
@@ -64,7 +64,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing, TemporalAntiAliasing }
+    public enum AntialiasingMode { None }
     public enum AntialiasingQuality { Low, Medium, High }
 
     public struct CameraData { public Camera camera; }

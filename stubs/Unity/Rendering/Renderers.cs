@@ -83,7 +83,7 @@ namespace UnityEngine
         internal override Bounds? MeshBounds => mesh != null ? mesh.bounds : null;
         internal override Transform BoundsSpace => rootBone != null ? rootBone : transform;
     }
-    public enum SkinQuality { Auto, Bone1, Bone2, Bone4 = 4 }
+    public enum SkinQuality { Auto }
 
 
     public class LineRenderer : Renderer

@@ -33,8 +33,8 @@ namespace UnityEngine.XR
         public bool TryGetDisplayRefreshRate(out float refreshRate) { refreshRate = this.refreshRate; return running && refreshRate > 0; }
     }
 
-    [Flags] public enum InputDeviceCharacteristics : uint { None = 0, HeadMounted = 1, Camera = 2, HeldInHand = 4, HandTracking = 8, EyeTracking = 16, TrackedDevice = 32, Controller = 64, TrackingReference = 128, Left = 256, Right = 512, Simulated = 1024 }
-    public enum XRNode { LeftEye, RightEye, CenterEye, Head, LeftHand, RightHand, GameController, TrackingReference, HardwareTracker }
+    [Flags] public enum InputDeviceCharacteristics : uint { None = 0, HeadMounted = 1, Camera = 2, Controller = 64, Left = 256, Right = 512 }
+    public enum XRNode { LeftEye, Head }
     public readonly struct InputFeatureUsage<T> { public InputFeatureUsage(string usageName) { } }
     public static class CommonUsages
     {

@@ -12,7 +12,7 @@ namespace TMPro
         TopLeft = 257, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, BottomRight = 1028, MidlineLeft = 4097
     }
     public enum TextWrappingModes { NoWrap, Normal }
-    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
+    public enum TextOverflowModes { Overflow }
 
     // No glyphs are laid out: a character advances 0.5 em, a line is 1.2 em, rich-text tags take no room.
     public abstract class TMP_Text : MaskableGraphic
