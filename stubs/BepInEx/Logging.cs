@@ -4,7 +4,7 @@ using System.IO;
 
 namespace BepInEx.Logging
 {
-    [Flags] public enum LogLevel { Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
+    [Flags] public enum LogLevel { Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
 
     public class ManualLogSource
     {
@@ -25,11 +25,9 @@ namespace BepInEx.Logging
                 catch (IOException) { }
             }
         }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

@@ -5,7 +5,7 @@ using System.Linq;
 using UnityEngine.Rendering.Universal;
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On, ShadowsOnly }
     public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
     public enum IndexFormat { UInt16, UInt32 }
     public enum RenderQueue { Transparent = 3000 }
@@ -64,7 +64,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing, TemporalAntiAliasing }
+    public enum AntialiasingMode { None }
     public enum AntialiasingQuality { Low, Medium, High }
 
     public struct CameraData { public Camera camera; }
@@ -84,7 +84,6 @@ namespace UnityEngine.Rendering.Universal
     public abstract class ScriptableRendererFeature : ScriptableObject
     {
         public bool isActive { get; private set; } = true;
-        public void SetActive(bool active) => isActive = active;
         public virtual void Create() { }
         void OnEnable() => Create();
         public virtual void AddRenderPasses(ScriptableRenderer renderer, ref RenderingData renderingData) { }
@@ -93,7 +92,6 @@ namespace UnityEngine.Rendering.Universal
     public class UniversalRenderPipelineAsset : RenderPipelineAsset
     {
         public List<ScriptableRenderer> renderers = new();
-        public ScriptableRenderer scriptableRenderer => GetRenderer(-1);
         public ScriptableRenderer GetRenderer(int index)
         {
             if (index < 0) index = 0;

@@ -12,7 +12,7 @@ namespace TMPro
         TopLeft = 257, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, BottomRight = 1028, MidlineLeft = 4097
     }
     public enum TextWrappingModes { NoWrap, Normal }
-    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
+    public enum TextOverflowModes { Overflow }
 
     // No glyphs are laid out: a character advances 0.5 em, a line is 1.2 em, rich-text tags take no room.
     public abstract class TMP_Text : MaskableGraphic
@@ -85,32 +85,18 @@ namespace TMPro
     [RequireComponent(typeof(RectTransform))]
     public class TextMeshProUGUI : TMP_Text { }
 
-    [RequireComponent(typeof(RectTransform))]
-    public class TextMeshPro : TMP_Text { }
-
     public class TMP_SubMeshUI : MaskableGraphic { }
 
     public class TMP_FontAsset : ScriptableObject
     {
         internal readonly HashSet<uint> chars = new();
         public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false) => chars.Contains(character);
-        public bool TryAddCharacters(string characters)
-        {
-            foreach (var c in characters) chars.Add(c);
-            return true;
-        }
     }
 
     [Serializable]
     public class TMP_Style
     {
         public string name { get; }
-        public string styleOpeningDefinition { get; set; }
-        public string styleClosingDefinition { get; set; }
-        public TMP_Style(string styleName, string styleOpeningDefinition, string styleClosingDefinition)
-        {
-            name = styleName; this.styleOpeningDefinition = styleOpeningDefinition; this.styleClosingDefinition = styleClosingDefinition;
-        }
     }
 
     public class TMP_StyleSheet : ScriptableObject
