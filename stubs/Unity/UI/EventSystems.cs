@@ -65,6 +65,7 @@ namespace UnityEngine.EventSystems
         public GameObject gameObject;
         public BaseRaycaster module;
         public float distance;
+        public float index;
         public int depth;
         public int sortingOrder;
         public override string ToString() => gameObject != null ? gameObject.name : "(none)";
@@ -163,6 +164,7 @@ namespace UnityEngine.EventSystems
             raycastResults.Clear();
             foreach (var r in BaseRaycaster.live.ToArray())
                 if (r != null && r.IsActive()) r.Raycast(eventData, raycastResults);
+            for (int i = 0; i < raycastResults.Count; i++) raycastResults[i] = raycastResults[i] with { index = i };
             raycastResults.Sort(Compare);
         }
 
