@@ -84,7 +84,6 @@ namespace UnityEngine
         public Rigidbody() { bodies.Add(this); }
         Vector3 v, w, accel, dv, torque, dw; bool sleeping;
         public Vector3 linearVelocity { get => v; set { v = value; sleeping = false; } }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get => w; set { w = value; sleeping = false; } }
         public float mass { get; set; } = 1f;
         public float linearDamping { get; set; }
@@ -108,13 +107,11 @@ namespace UnityEngine
         public void WakeUp() => sleeping = false;
         public bool IsSleeping() => sleeping;
         public Vector3 GetPointVelocity(Vector3 worldPoint) => v + Vector3.Cross(w, worldPoint - worldCenterOfMass);
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode)
         {
             if (isKinematic) return; sleeping = false;
             switch (mode) { case ForceMode.Force: accel += force / mass; break; case ForceMode.Acceleration: accel += force; break; case ForceMode.Impulse: dv += force / mass; break; default: dv += force; break; }
         }
-        public void AddTorque(Vector3 t) => AddTorque(t, ForceMode.Force);
         public void AddTorque(Vector3 t, ForceMode mode)
         {
             if (isKinematic) return; sleeping = false;
