@@ -320,9 +320,6 @@ namespace SulfurVR.Tests
             stray.GetComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, Vector3.one * 0.05f) };
             stray.transform.SetParent(grenade.transform, false);
             stray.transform.localPosition = new Vector3(0f, 0.3f, -0.3f);
-            // The palm is judged once the throwable rests in its looping idle, as the game's do.
-            grenade.animatorRef = grenade.gameObject.AddComponent<Animator>();
-            grenade.animatorRef.runtimeAnimatorController = new RuntimeAnimatorController { animationClips = new[] { new AnimationClip { name = "Idle", isLooping = true } } };
             try
             {
                 Game.Frames(120);
@@ -333,12 +330,7 @@ namespace SulfurVR.Tests
                 Assert.False(File.Exists(file));
                 Assert.StartsWith("none remembered", DevCommands.RunLine("handstrays"));
             }
-            finally
-            {
-                UnityEngine.Object.Destroy(grenade.animatorRef);
-                grenade.animatorRef = null;
-                UnityEngine.Object.Destroy(stray);
-            }
+            finally { UnityEngine.Object.Destroy(stray); }
         }
     }
 }

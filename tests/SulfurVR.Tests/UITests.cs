@@ -1,12 +1,10 @@
 using System;
 using System.Linq;
-using NodeCanvas.DialogueTrees;
 using PerfectRandom.Sulfur.Core;
 using PerfectRandom.Sulfur.Core.Items;
 using PerfectRandom.Sulfur.Core.UI;
 using PerfectRandom.Sulfur.Core.Weapons;
 using PerfectRandom.Sulfur.Gameplay;
-using PerfectRandom.Sulfur.Gameplay.Items;
 using SulfurVR.Dev;
 using SulfurVR.Hands;
 using SulfurVR.UI;

@@ -244,6 +244,8 @@ namespace PerfectRandom.Sulfur.Core
                 var wrist = go.transform.Find("Armature/UpperArm.R/ForeArm.R/Wrist.R");
                 Part(d == knives ? "Knife" : "Pineapple", wrist, new Vector3(-0.02f, 0f, 0.07f), d == knives ? new Vector3(0.01f, 0.02f, 0.2f) : new Vector3(0.06f, 0.08f, 0.06f), weapons);
                 t.barrelTransform = Node("Release", wrist, new Vector3(-0.02f, 0f, 0.08f));
+                t.animatorRef = go.AddComponent<Animator>();   // its looping idle is the hand's rest
+                t.animatorRef.runtimeAnimatorController = new RuntimeAnimatorController { animationClips = new[] { new AnimationClip { name = "Idle", isLooping = true } } };
                 d.prefab = go;
             }
             var knifeVisual = Prefab("ThrownKnife");
