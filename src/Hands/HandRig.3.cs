@@ -304,14 +304,20 @@ internal sealed partial class HandRig : MonoBehaviour
         var braced = frontItem == held && frontGame && !frontVeto;
         bool Vet(Vector3 w)
         {
+            if (!Inside(w)) return false;
             var d = inv * (w - origin);
-            // Only points inside this window around the wrist, in meters in the gun's frame,
-            // count. Anything further is taken as not part of the gun.
-            if (d.x < -0.35f || d.x > 0.25f || d.y < -0.22f || d.y > 0.5f
-                || d.z < -0.8f || d.z > 0.9f) return false;
             if (!any) { acc = new Bounds(d, Vector3.zero); any = true; }
             else acc.Encapsulate(d);
             return true;
+        }
+        // Vet's window test, without adding the point to the box
+        bool Inside(Vector3 w)
+        {
+            var d = inv * (w - origin);
+            // Only points inside this window around the wrist, in meters in the gun's frame,
+            // count. Anything further is taken as not part of the gun.
+            return !(d.x < -0.35f || d.x > 0.25f || d.y < -0.22f || d.y > 0.5f
+                || d.z < -0.8f || d.z > 0.9f);
         }
         // the eight corners of a box carried by a matrix
         void VetMatrixBox(Matrix4x4 mtx, Bounds mesh)
@@ -337,7 +343,7 @@ internal sealed partial class HandRig : MonoBehaviour
                     var cm = r.localToWorldMatrix.MultiplyPoint3x4(part.Mesh.bounds.center);
                     // Counted as carried only when its centre lies inside the window. Otherwise it
                     // falls through and is boxed like any other part.
-                    if (Vet(cm)) { boxCarried++; continue; }
+                    if (Inside(cm)) { boxCarried++; continue; }
                 }
                 VetMatrixBox(r.localToWorldMatrix, part.Mesh.bounds);
                 boxPlain++;
@@ -355,7 +361,7 @@ internal sealed partial class HandRig : MonoBehaviour
                     if (other != null && bone.IsChildOf(other))
                     {
                         var m = bone.localToWorldMatrix;
-                        if (Vet(m.MultiplyPoint3x4(part.Set.Boxes[i].center))) continue;
+                        if (Inside(m.MultiplyPoint3x4(part.Set.Boxes[i].center))) continue;
                     }
                     VetMatrixBox(bone.localToWorldMatrix, part.Set.Boxes[i]);
                     mine++;
@@ -379,7 +385,7 @@ internal sealed partial class HandRig : MonoBehaviour
                 // drawn bounds this large are not a gun part
                 if (bounds.size.sqrMagnitude > 2.25f) continue;
                 var bone = part.S.rootBone != null ? part.S.rootBone : r.transform;
-                if (other != null && bone.IsChildOf(other) && Vet(bounds.center))
+                if (other != null && bone.IsChildOf(other) && Inside(bounds.center))
                     boxCarried++;
                 else
                 {
