@@ -340,7 +340,7 @@ namespace SulfurVR.Input
                     .WithButton(GamepadButton.X, SteamVRInput.Inventory.Down
                         || Sim("inventory"))
                     .WithButton(GamepadButton.RightShoulder, (MeleeGrip(weapon) || Sim("melee"))
-                        && !strike)
+                        || strike)
                     .WithButton(GamepadButton.LeftShoulder, AmuletPress(simAmulet))
                     .WithButton(GamepadButton.LeftStick, SteamVRInput.Sprint.Down || Sim("sprint"))
                     .WithButton(GamepadButton.Start, SteamVRInput.Menu.Down || Sim("menu"));

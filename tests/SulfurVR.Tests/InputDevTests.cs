@@ -165,12 +165,15 @@ namespace SulfurVR.Tests
             Game.Frames(30);
             try
             {
+                bool melee = false;
                 for (int i = 0; i < 20; i++)
                 {
                     OpenVRStandIn.Right.Set(new Vector3(0.3f - 0.04f * i, 1.3f, 0.3f), Quaternion.identity);
                     Game.Frames(1);
+                    melee |= Pad.rightShoulder.isPressed;
                 }
                 Assert.Contains(OpenVRStandIn.Haptics.Skip(before), h => h.Hand == "right" && h.Duration == 0.06f && h.Amplitude == 0.8f);
+                Assert.True(melee);
             }
             finally
             {
