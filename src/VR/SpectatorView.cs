@@ -326,7 +326,7 @@ namespace SulfurVR.VR
                 Camera.fieldOfView = vfov;
             }
             if (ClearCamera != null)
-                ClearCamera.enabled = viewport.width < 0.999f || viewport.height < 0.999f;
+                ClearCamera.enabled = On && (viewport.width < 0.999f || viewport.height < 0.999f);
         }
 
         private void Step(float dt)

@@ -276,8 +276,10 @@ namespace SulfurVR.Tests
                 Assert.False(SpectatorView.On);
                 Assert.False(SpectatorView.Camera.enabled);
                 Assert.True(UnityEngine.XR.XRSettings.showDeviceView);
+                Run("spectator format portrait");
+                Assert.False(SpectatorView.ClearCamera.enabled);
             }
-            finally { Run("spectator off"); }
+            finally { Run("spectator format landscape"); Run("spectator off"); }
         }
 
         [Theory]
