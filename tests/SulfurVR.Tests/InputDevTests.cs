@@ -38,7 +38,7 @@ namespace SulfurVR.Tests
         static void Axis(string action, float x, float y = 0f) => OpenVRStandIn.Axes["/actions/main/in/" + action] = new Vector2(x, y);
         static void Untrack(OpenVRStandIn.Device d) => d.Connected = d.Tracked = false;
 
-        // Issue 11: the plug-in sets the shipped manifest and every action it asks for gets its
+        // The plug-in sets the shipped manifest and every action it asks for gets its
         // handle there (a failed one is logged with its name).
         [Fact]
         public void ShippedManifestGivesEveryActionItsHandle()

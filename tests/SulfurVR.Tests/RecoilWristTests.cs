@@ -13,7 +13,7 @@ using Xunit;
 
 namespace SulfurVR.Tests
 {
-    // Issue 10: a shot kicks the gun up in the hand (GunRecoil.Kick); issue 7: the gear on the
+    // A shot kicks the gun up in the hand (GunRecoil.Kick); the gear on the
     // free forearm (WristGear): bracer, HUD plate, the amulet's medallion, shrine/flashback state.
     [Collection("game")]
     public sealed class RecoilWristTests : IDisposable
@@ -73,7 +73,7 @@ namespace SulfurVR.Tests
             return (peak, Lift(), view);
         }
 
-        // Issue 10, the job: the shot lifts the gun in the hand and settles, thumps the weapon
+        // The job: the shot lifts the gun in the hand and settles, thumps the weapon
         // hand, and the game's view stays still; RecoilStrength 0 kicks nothing.
         [Fact]
         public void AShotKicksTheGunUpInTheHandNotTheView()
@@ -97,7 +97,7 @@ namespace SulfurVR.Tests
             finally { VRConfig.RecoilStrength.Value = was; }
         }
 
-        // Issue 10, the rule: a two-handed gun braced with both hands kicks half as high.
+        // The rule: a two-handed gun braced with both hands kicks half as high.
         [Fact]
         public void BothHandsOnATwoHandedGunHalveTheKick()
         {
@@ -117,7 +117,7 @@ namespace SulfurVR.Tests
             Assert.Equal(0.7f, Shot().peak, 1);
         }
 
-        // Issue 7: the bracer and its plate ride the free forearm with BodyHud's rows on it; the
+        // The bracer and its plate ride the free forearm with BodyHud's rows on it; the
         // medallion flies to the amulet and back home; shrine and flashback states follow the game.
         [Fact]
         public void TheWristGearRidesTheFreeForearmAndTheMedallionFliesOutAndHome()

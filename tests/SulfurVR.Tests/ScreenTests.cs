@@ -12,12 +12,12 @@ using Xunit;
 
 namespace SulfurVR.Tests
 {
-    // The classes written for issues 4, 5, 6 and 9: Cinema, ComfortPatches, CleanFrame, DepthBacking + HudDepth.
+    // What the screen shows: Cinema, ComfortPatches, CleanFrame, DepthBacking + HudDepth.
     [Collection("game")]
-    public sealed class GapTests : System.IDisposable
+    public sealed class ScreenTests : System.IDisposable
     {
         readonly Game game;
-        public GapTests(Game game) => this.game = game;
+        public ScreenTests(Game game) => this.game = game;
 
         static string Run(string line) => DevCommands.RunLine(line);
         static GameObject Part(string name) => Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
@@ -38,7 +38,7 @@ namespace SulfurVR.Tests
             Game.Frames(3);
         }
 
-        // Issue 4: entering the caves plays their cutscene on the cinema screen; `skip` ends it and gives the
+        // Entering the caves plays their cutscene on the cinema screen; `skip` ends it and gives the
         // camera back. Then the game brings the amulet out and it speaks: the free grip takes its "Leave".
         // Setting off: no screen, the cutscene camera keeps its own view.
         [Fact]
@@ -99,7 +99,7 @@ namespace SulfurVR.Tests
             Assert.Equal(GameState.Playing, gm.gameState);
         }
 
-        // Issue 5: the weapon pass stays off; the game's wish to hide the held item is kept and obeyed.
+        // The weapon pass stays off; the game's wish to hide the held item is kept and obeyed.
         [Fact]
         public void TheWeaponPassStaysOffAndTheGamesHideIsObeyed()
         {
@@ -142,7 +142,7 @@ namespace SulfurVR.Tests
             }
         }
 
-        // Issue 6: the clean-frame key hides the aim dot, the hints and the loot lines, and keeps the hands.
+        // The clean-frame key hides the aim dot, the hints and the loot lines, and keeps the hands.
         [Fact]
         public void TheCleanFrameKeyHidesThePlayHud()
         {
@@ -182,7 +182,7 @@ namespace SulfurVR.Tests
             }
         }
 
-        // Issue 9: each wrist-HUD rect has a depth backing that follows it and turns off with it;
+        // Each wrist-HUD rect has a depth backing that follows it and turns off with it;
         // huddepth reports them and holds the ammo card's spot.
         [Fact]
         public void WristHudRectsAreDepthBacked()
