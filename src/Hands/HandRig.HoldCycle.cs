@@ -81,13 +81,13 @@ namespace SulfurVR.Hands
                 else check.Add(id);
                 try
                 {
-                    // F sorts the gun: 1 means braced, 2 means a near miss (reported as past the
+                    // kind sorts the gun: 1 means braced, 2 means a near miss (reported as past the
                     // limits), 0 means one-handed. Any other value lands in no list.
-                    string c = FrontReport(out var F);
+                    string c = FrontReport(out var kind);
                     Plugin.Log.LogInfo("[twohand] classify " + id + ": " + c);
-                    if (F == 1) braced.Add(id);
-                    else if (F == 2) nearMiss.Add(id);
-                    else if (F == 0) oneHanded++;
+                    if (kind == 1) braced.Add(id);
+                    else if (kind == 2) nearMiss.Add(id);
+                    else if (kind == 0) oneHanded++;
                 }
                 catch (System.Exception e) { Plugin.Log.LogWarning("[twohand] classify " + id + ": failed: " + e.Message); }
             }

@@ -531,13 +531,13 @@ namespace SulfurVR.Hands
             bool left = VRConfig.LeftHanded;
             // Both copies are shown unless a branch below turns off the side holding the item; in
             // a cinematic neither is.
-            bool bodyBarrel = !Cinema.Active;
-            bool mirrorBarrel = bodyBarrel;
+            bool showLeft = !Cinema.Active;
+            bool showRight = showLeft;
             // This is reset every frame, so HoldsGun reflects this frame only.
             gunPlaced = false;
             if (held != null)
             {
-                bool buckled = false;
+                bool placed = false;
                 UpdateSights(held);
                 if (amuletItem)
                 {
@@ -545,43 +545,42 @@ namespace SulfurVR.Hands
                 }
                 else if (freeHandItem)
                 {
-                    buckled = PlaceFreeHandItem(p.weaponsRoot, left);
-                    if (left) mirrorBarrel = false; else bodyBarrel = false;
+                    placed = PlaceFreeHandItem(p.weaponsRoot, left);
+                    if (left) showRight = false; else showLeft = false;
                 }
                 else
                 {
-                    Vector3 dontCare, compressed, grip;
                     if (blade != null)
                     {
                         ScaleRoot(p.weaponsRoot, false);
-                        buckled = HandTarget(left, TargetLength, out dontCare, out compressed, out grip);
+                        placed = HandTarget(left, TargetLength, out _, out _, out _);
                     }
                     else if (dualPistols)
                     {
-                        buckled = PlaceDual(p.weaponsRoot, held);
-                        bodyBarrel = false;
-                        mirrorBarrel = false;
-                        gunPlaced = buckled;
+                        placed = PlaceDual(p.weaponsRoot, held);
+                        showLeft = false;
+                        showRight = false;
+                        gunPlaced = placed;
                     }
                     else
                     {
-                        buckled = held is ThrowableWeapon ? PlaceInPalm(p.weaponsRoot, held, left) : PlaceItem(p.weaponsRoot, held, left);
-                        if (left) bodyBarrel = false; else mirrorBarrel = false;
+                        placed = held is ThrowableWeapon ? PlaceInPalm(p.weaponsRoot, held, left) : PlaceItem(p.weaponsRoot, held, left);
+                        if (left) showLeft = false; else showRight = false;
                         // A throwable never counts as a placed gun.
-                        gunPlaced = buckled && held is Weapon && held is not ThrowableWeapon;
+                        gunPlaced = placed && held is Weapon && held is not ThrowableWeapon;
                         if (gunPlaced) SupportPoint(out _, out _);
                     }
                 }
                 // The arms follow only when placement returned true, or for the amulet.
-                if (buckled || amuletItem)
+                if (placed || amuletItem)
                 {
                     UpdateBezierArms();
                 }
                 if (!dualPistols && ShowOther(held))
                 {
-                    if (left) mirrorBarrel = false; else bodyBarrel = false;
+                    if (left) showRight = false; else showLeft = false;
                 }
-                FindStrays(held, buckled);
+                FindStrays(held, placed);
                 HideReloadProps(held);
                 EnforceHidden();
                 foreach (Renderer r in Hidden)
@@ -619,16 +618,16 @@ namespace SulfurVR.Hands
                 // panel layer.
                 own.SetLayer(playing && itemLayer >= 0 ? itemLayer : UI.VRUI.PanelLayer);
                 own.Near(HeadRig.HeadWorldPosition);
-                if (bodyBarrel)
+                if (showLeft)
                 {
                     // A copy is shown only if its placement succeeded.
-                    bodyBarrel = PlaceOwn(true);
+                    showLeft = PlaceOwn(true);
                 }
-                if (mirrorBarrel)
+                if (showRight)
                 {
-                    mirrorBarrel = PlaceOwn(false);
+                    showRight = PlaceOwn(false);
                 }
-                own.Show(bodyBarrel, mirrorBarrel);
+                own.Show(showLeft, showRight);
                 // The blade rides our copies' hands: placed once they are.
                 if (blade != null && held != null)
                 {
