@@ -96,7 +96,7 @@ internal static class AmuletStow
     {
         // Patches are postfixes. A method that cannot be found is logged and skipped, and setup
         // goes on.
-        void gt(Type t, string name, string hook, Type[]? args = null)
+        void PatchAfter(Type t, string name, string hook, Type[]? args = null)
         {
             var m = args != null ? AccessTools.Method(t, name, args) : AccessTools.Method(t, name);
             if (m != null) h.Patch(m, postfix: new HarmonyMethod(typeof(AmuletStow), hook));
@@ -104,12 +104,12 @@ internal static class AmuletStow
         }
         // Its own leave, watched: PutDownAmulet starts its lowering, Unselect ends it;
         // StartChanneling is the game's own decision that binds the teleport.
-        gt(typeof(AmuletHelper), nameof(AmuletHelper.PutDownAmulet), nameof(GamePutDown));
-        gt(typeof(AmuletHelper), nameof(AmuletHelper.Unselect), nameof(GameUnselect));
-        gt(typeof(AmuletHelper), nameof(AmuletHelper.StartChanneling), nameof(GameChannels));
-        gt(typeof(AmuletHelper), nameof(AmuletHelper.DoneChanneling), nameof(GameTeleports));
-        gt(typeof(AmuletHelper), nameof(AmuletHelper.UseShrine), nameof(GameShrine));
-        gt(typeof(DialogController), nameof(DialogController.OnMultipleChoiceRequest), nameof(ChoicesShown));
+        PatchAfter(typeof(AmuletHelper), nameof(AmuletHelper.PutDownAmulet), nameof(GamePutDown));
+        PatchAfter(typeof(AmuletHelper), nameof(AmuletHelper.Unselect), nameof(GameUnselect));
+        PatchAfter(typeof(AmuletHelper), nameof(AmuletHelper.StartChanneling), nameof(GameChannels));
+        PatchAfter(typeof(AmuletHelper), nameof(AmuletHelper.DoneChanneling), nameof(GameTeleports));
+        PatchAfter(typeof(AmuletHelper), nameof(AmuletHelper.UseShrine), nameof(GameShrine));
+        PatchAfter(typeof(DialogController), nameof(DialogController.OnMultipleChoiceRequest), nameof(ChoicesShown));
         // The choice taken, read before the game acts on it.
         var finalize = AccessTools.Method(typeof(DialogController), "Finalize", new[] { typeof(MultipleChoiceRequestInfo), typeof(int) });
         // This is a prefix, so the choice is read before Finalize acts on it.

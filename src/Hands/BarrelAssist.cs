@@ -369,13 +369,13 @@ namespace SulfurVR.Hands
         private static string Describe(bool found, Hit h, Vector3 origin, Vector3 fwd, bool probe)
         {
             var aim = $"level {Level:0.0#} ({(Aimed() ? "aimed" : "hip")})";
-            var worst = probe ? "a shot would not be bent" : "shot not bent";
+            var notBent = probe ? "a shot would not be bent" : "shot not bent";
             if (Level <= 0f)
             {
-                return aim + ": off, " + worst + ".";
+                return aim + ": off, " + notBent + ".";
             }
 
-            return !found ? $"{aim}: no target within {Cone(Aimed()):0.0} deg of the barrel, {worst}." : $"{aim}: target {Name(h.Unit)} at {h.Edge:0.0} deg from the barrel ({h.Dist:0.0} m, cone there {h.Cone:0.0} deg, "
+            return !found ? $"{aim}: no target within {Cone(Aimed()):0.0} deg of the barrel, {notBent}." : $"{aim}: target {Name(h.Unit)} at {h.Edge:0.0} deg from the barrel ({h.Dist:0.0} m, cone there {h.Cone:0.0} deg, "
                 + $"its middle {Vector3.Angle(fwd, h.Point - origin):0.0} deg off), {(probe ? "a shot would be bent" : "shot bent")} {h.Bend:0.0} deg.";
         }
 
@@ -430,17 +430,17 @@ namespace SulfurVR.Hands
             var muzzle = held.BarrelPosition;
             var b = near.mainCollider.bounds;
             var to = b.center - muzzle;
-            var planar = to.magnitude;
-            if (planar < 0.3f)
+            var dist = to.magnitude;
+            if (dist < 0.3f)
             {
                 return;
             }
 
             // Angle from the bounds' centre to its widest horizontal side: a half-width of 0.5 m
             // at 10 m is about 2.9 deg.
-            var edgeDeg = Mathf.Atan2(Mathf.Max(b.extents.x, b.extents.z), planar) * Mathf.Rad2Deg;
+            var edgeDeg = Mathf.Atan2(Mathf.Max(b.extents.x, b.extents.z), dist) * Mathf.Rad2Deg;
             // A positive angle around world up turns to the right.
-            var axis = Quaternion.AngleAxis(edgeDeg + aimBeside.Value.x, Vector3.up) * (to / planar);
+            var axis = Quaternion.AngleAxis(edgeDeg + aimBeside.Value.x, Vector3.up) * (to / dist);
             // The axis is Cross(up, aim), which points right; a negative angle around it pitches
             // the aim up.
             axis = Quaternion.AngleAxis(-aimBeside.Value.y, Vector3.Cross(Vector3.up, axis).normalized) * axis;
@@ -480,19 +480,19 @@ namespace SulfurVR.Hands
                 {
                     // Freeze every hostile NPC within the given distance (25 m by default)
                     // by turning its AI agent off.
-                    var em = StaticInstance<GameManager>.Instance;
-                    var pullerNear = em != null ? em.PlayerUnit : null;
-                    if (pullerNear == null || em.aliveNpcs == null)
+                    var gm = StaticInstance<GameManager>.Instance;
+                    var player = gm != null ? gm.PlayerUnit : null;
+                    if (player == null || gm.aliveNpcs == null)
                     {
                         return "not in a level";
                     }
 
                     var nearby = a.Length > 1 ? Num(a[1]) : 25f;
                     var held = new List<string>();
-                    foreach (var n in em.aliveNpcs)
+                    foreach (var n in gm.aliveNpcs)
                     {
                         if (n == null || n.IsProtectedNpc || n.IsPlayerFaction ||
-                            Vector3.Distance(n.transform.position, pullerNear.transform.position) > nearby)
+                            Vector3.Distance(n.transform.position, player.transform.position) > nearby)
                         {
                             continue;
                         }
@@ -506,7 +506,7 @@ namespace SulfurVR.Hands
                         }
 
                         ai.enabled = false;
-                        held.Add($"{Name(n)} {Vector3.Distance(n.transform.position, pullerNear.transform.position):0.0} m");
+                        held.Add($"{Name(n)} {Vector3.Distance(n.transform.position, player.transform.position):0.0} m");
                     }
 
                     return held.Count == 0 ? "no enemy to hold" : "holding still: " + string.Join(", ", held);

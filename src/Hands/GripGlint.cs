@@ -40,7 +40,7 @@ namespace SulfurVR.Hands
         public static void Place()
         {
             // Hidden while two guns are held, whatever TwoHand reports.
-            bool want = TwoHand.GlintTarget(out Vector3 pos, out float a, out bool densely) && !HandRig.IsDual;
+            bool want = TwoHand.GlintTarget(out Vector3 pos, out float a, out bool ready) && !HandRig.IsDual;
             Vector3 toEye = HeadRig.HeadWorldPosition - pos;
             float dist = toEye.magnitude;
             // Within 5 cm of the eye there is no steady direction to face, and the divide below
@@ -57,11 +57,11 @@ namespace SulfurVR.Hands
                 // While the glint is unseen, the cover fade snaps to the cover state, so it never
                 // fades in from behind a hand. Otherwise a full fade takes 0.1 s.
                 faded = alpha < 0.01f ? (over >= 0 ? 1f : 0f) : Mathf.MoveTowards(faded, over >= 0 ? 1f : 0f, dt / 0.1f);
-                // Aims for 0.95 of a when densely, else 0.6, and a full rise takes 0.12 s. Losing
+                // Aims for 0.95 of a when ready, else 0.6, and a full rise takes 0.12 s. Losing
                 // the target drops it to 0 at once.
-                alpha = want ? Mathf.MoveTowards(alpha, a * (densely ? 0.95f : 0.6f), dt / 0.12f) : 0f;
+                alpha = want ? Mathf.MoveTowards(alpha, a * (ready ? 0.95f : 0.6f), dt / 0.12f) : 0f;
                 // At this rate, going from 1 to 1.35 takes 0.035 s.
-                grow = Mathf.MoveTowards(grow, densely ? 1.35f : 1f, dt / 0.1f);
+                grow = Mathf.MoveTowards(grow, ready ? 1.35f : 1f, dt / 0.1f);
             }
 
             // A glint under the hand still counts as aimed; the note reports the fade on its own.

@@ -476,7 +476,7 @@ namespace SulfurVR.Hands
             bool found = false;
             float best = float.MaxValue;
             Vector3 at = default, normal = default, hit = default;
-            Collider hitc = null;
+            Collider hitCollider = null;
             for (int d = 0; d < 36; d++)
             {
                 // There are 36 headings, 10° apart.
@@ -513,7 +513,7 @@ namespace SulfurVR.Hands
                 }
                 if (!flush) continue;
                 float dist = h.distance;
-                if (dist < best) { best = dist; found = true; at = at1; normal = n; hit = h.point; hitc = h.collider; }
+                if (dist < best) { best = dist; found = true; at = at1; normal = n; hit = h.point; hitCollider = h.collider; }
             }
             if (!found)
             {
@@ -523,13 +523,13 @@ namespace SulfurVR.Hands
             }
             // For the side placement, the facing is turned 90° left from facing the wall, which
             // leaves the wall on the right.
-            Vector3 out_ = side ? Quaternion.Euler(0f, -90f, 0f) * -normal : -normal;
-            float yaw = Quaternion.LookRotation(out_).eulerAngles.y;
+            Vector3 facing = side ? Quaternion.Euler(0f, -90f, 0f) * -normal : -normal;
+            float yaw = Quaternion.LookRotation(facing).eulerAngles.y;
 
             hasWall = true;
             wallAt = hit;
             wallNormal = normal;
-            wallName = Name(hitc);
+            wallName = Name(hitCollider);
 
             TestBench.BackToGame();
             HeadRig.TestYaw = 0f;
@@ -705,7 +705,7 @@ namespace SulfurVR.Hands
                 bool tell = Verbose;
                 // This is true for the first pellet of a weapon in a frame, and only that pellet
                 // is logged.
-                bool block = Time.frameCount != shotFrame || w != shotWeapon;
+                bool firstPellet = Time.frameCount != shotFrame || w != shotWeapon;
                 shotFrame = Time.frameCount;
                 shotWeapon = w;
                 Vector3 spawn = projState.position;
@@ -739,7 +739,7 @@ namespace SulfurVR.Hands
                     lastSegment = segment;
                     lastDistance = hit.distance;
                     lastCreature = creature;
-                    if (tell && block)
+                    if (tell && firstPellet)
                         LogBlocked(w, kind, projState, hit, segment, creature, safe,
                             Vector3.Angle(aim, (Vector3)projState.velocity), mask);
                 }
@@ -763,7 +763,7 @@ namespace SulfurVR.Hands
                     }
                     if (tell)
                     {
-                        if (block && TestMode.Active && shotLogs < 60)
+                        if (firstPellet && TestMode.Active && shotLogs < 60)
                         {
                             shotLogs++;
                             Vector3 body = BodyEye(w), head = Head(w);

@@ -123,25 +123,25 @@ namespace SulfurVR.Hands
                 if (line.Length < 2 || line[0] == '#') continue;
                 // A null separator splits on any whitespace, so tabs and repeated spaces both
                 // work.
-                var parts2 = line.Split((char[])null, System.StringSplitOptions.RemoveEmptyEntries);
+                var fields = line.Split((char[])null, System.StringSplitOptions.RemoveEmptyEntries);
                 // Other keywords such as usemtl or s fall through and are ignored.
-                switch (parts2[0])
+                switch (fields[0])
                 {
                     case "o": case "g":
                         Finish(model, ref cur, pos, uv, nrm, parts, mv, muv, mn, mt, index);
-                        cur = parts2.Length > 1 ? parts2[1] : model;
+                        cur = fields.Length > 1 ? fields[1] : model;
                         break;
-                    case "v": pos.Add(new Vector3(F(parts2[1]), F(parts2[2]), F(parts2[3]))); break;
-                    case "vt": uv.Add(new Vector2(F(parts2[1]), F(parts2[2]))); break;
-                    case "vn": nrm.Add(new Vector3(F(parts2[1]), F(parts2[2]), F(parts2[3]))); break;
+                    case "v": pos.Add(new Vector3(F(fields[1]), F(fields[2]), F(fields[3]))); break;
+                    case "vt": uv.Add(new Vector2(F(fields[1]), F(fields[2]))); break;
+                    case "vn": nrm.Add(new Vector3(F(fields[1]), F(fields[2]), F(fields[3]))); break;
                     case "f":
-                        int a = Corner(parts2[1], pos, uv, nrm, mv, muv, mn, index);
+                        int a = Corner(fields[1], pos, uv, nrm, mv, muv, mn, index);
                         // Fan triangulation: n corners give n − 2 triangles. For example, quad 1 2
                         // 3 4 gives (1,3,2) and (1,4,3).
-                        for (int i = 2; i + 1 < parts2.Length; i++)
+                        for (int i = 2; i + 1 < fields.Length; i++)
                         {
-                            int b = Corner(parts2[i], pos, uv, nrm, mv, muv, mn, index);
-                            int c = Corner(parts2[i + 1], pos, uv, nrm, mv, muv, mn, index);
+                            int b = Corner(fields[i], pos, uv, nrm, mv, muv, mn, index);
+                            int c = Corner(fields[i + 1], pos, uv, nrm, mv, muv, mn, index);
                             // Negated x flips each triangle, so the winding is swapped back here.
                             mt.Add(a); mt.Add(c); mt.Add(b);
                         }

@@ -370,11 +370,11 @@ namespace SulfurVR.Hands
             // tracking-to-world frame reaches the output unfiltered and only the hand's own motion
             // is smoothed.
             HeadRig.TrackingToWorld(Vector3.zero, Quaternion.identity, out _, out Quaternion toWorld);
-            var fwd = Quaternion.Inverse(toWorld) * raw;
+            var tracked = Quaternion.Inverse(toWorld) * raw;
             if (!filterOn)
             {
                 filterOn = true;
-                filterPrev = filterLast = fwd;
+                filterPrev = filterLast = tracked;
                 filterFrame = Time.frameCount;
                 return raw;
             }
@@ -386,14 +386,14 @@ namespace SulfurVR.Hands
             }
             // Speed is measured against the previous frame's output, not the raw pose, so a second
             // call in the same frame gets the same reference.
-            float speed = Quaternion.Angle(filterPrev, fwd) / filterDt; // deg/s
+            float speed = Quaternion.Angle(filterPrev, tracked) / filterDt; // deg/s
             float cutoff = Mathf.Min(MinCutoff + Beta * speed, 30f);
             // One-euro step with alpha = 1 - exp(-2π·cutoff·dt). At rest with dt 0.011 s the
             // cutoff is 1.2 Hz and alpha about 0.08, so the output moves 8% toward the raw pose
             // per frame. At 200 deg/s the cutoff is 11.2 Hz and alpha about 0.54. The 30 Hz cap is
             // reached at 576 deg/s.
             float alpha = 1f - Mathf.Exp(-6.2831855f * cutoff * filterDt);
-            filterLast = Quaternion.Slerp(filterPrev, fwd, alpha);
+            filterLast = Quaternion.Slerp(filterPrev, tracked, alpha);
             return toWorld * filterLast;
         }
 
