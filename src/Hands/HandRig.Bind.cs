@@ -539,7 +539,7 @@ internal sealed partial class HandRig : MonoBehaviour {
                 calmRun = calm ? calmRun + 1 : 0;
                 // Judged as settled only after 10 calm frames in a row; a frame that is not calm
                 // passes Vector3.zero and restarts the count.
-                Judge(held, calm ? wrist.position : Vector3.zero, throwable, calm && calmRun >= 10, frame);
+                Judge(held, calm ? wrist.position : Vector3.zero, throwable, calm && calmRun >= CalmFrames, frame);
             }
         }
         foreach (Renderer r in strays) {

@@ -105,7 +105,7 @@ internal sealed partial class HandRig : MonoBehaviour
     bool any = false;
     if (inPalm)
     {
-      float reach = PalmReach * a, chain = ChainReach * a, small = .25f * a;
+      float reach = PalmReach * a, chain = ChainReach * a, small = LinkSize * a;
       foreach (Watch w in watched)
       {
         if (w.Ok && w.B.SqrDistance(wrist) <= reach * reach)
@@ -150,7 +150,7 @@ internal sealed partial class HandRig : MonoBehaviour
       {
         // The palm must stay empty for 90 calm calls in a row, with no hand found yet during this
         // hold, before remembered strays are released. A found hand resets the count at 141.
-        if (++emptyRun >= 90 && !handFound && remembered.Count > 0)
+        if (++emptyRun >= ReleaseFrames && !handFound && remembered.Count > 0)
           Release(held);
         return;
       }
@@ -217,7 +217,7 @@ internal sealed partial class HandRig : MonoBehaviour
       if (away)
         w.Away++;
       w.Seen++;
-      if (w.Hits >= (inPalm ? 10 : 30))
+      if (w.Hits >= (inPalm ? StrayFrames : 30))
       {
         w.Done = true;
         EndForNow(w);
@@ -227,7 +227,7 @@ internal sealed partial class HandRig : MonoBehaviour
         Plugin.Log.LogInfo($"[hands] {held.name}: {r.name} hidden, {(inPalm ? "not in the hand" : "in front of the eyes")}: drawn {dist:0.00} m "
             + $"from the hand that holds the item, {eyeDist:0.00} m from the eyes ({r.GetType().Name} at {DevCommands.PathOf(r.transform)}).");
       }
-      else if (w.Seen >= 90 && w.Hits == 0 && w.Away * 10 <= w.Seen)
+      else if (w.Seen >= KeepFrames && w.Hits == 0 && w.Away * 10 <= w.Seen)
       {
         w.Done = true;
         EndForNow(w);

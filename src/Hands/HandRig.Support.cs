@@ -63,14 +63,14 @@ internal sealed partial class HandRig : MonoBehaviour
                 // busy frames are looked at but not counted
                 if (!busy)
                 {
-                    if (lookAhead > 0.03f && lookDist < FrontReach && lookOff < FrontOff)
+                    if (lookAhead > FrontAhead && lookDist < FrontReach && lookOff < FrontOff)
                     {
                         // Capped at 10, so the count cannot grow without end on a long hold.
-                        if (frontRun < 10) frontRun++;
+                        if (frontRun < FrontFrames) frontRun++;
                         // Before anything is learned, ten frames in a row are needed. Once a gun
                         // is known as two-handed, every qualifying frame refreshes the point at
                         // once. A vetoed gun never learns.
-                        if (!frontVeto && (frontRun >= 10 || frontGame))
+                        if (!frontVeto && (frontRun >= FrontFrames || frontGame))
                         {
                             // Kept in the gun's frame so the point follows the gun as it turns.
                             frontLocal = Quaternion.Inverse(frame) * at;
@@ -124,7 +124,7 @@ internal sealed partial class HandRig : MonoBehaviour
               + $"{lookDist * 100f:0} cm from it{(frontLook == 2 ? " (busy: reload, inspection or draw)" : "")}, {frontRun} frames in a row";
         // Near means within 0.3 m past the reach limit and 0.15 m past the offset limit, while
         // failing at least one of them.
-        bool near = frontLook > 0 && lookAhead > 0.03f
+        bool near = frontLook > 0 && lookAhead > FrontAhead
             && lookDist < FrontReach + 0.3f && lookOff < FrontOff + 0.15f
             && (lookDist >= FrontReach || lookOff >= FrontOff);
         string plan;
@@ -134,7 +134,7 @@ internal sealed partial class HandRig : MonoBehaviour
         {
             kind = 3;
             plan = $"one-handed: the game plans one hand for its type, never braced"
-                   + (frontRun >= 10 ? " (its glove is on the front all the same)" : "");
+                   + (frontRun >= FrontFrames ? " (its glove is on the front all the same)" : "");
         }
         else if (frontGame)
         {

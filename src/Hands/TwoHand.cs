@@ -699,7 +699,7 @@ namespace SulfurVR.Hands
                 Holdable holdable = gun.prefab != null ? gun.prefab.GetComponentInChildren<Holdable>(true) : null;
                 string sights = holdable == null ? "no holdable" : HandRig.SightText(holdable);
                 string kick = gun.kickPower == null ? "-" : string.Join(" ", gun.kickPower.Select(k => $"{k.Caliber}:{k.KickPower:0.##}"));
-                string vrKick = gun.kickPower == null ? "-" : string.Join(" ", gun.kickPower.Select(k => $"{k.KickPower * 0.7f:0.##}"));
+                string vrKick = gun.kickPower == null ? "-" : string.Join(" ", gun.kickPower.Select(k => $"{k.KickPower * GunRecoil.BaseScale:0.##}"));
                 sb.AppendLine($"[guns] {gun.id} \"{gun.displayName}\" {gun.weaponType} {gun.caliber}, {gun.rpm} rpm, mag {gun.iAmmoMax}, kick {kick} (in VR at strength 1: {vrKick}), "
                     + $"aims {(gun.adsEnabled ? "yes" : "no")}, sprint stop {gun.interuptSprintOnAds}; {sights}");
             }
