@@ -125,7 +125,7 @@ namespace SulfurVR.Hands
             // Kept through asset unloads, as the object is kept across scene loads.
             mat.hideFlags = HideFlags.DontUnloadUnusedAsset;
             var go = new GameObject("SulfurVR Grip Glint") { layer = VRUI.PanelLayer };
-            UnityEngine.Object.DontDestroyOnLoad(go);
+            Object.DontDestroyOnLoad(go);
             go.AddComponent<MeshFilter>().sharedMesh = Quad();
             var mr = go.AddComponent<MeshRenderer>();
             mr.sharedMaterial = mat;

@@ -9,7 +9,6 @@ using PerfectRandom.Sulfur.Core.Units;
 using PerfectRandom.Sulfur.Core.Weapons;
 using SulfurVR.Dev;
 using SulfurVR.VR;
-using Unity.Mathematics;
 using UnityEngine;
 
 namespace SulfurVR.Hands
@@ -453,7 +452,7 @@ namespace SulfurVR.Hands
         /// </summary>
         IEnumerator Place(bool side, bool far)
         {
-            PerfectRandom.Sulfur.Core.GameManager gm = StaticInstance<GameManager>.Instance;
+            GameManager gm = StaticInstance<GameManager>.Instance;
             Player p = gm != null ? gm.PlayerScript : null;
             if (p == null || gm.PlayerUnit == null)
             {
@@ -608,7 +607,7 @@ namespace SulfurVR.Hands
             }
         }
 
-        static System.Exception End(System.Exception __exception)
+        static Exception End(Exception __exception)
         {
             // This is a finalizer, so the firing weapon is cleared even when the dispatch throws;
             // a later projectile outside a dispatch is then never adjusted. The exception is
@@ -671,7 +670,7 @@ namespace SulfurVR.Hands
             catch (Exception e) { Plugin.Log.LogWarning($"[gunwall] {what}: check failed, it comes from the barrel as is: {e.Message}"); }
         }
 
-        static System.Exception BarrelBack(System.Exception __exception)
+        static Exception BarrelBack(Exception __exception)
         {
             // The depth never goes below zero. The barrel is put back only when the outermost call
             // ends.
@@ -721,16 +720,16 @@ namespace SulfurVR.Hands
                     Vector3 turn = to.normalized;
                     // The turn from the barrel's forward to the block point is applied to each
                     // pellet's own velocity, so a spread stays a spread around the new line.
-                    projState.velocity = (float3)(Quaternion.FromToRotation(w.BarrelTransform.forward, turn) * aim);
+                    projState.velocity = Quaternion.FromToRotation(w.BarrelTransform.forward, turn) * aim;
                     // Every stored position moves to the safe point, so the first test and the
                     // trail do not start back behind the wall.
                     for (int i = 0; i < projState.positions.Length; i++)
-                        projState.positions[i] = (float3)safe;
-                    projState.position = (float3)safe;
-                    projState.lastPosition = (float3)safe;
-                    projState.previousLastTrailPosition = (float3)safe;
-                    projState.barrelPosition = (float3)safe;
-                    projState.shotOrLastBounceFrom = (float3)safe;
+                        projState.positions[i] = safe;
+                    projState.position = safe;
+                    projState.lastPosition = safe;
+                    projState.previousLastTrailPosition = safe;
+                    projState.barrelPosition = safe;
+                    projState.shotOrLastBounceFrom = safe;
                     // Zero means the shot gets no step back from the safe point into the wall.
                     projState.barrelLengthOffset = 0f;
                     lastBlocked = true;
@@ -741,7 +740,7 @@ namespace SulfurVR.Hands
                     lastCreature = creature;
                     if (tell && firstPellet)
                         LogBlocked(w, kind, projState, hit, segment, creature, safe,
-                            Vector3.Angle(aim, (Vector3)projState.velocity), mask);
+                            Vector3.Angle(aim, projState.velocity), mask);
                 }
                 else
                 {

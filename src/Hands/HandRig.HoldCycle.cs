@@ -15,7 +15,7 @@ namespace SulfurVR.Hands
         public static WeaponSide DualSide { get; private set; } = WeaponSide.Right;
         private static int dualPendingFrame = -1;
         private static WeaponSide dualPendingSide = WeaponSide.Right;
-        public static readonly HashSet<UnityEngine.Renderer> Hidden = new HashSet<UnityEngine.Renderer>();
+        public static readonly HashSet<Renderer> Hidden = new HashSet<Renderer>();
         private Quaternion leftBarrelLocal = Quaternion.identity;
         private Quaternion rightBarrelLocal = Quaternion.identity;
         private readonly List<Transform> leftBones = new List<Transform>();
@@ -113,7 +113,7 @@ namespace SulfurVR.Hands
             {
                 // The gun in hand must carry the same definition id as the one just equipped.
                 // Otherwise a leftover gun would be judged in its place.
-                var now = cached as PerfectRandom.Sulfur.Core.Weapons.Weapon;
+                var now = cached as Weapon;
                 if (now == null || now.weaponDefinition == null || now.weaponDefinition.id.value != def.id.value)
                 {
                     Plugin.Log.LogInfo("[hold] cycle " + id + ": not in hand after " + dwell.ToString("0.0") + " s");
@@ -138,8 +138,8 @@ namespace SulfurVR.Hands
         /// </summary>
         private static System.Collections.IEnumerator Pause(float s)
         {
-            float until = UnityEngine.Time.unscaledTime + s;
-            while (UnityEngine.Time.unscaledTime < until) yield return null;
+            float until = Time.unscaledTime + s;
+            while (Time.unscaledTime < until) yield return null;
         }
 
         /// <summary>Puts away whatever is out. Returns an error or null.</summary>
@@ -217,13 +217,13 @@ namespace SulfurVR.Hands
         private readonly List<Watch> watched = new List<Watch>();
         private enum HoldVerdict { NotGun, Ok, Check, Unverified }
 
-        private readonly List<UnityEngine.Renderer> strays = new List<UnityEngine.Renderer>();
+        private readonly List<Renderer> strays = new List<Renderer>();
         private readonly List<Renderer> remembered = new List<Renderer>();
         private int judgedFrame = -1;
 
         private sealed class Watch
         {
-            public UnityEngine.Renderer R;
+            public Renderer R;
             public string Key;
             public int Since;
             public int Hits;
@@ -235,7 +235,7 @@ namespace SulfurVR.Hands
             public bool Seed, Done, ForNow, Home;
             public bool Logged;
             public bool OnWrist;
-            public UnityEngine.Transform[] Bones;
+            public Transform[] Bones;
             public Mesh Mesh;
             public Bounds B;
         }
@@ -263,63 +263,63 @@ namespace SulfurVR.Hands
         /// and Z along the grip is ignored. Example: l = (0.2, 0.2, 5) gives 0.283, which is past
         /// 0.25.
         /// </summary>
-        private static bool OutsideRim(UnityEngine.Vector3 centre, ref GripSpan a)
+        private static bool OutsideRim(Vector3 centre, ref GripSpan a)
         {
             if (!a.braced) return true;
             var l = a.inv * (centre - a.origin);
-            return new UnityEngine.Vector2(l.x, l.y).magnitude > 0.25f;
+            return new Vector2(l.x, l.y).magnitude > 0.25f;
         }
 
-        private static void AddCorners(UnityEngine.Matrix4x4 w, UnityEngine.Bounds lb, ref GripSpan a)
+        private static void AddCorners(Matrix4x4 w, Bounds lb, ref GripSpan a)
         {
             // Every corner of the bounds, in grip space, that lies within 1.2 m of the grip.
             for (int c = 0; c < 8; c++)
             {
                 // Bits 0, 1 and 2 of c pick the sign on x, y and z; for example c = 5 gives (+, −,
                 // +).
-                var corner = lb.center + UnityEngine.Vector3.Scale(lb.extents,
-                    new UnityEngine.Vector3((c & 1) == 0 ? -1f : 1f, (c & 2) == 0 ? -1f : 1f, (c & 4) == 0 ? -1f : 1f));
+                var corner = lb.center + Vector3.Scale(lb.extents,
+                    new Vector3((c & 1) == 0 ? -1f : 1f, (c & 2) == 0 ? -1f : 1f, (c & 4) == 0 ? -1f : 1f));
                 var l = a.inv * (w.MultiplyPoint3x4(corner) - a.origin);
                 // 1.44 is 1.2 squared. If every corner is farther than that, acc is never set and
                 // any stays false.
                 if (l.sqrMagnitude > 1.44f) continue;
                 // The first kept corner seeds a zero-size box, so the result spans only kept
                 // corners and not the origin.
-                if (!a.any) { a.acc = new UnityEngine.Bounds(l, UnityEngine.Vector3.zero); a.any = true; }
+                if (!a.any) { a.acc = new Bounds(l, Vector3.zero); a.any = true; }
                 else a.acc.Encapsulate(l);
             }
         }
 
         internal static bool IsTrigger(string n) => string.Equals(n, "Trigger", System.StringComparison.OrdinalIgnoreCase);
-        private static void Stretch(UnityEngine.Vector3 p, ref AxisSpan a)
+        private static void Stretch(Vector3 p, ref AxisSpan a)
         {
             // lo and hi hold the smallest and largest projections onto fwd, measured from the from
             // point.
-            var al = UnityEngine.Vector3.Dot(p - a.from, a.fwd);
+            var al = Vector3.Dot(p - a.from, a.fwd);
             if (!a.any) { a.lo = a.hi = al; a.any = true; }
-            else { a.lo = UnityEngine.Mathf.Min(a.lo, al); a.hi = UnityEngine.Mathf.Max(a.hi, al); }
+            else { a.lo = Mathf.Min(a.lo, al); a.hi = Mathf.Max(a.hi, al); }
         }
 
-        private static void StretchBox(UnityEngine.Transform t, UnityEngine.Bounds bb, ref AxisSpan a)
+        private static void StretchBox(Transform t, Bounds bb, ref AxisSpan a)
         {
             // Every corner of the box, not one face.
             for (int c = 0; c < 8; c++)
-                Stretch(t.TransformPoint(bb.center + UnityEngine.Vector3.Scale(bb.extents,
-                    new UnityEngine.Vector3((c & 1) == 0 ? -1 : 1, (c & 2) == 0 ? -1 : 1, (c & 4) == 0 ? -1 : 1))), ref a);
+                Stretch(t.TransformPoint(bb.center + Vector3.Scale(bb.extents,
+                    new Vector3((c & 1) == 0 ? -1 : 1, (c & 2) == 0 ? -1 : 1, (c & 4) == 0 ? -1 : 1))), ref a);
         }
         /// <summary>
         /// Gives "none" for an empty list instead of an empty string in the log.
         /// </summary>
-        internal static string JoinOrNone(System.Collections.Generic.List<string> l) => l.Count <= 0 ? "none" : string.Join(", ", l);
+        internal static string JoinOrNone(List<string> l) => l.Count <= 0 ? "none" : string.Join(", ", l);
 
 
-        private sealed class BoxPart { public UnityEngine.Renderer R; public Mesh Mesh; public UnityEngine.SkinnedMeshRenderer S; public UnityEngine.Transform[] Bones; public BoneBoxes Set; }
+        private sealed class BoxPart { public Renderer R; public Mesh Mesh; public SkinnedMeshRenderer S; public Transform[] Bones; public BoneBoxes Set; }
         private static readonly List<BoxPart> boxPartList = new List<BoxPart>();
-        private static readonly HashSet<UnityEngine.SkinnedMeshRenderer> boxOffscreen = new HashSet<UnityEngine.SkinnedMeshRenderer>();
+        private static readonly HashSet<SkinnedMeshRenderer> boxOffscreen = new HashSet<SkinnedMeshRenderer>();
         private static readonly Dictionary<Mesh, BoneBoxes> BoneBoxCache = new Dictionary<Mesh, BoneBoxes>();
-        private sealed class BoneBoxes { public UnityEngine.Bounds[] Boxes; public bool[] Has; public int Count; }
+        private sealed class BoneBoxes { public Bounds[] Boxes; public bool[] Has; public int Count; }
 
-        private sealed class SkinBoxes { public UnityEngine.Bounds[] Boxes; public int[] Count; }
+        private sealed class SkinBoxes { public Bounds[] Boxes; public int[] Count; }
         private static readonly float[] SupportCurls = new[] { 0.45f, 0.55f, 0.65f, 0.7f, 0.75f };
         private static readonly float[] fist = new float[5];
         private static readonly float[] curlBuf = new float[5];

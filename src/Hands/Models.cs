@@ -15,7 +15,7 @@ namespace SulfurVR.Hands
         /// A model that is missing or fails to parse is cached as null, so its file is read at most
         /// once.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, UnityEngine.Mesh>> cache = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, UnityEngine.Mesh>>();
+        private static readonly Dictionary<string, Dictionary<string, Mesh>> cache = new Dictionary<string, Dictionary<string, Mesh>>();
         /// <summary>
         /// Falls back to "." when the assembly path has no directory part.
         /// </summary>
@@ -47,7 +47,7 @@ namespace SulfurVR.Hands
         }
 
 
-        private static UnityEngine.Texture2D palette;
+        private static Texture2D palette;
         private static bool paletteTried;
         /// <summary>Greybox palette, a PNG in models/, point-filtered and clamped; null when missing or unreadable.</summary>
         public static Texture2D Palette()
@@ -153,7 +153,7 @@ namespace SulfurVR.Hands
             return parts;
         }
 
-        private static readonly System.Globalization.CultureInfo Inv = CultureInfo.InvariantCulture;
+        private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
         private static float F(string s) => float.Parse(s, Inv);
 

@@ -157,14 +157,14 @@ namespace SulfurVR.Hands {
     // this throw starts the projectile.
     static bool throwing;
     static bool overrideProjectile;
-    static UnityEngine.Vector3 projectileVelocity;
+    static Vector3 projectileVelocity;
     // Where the projectile leaves from.
-    static UnityEngine.Vector3 projectileFrom;
+    static Vector3 projectileFrom;
     static bool projectileStarted;
-    static PerfectRandom.Sulfur.Core.ProjectileSystem.ID projectileId;
-    static UnityEngine.Transform projectileVisual;
+    static ProjectileSystem.ID projectileId;
+    static Transform projectileVisual;
 
-    static void StartVelocity(ref PerfectRandom.Sulfur.Core.ProjectileRay projState) {
+    static void StartVelocity(ref ProjectileRay projState) {
       if (!throwing || !overrideProjectile) return;
       projState.velocity = projectileVelocity;
       projectileFrom = projState.barrelPosition;
@@ -173,8 +173,8 @@ namespace SulfurVR.Hands {
       projState.barrelLengthOffset = 0f;
     }
 
-    static void StartCaught(PerfectRandom.Sulfur.Core.ProjectileSystem __instance,
-        PerfectRandom.Sulfur.Core.ProjectileSystem.ID __result) {
+    static void StartCaught(ProjectileSystem __instance,
+        ProjectileSystem.ID __result) {
       if (!throwing || !overrideProjectile) return;
       projectileStarted = true;
       projectileId = __result;

@@ -189,7 +189,7 @@ namespace SulfurVR.Hands
                     pending = true;
                     SteamVRInput.Haptic(!lh, 0.025f, 0.3f, 60f);
                 }
-                if (Dev.TestMode.Active) Plugin.Log.LogInfo($"[twohand] free grip pressed {Cm(dist)} from the gun's front, {Cm(outside)} outside its meshes: {(NearGun ? "the gun's, never the amulet (taken if the hand reaches the front with the grip held)." : "the amulet's.")}");
+                if (TestMode.Active) Plugin.Log.LogInfo($"[twohand] free grip pressed {Cm(dist)} from the gun's front, {Cm(outside)} outside its meshes: {(NearGun ? "the gun's, never the amulet (taken if the hand reaches the front with the grip held)." : "the amulet's.")}");
             }
             // Hysteresis: the grip counts as near the gun within NearRadius (22 cm) of the front
             // or ZoneMargin (12 cm) of the meshes, but a pending take is only dropped beyond 22 cm
@@ -286,7 +286,7 @@ namespace SulfurVR.Hands
             // lastUi is Tick's; if Tick missed the last frame it may be stale, so no glint is
             // shown.
             if (Holding || lastUi || Time.frameCount - tickFrame > 1 || SteamVRInput.DashboardOpen) return false;
-            if (!VRConfig.TwoHandedHold.Value || !HandRig.HoldsGun || HandRig.IsDual || GunHidden() || VR.Cinema.Active || VRUI.MenuOpen) return false;
+            if (!VRConfig.TwoHandedHold.Value || !HandRig.HoldsGun || HandRig.IsDual || GunHidden() || Cinema.Active || VRUI.MenuOpen) return false;
             bool lh = VRConfig.LeftHanded;
             if (!FreeFresh(lh) || !HandRig.SupportPoint(out point, out bool front) || !HandRig.Palm(!lh, out var palm)) return false;
             float dist = Vector3.Distance(palm, point);
