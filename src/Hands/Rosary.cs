@@ -992,7 +992,7 @@ namespace SulfurVR.Hands
             var frameMesh = FlatMesh.Frame(FlatMesh.RoundedRect(0.30f, 0.30f, 0.080f, 3), FlatMesh.RoundedRect(0.235f, 0.235f, 0.050f, 3), 0.06f);
             var plateMesh = FlatMesh.Plate(FlatMesh.RoundedRect(0.24f, 0.24f, 0.050f, 3), 0.02f);
             var tagMesh = FlatMesh.Frame(FlatMesh.RoundedRect(0.100f, 0.085f, 0.030f, 2), FlatMesh.RoundedRect(0.07f, 0.055f, 0.020f, 2), 0.04f);
-            var tagFared = FlatMesh.Plate(FlatMesh.RoundedRect(0.075f, 0.06f, 0.020f, 2), 0.015f);
+            var tagFace = FlatMesh.Plate(FlatMesh.RoundedRect(0.075f, 0.06f, 0.020f, 2), 0.015f);
 
             for (int i = 0; i < 5; i++)
             {
@@ -1026,7 +1026,7 @@ namespace SulfurVR.Hands
                     m.Metal.Add(Part("Frame", frameMesh, gold, layer, stem, Vector3.zero).GetComponent<Renderer>());
                     m.Face = Part("Face", plateMesh, teal, layer, stem, new Vector3(0, 0, 0.012f)).GetComponent<Renderer>();
                     m.Metal.Add(Part("Tag", tagMesh, gold, layer, stem, new Vector3(0, 0.37f, 0f)).GetComponent<Renderer>());
-                    Part("TagFace", tagFared, teal, layer, stem, new Vector3(0, 0.37f, 0.006f));
+                    Part("TagFace", tagFace, teal, layer, stem, new Vector3(0, 0.37f, 0.006f));
                 }
 
                 var canvasGo = new GameObject("Canvas", typeof(RectTransform)) { layer = uiLayer };

@@ -761,8 +761,8 @@ namespace SulfurVR.Hands {
         if (MomentAt(e, out var m)) { m.Age = age; moments[nm++] = m; }
       }
       if (nm == 0) return false;
-      var release_m = moments[0];                    // age 0: what is happening right now
-      float rel = release_m.V.magnitude;
+      var releaseMoment = moments[0];                    // age 0: what is happening right now
+      float rel = releaseMoment.V.magnitude;
       int iFwd = -1, iHeld = -1;
       for (int e = 0; e < nm; e++) {
         if (!Forward(moments[e].V)) continue;
@@ -776,11 +776,11 @@ namespace SulfurVR.Hands {
       Moment chosen;
       string rule;
       if (rel >= MinThrowSpeed) {
-        chosen = release_m; rule = "rule 1: along the motion at the release";
+        chosen = releaseMoment; rule = "rule 1: along the motion at the release";
         // Follow-through needs a forward moment faster than rel / 0.7. At 3 m/s backward, a
         // forward moment above about 4.3 m/s counts.
-        if (!Forward(release_m.V) && SpeedOf(iFwd) > rel / ProjectileFullShare) {
-          chosen = moments[iFwd]; rule = $"rule 1, follow-through: the motion at the release went {(Backward(release_m.V) ? "backward" : "down or across")} "
+        if (!Forward(releaseMoment.V) && SpeedOf(iFwd) > rel / ProjectileFullShare) {
+          chosen = moments[iFwd]; rule = $"rule 1, follow-through: the motion at the release went {(Backward(releaseMoment.V) ? "backward" : "down or across")} "
             + $"({rel:0.0} m/s), the throw ahead {chosen.Age * 1000:0} ms before counts";
         }
       } else if (SpeedOf(iHeld) >= MinThrowSpeed) {
@@ -789,7 +789,7 @@ namespace SulfurVR.Hands {
         chosen = moments[iFwd]; rule = $"rule 2: stopped at the release ({rel:0.0} m/s), the throw {chosen.Age * 1000:0} ms before counts";
       } else {
         // Pinned: the speed is held just under MinThrowSpeed below, so Release keeps the item.
-        chosen = release_m; pin = true;
+        chosen = releaseMoment; pin = true;
         rule = $"rule 2: still at the release ({rel:0.0} m/s) with no forward throw before it";
       }
       var m2 = chosen; int turned = 0;
