@@ -141,21 +141,21 @@ namespace SulfurVR.UI
 				wallShown = wall;             // the new side persisted: commit
 				wallSince = -1f;
 			}
-			bool laserFollow = aim == AimHelper.Laser;
+			bool laserWanted = aim == AimHelper.Laser;
 			// A wall contact behind the eyes hides the dot.
-			bool wallDot = !wallShown || !wallBehindEyes;
+			bool dotShown = !wallShown || !wallBehindEyes;
 			if (wallShown)
 			{
-				laserFollow = false;
+				laserWanted = false;
 				end = wallPoint;
 				// The direction is taken from the head, so the offset below pulls the dot toward
 				// the viewer.
 				aimDir = (wallPoint - head).normalized;
 			}
-			if (dot.gameObject.activeSelf != wallDot) dot.gameObject.SetActive(wallDot);
-			laser.enabled = wallDot && laserFollow;
+			if (dot.gameObject.activeSelf != dotShown) dot.gameObject.SetActive(dotShown);
+			laser.enabled = dotShown && laserWanted;
 			// The laser is off whenever the dot is hidden.
-			if (!wallDot) return;
+			if (!dotShown) return;
 
 			// Fixed angular size: the scale grows linearly with the distance from the head.
 			var distance = Vector3.Distance(head, end);

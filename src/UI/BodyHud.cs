@@ -211,8 +211,8 @@ namespace SulfurVR.UI
                 return;
             }
             EquipmentManager gear = StaticInstance<GameManager>.Instance.EquipmentManager;
-            bool firing = gear != null && (gear.meleePressed || gear.isInMeleeCharge || gear.weaponCurrentSlot == InventorySlot.MeleeWeapon);
-            if (card.Refresh(hud, alpha, firing))
+            bool melee = gear != null && (gear.meleePressed || gear.isInMeleeCharge || gear.weaponCurrentSlot == InventorySlot.MeleeWeapon);
+            if (card.Refresh(hud, alpha, melee))
             {
                 if (pendingFit != null)
                 {
@@ -222,7 +222,7 @@ namespace SulfurVR.UI
                 }
                 card.Place();
             }
-            if (!firing)
+            if (!melee)
             {
                 LogOnce();
             }

@@ -290,13 +290,13 @@ namespace SulfurVR.UI
         {
             if (card != null)
                 return true;
-            var root = VRUI.PanelLayer;
+            var layer = VRUI.PanelLayer;
             // A negative layer means the panel layer is not known yet; nothing is built, and the
             // next Show tries again.
-            if (root < 0)
+            if (layer < 0)
                 return false;
 
-            var go = new GameObject("SulfurVR Held Card") { layer = root };
+            var go = new GameObject("SulfurVR Held Card") { layer = layer };
             DontDestroyOnLoad(go);
             card = go.transform;
 

@@ -171,7 +171,7 @@ internal sealed class RankTag
                 if (i.type == Image.Type.Filled) { fill = i; break; }
 
         // The copy is shown even when the game had the original bar turned off.
-        bool reads = !origin.gameObject.activeInHierarchy;
+        bool wasOff = !origin.gameObject.activeInHierarchy;
         // A nearly transparent backing is made opaque, so the bar's track still shows.
         if (back != null) { back.enabled = true; if (back.color.a < 0.05f) back.color = Opaque(back.color, 1f); }
         if (fill != null)
@@ -182,7 +182,7 @@ internal sealed class RankTag
             for (var t = fill.transform; t != null && t != go.transform; t = t.parent) t.gameObject.SetActive(true);
         }
         Plugin.Log.LogInfo($"The game's rank bar copied ({rect.x:0}x{rect.y:0}, fill " +
-            $"{(fill != null ? fill.name : "none")}{(reads ? ", from a slot the game had it off on" : "")}) onto {parent.name}.");
+            $"{(fill != null ? fill.name : "none")}{(wasOff ? ", from a slot the game had it off on" : "")}) onto {parent.name}.");
         return rt;
     }
 

@@ -230,13 +230,13 @@ namespace SulfurVR.UI
                 // Whatever layer the canvas ends up on joins the mask, so the UI camera draws it.
                 UiCamera.cullingMask |= 1 << c.gameObject.layer;
                 // Letterbox bars are collected and kept hidden; the game's black fade goes to the overlays.
-                var widgets = 0;
+                var bars = 0;
                 foreach (var img in c.GetComponentsInChildren<Image>(true))
-                    if (img.name.StartsWith("BlackBar")) { letterbox.Add(img); widgets++; }
+                    if (img.name.StartsWith("BlackBar")) { letterbox.Add(img); bars++; }
                     else if (img.name == "TransparentBlackFade")
                         ViewOverlays.Instance?.AddGameFade(img);
                 Plugin.Log.LogInfo($"VR UI: canvas {c.name} (layer {c.gameObject.layer}, order {c.sortingOrder}) now drawn into the panel"
-                    + (widgets > 0 ? $", {widgets} letterbox bar(s) hidden." : "."));
+                    + (bars > 0 ? $", {bars} letterbox bar(s) hidden." : "."));
             }
             // Destroyed canvases compare equal to null and are dropped, so the set does not grow
             // across levels.
@@ -604,7 +604,7 @@ namespace SulfurVR.UI
         /// </summary>
         public static void Patch(Harmony h)
         {
-            var post = new HarmonyMethod(typeof(VRUI), nameof(NoGamePass));
+            var prefix = new HarmonyMethod(typeof(VRUI), nameof(NoGamePass));
             // Matches AddRenderPasses(ScriptableRenderer, ref RenderingData).
             var parameters = new[] { typeof(ScriptableRenderer), typeof(RenderingData).MakeByRefType() };
             foreach (var name in GameFeatures)
@@ -626,7 +626,7 @@ namespace SulfurVR.UI
                     // The method is passed as a prefix. When it returns false, the original
                     // AddRenderPasses is skipped, so that feature queues no pass for that camera
                     // in that frame.
-                    h.Patch(m, post);
+                    h.Patch(m, prefix);
                     patchedFeatures.Add(last);
                     // Recorded so NoGamePass can recognise this feature for the instancing update.
                     if (last == "SulfurCustomRendering") customRendering = type;

@@ -1025,16 +1025,16 @@ internal sealed class WeaponCard {
 
     if (!go.activeSelf || !MakeFrame(out var fr)) return sb.ToString();
     // Inverse head rotation, which turns world offsets into the head frame used in the report.
-    var handRot = Quaternion.Inverse(HeadRig.HeadWorldRotation);
+    var toHead = Quaternion.Inverse(HeadRig.HeadWorldRotation);
     var at = (Vector3)root.position;
     float angX = size.x * DegPerUnit;
     float angY = size.y * DegPerUnit;
     // Centimetres per canvas unit at the card's distance. Example: at 0.5 m, a 600-unit card is
     // about 5.2 cm wide.
-    float centreSm = 2f * fr.Dist * Mathf.Tan(DegPerUnit * 0.5f * Mathf.Deg2Rad) * 100f;
-    sb.Append($"; hand {handRot * (fr.Mid - fr.Eye):F2}, card centre {handRot * (at - fr.Eye):F2} "
+    float cmPerUnit = 2f * fr.Dist * Mathf.Tan(DegPerUnit * 0.5f * Mathf.Deg2Rad) * 100f;
+    sb.Append($"; hand {toHead * (fr.Mid - fr.Eye):F2}, card centre {toHead * (at - fr.Eye):F2} "
       + $"(head frame: x right, y up, z ahead), {fr.Dist:0.00} m from the eye, "
-      + $"{angX:0.0} x {angY:0.0} deg ({size.x * centreSm:0.0} x {size.y * centreSm:0.0} cm), "
+      + $"{angX:0.0} x {angY:0.0} deg ({size.x * cmPerUnit:0.0} x {size.y * cmPerUnit:0.0} cm), "
       + $"{Vector3.Angle(at - fr.Eye, fr.V):0} deg from the hand's middle "
       + $"({(phiIndex >= 0 ? $"inner side, {Phis[phiIndex]:0} deg {(Phis[phiIndex] > 0f ? "below" : Phis[phiIndex] < 0f ? "above" : "level")}, gap {Gaps[gapIndex]:0} deg" : "?")}), "
       + $"{Vector3.Angle(at - fr.Eye, fr.HeadFwd):0} deg from the gaze{(TestLook ? " (looked at: ammohud look)" : "")}"
@@ -1093,7 +1093,7 @@ internal sealed class WeaponCard {
     var list = new List<string>();
     foreach (var pt in parts) {
       if (!pt.Seen) continue;
-      var rel = handRot * (pt.World.center - fr.Mid) * 100f;
+      var rel = toHead * (pt.World.center - fr.Mid) * 100f;
       var sz = pt.World.size * 100f;
       list.Add($"{pt.Name} ({(pt.Mesh != null ? "mesh" : pt.Set != null ? "bones" : "live")}) at {rel.x:0},{rel.y:0},{rel.z:0} cm "
         + $"from the hand, {sz.x:0}x{sz.y:0}x{sz.z:0} cm");
