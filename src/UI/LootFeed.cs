@@ -295,7 +295,7 @@ namespace SulfurVR.UI
             placed = true;
 
             // Yaw and pitch in the anchor's frame, then RightDeg/UpDeg offsets on the ray.
-            Quaternion h = SulfurVR.VR.HeadRig.AnchorYaw * Quaternion.Euler(pitch, yaw, 0f);
+            Quaternion h = HeadRig.AnchorYaw * Quaternion.Euler(pitch, yaw, 0f);
             // The negative x angle raises the ray by UpDeg.
             Vector3 center = p + h * (Quaternion.Euler(-UpDeg, RightDeg, 0f) * Vector3.forward) * Dist;
             Vector3 dir = center - p;
@@ -376,8 +376,8 @@ namespace SulfurVR.UI
                 if (n == null || !n.gameObject.activeSelf) continue;
                 sb.Append($" \"{(n.name != null ? n.name.text : "?")} {(n.amount != null ? n.amount.text : "")}\" (alpha {(fades[i] != null ? fades[i].alpha : 1f):0.00})");
             }
-            Vector3 p = SulfurVR.VR.HeadRig.HeadWorldPosition;
-            Vector3 local = Quaternion.Inverse(SulfurVR.VR.HeadRig.HeadWorldRotation) * (root.position - p);
+            Vector3 p = HeadRig.HeadWorldPosition;
+            Vector3 local = Quaternion.Inverse(HeadRig.HeadWorldRotation) * (root.position - p);
             float dist = local.magnitude;
             float yw = Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg;
             float pt = Mathf.Atan2(local.y, new Vector2(local.x, local.z).magnitude) * Mathf.Rad2Deg;

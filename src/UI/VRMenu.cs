@@ -138,7 +138,7 @@ namespace SulfurVR.UI
         /// An override, when set, wins over the icon set ButtonIcons reports.
         /// </summary>
         private static bool ControlsPlayStation =>
-            ControlsIconsOverride ?? Input.ButtonIcons.PlayStation;
+            ControlsIconsOverride ?? ButtonIcons.PlayStation;
 
         private void Awake()
         {
@@ -171,7 +171,7 @@ namespace SulfurVR.UI
                 // The setting is looked up as a public static field of VRConfig by its exact name.
                 // The value is given as a string in the setting's serialized form.
                 ConfigEntryBase entry = typeof(VRConfig).GetField(args[0])?.GetValue(null) as ConfigEntryBase;
-                if ((object)entry == null) throw new Exception("no setting " + args[0]);
+                if (entry == null) throw new Exception("no setting " + args[0]);
                 entry.SetSerializedValue(args[1]);
                 Refresh();
                 return string.Format("{0} = {1}", args[0], entry.BoxedValue);

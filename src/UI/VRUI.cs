@@ -480,7 +480,7 @@ namespace SulfurVR.UI
             var write = level != loggedLevel;
             if (write) { loggedLevel = level; loggedView.Clear(); loggedLines = 0; }
             var box = ViewBox(0f);
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             var seen = 0;
             foreach (var r in keptOut)
             {
@@ -496,7 +496,7 @@ namespace SulfurVR.UI
                     + $"scan of {lastScanTotal} renderers {lastScanMs:0.00} ms (highest in this level {maxScanMs:0.00} ms), rescans every {RescanGap:0} s." + sb);
         }
 
-        private void Note(System.Text.StringBuilder sb, Renderer r)
+        private void Note(StringBuilder sb, Renderer r)
         {
             if (!loggedView.Add(r)) return;
             // Past 40 lines, one marker is added and the rest of the level stays unlisted.

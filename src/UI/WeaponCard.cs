@@ -378,7 +378,7 @@ internal sealed class WeaponCard {
     fr.HeadUp = headUp;
 
     if (TestLook && placedOnce) {
-      var look = ((Vector3)root.position - eye);
+      var look = root.position - eye;
       if (look.sqrMagnitude > 1e-4f) fr.HeadFwd = look.normalized;
     }
     // The card sits 3 cm nearer than the hand, kept between 0.28 and 0.70 m from the eye.
@@ -623,7 +623,7 @@ internal sealed class WeaponCard {
     if (climb <= NearClip || (!atOrigin && wrist == null)) return false;
     var axis = Vector3.Cross(up, fwd);
     if (axis.sqrMagnitude < 1e-6f) return false;
-    var pivot = atOrigin ? ((Component)held).transform.position : wrist.position;
+    var pivot = atOrigin ? held.transform.position : wrist.position;
     mat = Matrix4x4.Translate(pivot) * Matrix4x4.Rotate(Quaternion.AngleAxis(climb, axis.normalized))
       * Matrix4x4.Translate(-pivot);
     return true;
@@ -1017,7 +1017,7 @@ internal sealed class WeaponCard {
     var sb = new StringBuilder();
     var held = HandRig.Held;
     sb.Append($"card {(go.activeSelf && HiddenWhy == "" ? "shown" : "hidden (" + HiddenWhy + ")")}, "
-      + $"alpha {group.alpha:0.00}; held {(held != null ? ((Object)held).name : "nothing")}, {(VRConfig.LeftHanded ? "left" : "right")} weapon hand"
+      + $"alpha {group.alpha:0.00}; held {(held != null ? held.name : "nothing")}, {(VRConfig.LeftHanded ? "left" : "right")} weapon hand"
       + (frozen ? ", quick melee: content and spot kept" : ""));
 
     if (!frozen && SinceShot < KickHold)
@@ -1026,7 +1026,7 @@ internal sealed class WeaponCard {
     if (!go.activeSelf || !MakeFrame(out var fr)) return sb.ToString();
     // Inverse head rotation, which turns world offsets into the head frame used in the report.
     var toHead = Quaternion.Inverse(HeadRig.HeadWorldRotation);
-    var at = (Vector3)root.position;
+    var at = root.position;
     float angX = size.x * DegPerUnit;
     float angY = size.y * DegPerUnit;
     // Centimetres per canvas unit at the card's distance. Example: at 0.5 m, a 600-unit card is
@@ -1087,7 +1087,7 @@ internal sealed class WeaponCard {
       + (TestHold ? "; spot held (huddepth hold)" : ""));
 
     sb.Append($"; item meshes: {plainParts} plain, {boneParts} skinned by bone ({boneBoxes} bone boxes), {liveParts} skinned by live bounds"
-      + (partsBlade != null ? $", blade {((Object)partsBlade).name} in the hand" : ""));
+      + (partsBlade != null ? $", blade {partsBlade.name} in the hand" : ""));
     if (unliftDeg > 0f)
       sb.Append($"; the gun seen without its recoil lift ({unliftDeg:0.0} deg, about {(unliftAtOrigin ? "its origin: the holding glove not whole" : "the holding wrist")}), its parts as unlifted");
     var list = new List<string>();
