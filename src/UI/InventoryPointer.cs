@@ -321,7 +321,7 @@ namespace SulfurVR.UI
             var t = __instance.transform;
             // How far the pivot plus 160 scaled pixels reaches past 1920. At x 1800 and scale 1
             // that is 40, and the description moves 40 left.
-            var over = t.position.x + ExitMargin * __instance.currentScale - 1920f;
+            var over = t.position.x + ExitMargin * __instance.currentScale - VRUI.Width;
             if (over > 0f) t.position -= new Vector3(over, 0f, 0f);
         }
 
@@ -891,7 +891,7 @@ namespace SulfurVR.UI
 
             lastGrid = null;
             // Over no grid, the ghost follows the item's centre, kept on the 1920x1080 panel.
-            to = new Vector2(Mathf.Clamp(free.x, 0f, 1920f), Mathf.Clamp(free.y, 0f, 1080f));
+            to = new Vector2(Mathf.Clamp(free.x, 0f, VRUI.Width), Mathf.Clamp(free.y, 0f, VRUI.Height));
             return default;
         }
 
@@ -1090,7 +1090,7 @@ namespace SulfurVR.UI
         }
 
         private static bool OnPanel(Vector2 px) =>
-            px.x >= 0f && px.y >= 0f && px.x <= 1920f && px.y <= 1080f;
+            px.x >= 0f && px.y >= 0f && px.x <= VRUI.Width && px.y <= VRUI.Height;
 
         private void ThrowAway()
         {
@@ -1757,7 +1757,7 @@ namespace SulfurVR.UI
         private static string Side(int i) => i == 1 ? "left" : "right";
 
         private static bool Inside(Vector2 px, float margin) =>
-            px.x >= -margin && px.y >= -margin && px.x <= 1920f + margin && px.y <= 1080f + margin;
+            px.x >= -margin && px.y >= -margin && px.x <= VRUI.Width + margin && px.y <= VRUI.Height + margin;
 
         private void SenseHands()
         {
