@@ -321,7 +321,7 @@ namespace SulfurVR.UI
             var t = __instance.transform;
             // How far the pivot plus 160 scaled pixels reaches past 1920. At x 1800 and scale 1
             // that is 40, and the description moves 40 left.
-            var over = t.position.x + ExitMargin * __instance.currentScale - VRUI.Width;
+            var over = t.position.x + 160f * __instance.currentScale - VRUI.Width;
             if (over > 0f) t.position -= new Vector3(over, 0f, 0f);
         }
 

@@ -316,7 +316,7 @@ internal sealed class WeaponCard {
     root.sizeDelta = size;
     border.sizeDelta = size;
     // The back is 20 units smaller than the border, so 10 units of gold show on every side.
-    back.sizeDelta = size - new Vector2(IconGap, IconGap);
+    back.sizeDelta = size - new Vector2(Edge * 2f, Edge * 2f);
 
     ammo.sizeDelta = a;
     float left = -innerW * 0.5f + Pad;
@@ -336,7 +336,7 @@ internal sealed class WeaponCard {
     icon.anchoredPosition = new Vector2(-reserveW * 0.5f + IconSize * 0.5f, 0f);
     var tr = reserveText.rectTransform;
     tr.pivot = new Vector2(0f, 0.5f);
-    tr.sizeDelta = new Vector2(Mathf.Max(textW, Edge), reserveH);
+    tr.sizeDelta = new Vector2(Mathf.Max(textW, 10f), reserveH);
     tr.anchoredPosition = new Vector2(-reserveW * 0.5f + IconSize + IconGap, 0f);
   }
   private readonly List<Part> parts = new ();
@@ -620,7 +620,7 @@ internal sealed class WeaponCard {
   private static bool SideUnlift(Holdable held, float climb, bool atOrigin, Transform wrist,
       Vector3 up, Vector3 fwd, out Matrix4x4 mat) {
     mat = Matrix4x4.identity;
-    if (climb <= NearClip || (!atOrigin && wrist == null)) return false;
+    if (climb <= 0.05f || (!atOrigin && wrist == null)) return false;
     var axis = Vector3.Cross(up, fwd);
     if (axis.sqrMagnitude < 1e-6f) return false;
     var pivot = atOrigin ? held.transform.position : wrist.position;
@@ -731,8 +731,8 @@ internal sealed class WeaponCard {
   private void AddBracer(bool left) {
     if (!WristGear.Visible) return;
     if (HandRig.HandFrame(left, out var palm, out var fwd, out var upV, out float scale)) {
-      AddBall(palm - fwd * (0.24f * scale), KickHold * scale, KindBracer, "the bracer");
-      AddBall(palm - fwd * (0.50f * scale), KickHold * scale, KindBracer, "the bracer");
+      AddBall(palm - fwd * (0.24f * scale), 0.3f * scale, KindBracer, "the bracer");
+      AddBall(palm - fwd * (0.50f * scale), 0.3f * scale, KindBracer, "the bracer");
     }
     var plate = WristGear.Plate;
     if (plate == null || !plate.gameObject.activeInHierarchy) return;
@@ -812,7 +812,7 @@ internal sealed class WeaponCard {
           }
         }
         for (int b = 0; b < poses.Length; b++)
-          if (set.Has[b]) set.Boxes[b].Expand(set.Boxes[b].size.magnitude * NearClip);
+          if (set.Has[b]) set.Boxes[b].Expand(set.Boxes[b].size.magnitude * 0.05f);
         if (set.Count == 0) set = null;
       }
     } catch {
