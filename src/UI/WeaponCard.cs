@@ -316,7 +316,7 @@ internal sealed class WeaponCard {
     root.sizeDelta = size;
     border.sizeDelta = size;
     // The back is 20 units smaller than the border, so 10 units of gold show on every side.
-    back.sizeDelta = size - new Vector2(IconGap, IconGap);
+    back.sizeDelta = size - new Vector2(Edge * 2f, Edge * 2f);
 
     ammo.sizeDelta = a;
     float left = -innerW * 0.5f + Pad;
@@ -336,7 +336,7 @@ internal sealed class WeaponCard {
     icon.anchoredPosition = new Vector2(-reserveW * 0.5f + IconSize * 0.5f, 0f);
     var tr = reserveText.rectTransform;
     tr.pivot = new Vector2(0f, 0.5f);
-    tr.sizeDelta = new Vector2(Mathf.Max(textW, Edge), reserveH);
+    tr.sizeDelta = new Vector2(Mathf.Max(textW, 10f), reserveH);
     tr.anchoredPosition = new Vector2(-reserveW * 0.5f + IconSize + IconGap, 0f);
   }
   private readonly List<Part> parts = new ();
@@ -378,7 +378,7 @@ internal sealed class WeaponCard {
     fr.HeadUp = headUp;
 
     if (TestLook && placedOnce) {
-      var look = ((Vector3)root.position - eye);
+      var look = root.position - eye;
       if (look.sqrMagnitude > 1e-4f) fr.HeadFwd = look.normalized;
     }
     // The card sits 3 cm nearer than the hand, kept between 0.28 and 0.70 m from the eye.
@@ -620,10 +620,10 @@ internal sealed class WeaponCard {
   private static bool SideUnlift(Holdable held, float climb, bool atOrigin, Transform wrist,
       Vector3 up, Vector3 fwd, out Matrix4x4 mat) {
     mat = Matrix4x4.identity;
-    if (climb <= NearClip || (!atOrigin && wrist == null)) return false;
+    if (climb <= 0.05f || (!atOrigin && wrist == null)) return false;
     var axis = Vector3.Cross(up, fwd);
     if (axis.sqrMagnitude < 1e-6f) return false;
-    var pivot = atOrigin ? ((Component)held).transform.position : wrist.position;
+    var pivot = atOrigin ? held.transform.position : wrist.position;
     mat = Matrix4x4.Translate(pivot) * Matrix4x4.Rotate(Quaternion.AngleAxis(climb, axis.normalized))
       * Matrix4x4.Translate(-pivot);
     return true;
@@ -731,8 +731,8 @@ internal sealed class WeaponCard {
   private void AddBracer(bool left) {
     if (!WristGear.Visible) return;
     if (HandRig.HandFrame(left, out var palm, out var fwd, out var upV, out float scale)) {
-      AddBall(palm - fwd * (0.24f * scale), KickHold * scale, KindBracer, "the bracer");
-      AddBall(palm - fwd * (0.50f * scale), KickHold * scale, KindBracer, "the bracer");
+      AddBall(palm - fwd * (0.24f * scale), 0.3f * scale, KindBracer, "the bracer");
+      AddBall(palm - fwd * (0.50f * scale), 0.3f * scale, KindBracer, "the bracer");
     }
     var plate = WristGear.Plate;
     if (plate == null || !plate.gameObject.activeInHierarchy) return;
@@ -812,7 +812,7 @@ internal sealed class WeaponCard {
           }
         }
         for (int b = 0; b < poses.Length; b++)
-          if (set.Has[b]) set.Boxes[b].Expand(set.Boxes[b].size.magnitude * NearClip);
+          if (set.Has[b]) set.Boxes[b].Expand(set.Boxes[b].size.magnitude * 0.05f);
         if (set.Count == 0) set = null;
       }
     } catch {
@@ -1017,7 +1017,7 @@ internal sealed class WeaponCard {
     var sb = new StringBuilder();
     var held = HandRig.Held;
     sb.Append($"card {(go.activeSelf && HiddenWhy == "" ? "shown" : "hidden (" + HiddenWhy + ")")}, "
-      + $"alpha {group.alpha:0.00}; held {(held != null ? ((Object)held).name : "nothing")}, {(VRConfig.LeftHanded ? "left" : "right")} weapon hand"
+      + $"alpha {group.alpha:0.00}; held {(held != null ? held.name : "nothing")}, {(VRConfig.LeftHanded ? "left" : "right")} weapon hand"
       + (frozen ? ", quick melee: content and spot kept" : ""));
 
     if (!frozen && SinceShot < KickHold)
@@ -1025,16 +1025,16 @@ internal sealed class WeaponCard {
 
     if (!go.activeSelf || !MakeFrame(out var fr)) return sb.ToString();
     // Inverse head rotation, which turns world offsets into the head frame used in the report.
-    var handRot = Quaternion.Inverse(HeadRig.HeadWorldRotation);
-    var at = (Vector3)root.position;
+    var toHead = Quaternion.Inverse(HeadRig.HeadWorldRotation);
+    var at = root.position;
     float angX = size.x * DegPerUnit;
     float angY = size.y * DegPerUnit;
     // Centimetres per canvas unit at the card's distance. Example: at 0.5 m, a 600-unit card is
     // about 5.2 cm wide.
-    float centreSm = 2f * fr.Dist * Mathf.Tan(DegPerUnit * 0.5f * Mathf.Deg2Rad) * 100f;
-    sb.Append($"; hand {handRot * (fr.Mid - fr.Eye):F2}, card centre {handRot * (at - fr.Eye):F2} "
+    float cmPerUnit = 2f * fr.Dist * Mathf.Tan(DegPerUnit * 0.5f * Mathf.Deg2Rad) * 100f;
+    sb.Append($"; hand {toHead * (fr.Mid - fr.Eye):F2}, card centre {toHead * (at - fr.Eye):F2} "
       + $"(head frame: x right, y up, z ahead), {fr.Dist:0.00} m from the eye, "
-      + $"{angX:0.0} x {angY:0.0} deg ({size.x * centreSm:0.0} x {size.y * centreSm:0.0} cm), "
+      + $"{angX:0.0} x {angY:0.0} deg ({size.x * cmPerUnit:0.0} x {size.y * cmPerUnit:0.0} cm), "
       + $"{Vector3.Angle(at - fr.Eye, fr.V):0} deg from the hand's middle "
       + $"({(phiIndex >= 0 ? $"inner side, {Phis[phiIndex]:0} deg {(Phis[phiIndex] > 0f ? "below" : Phis[phiIndex] < 0f ? "above" : "level")}, gap {Gaps[gapIndex]:0} deg" : "?")}), "
       + $"{Vector3.Angle(at - fr.Eye, fr.HeadFwd):0} deg from the gaze{(TestLook ? " (looked at: ammohud look)" : "")}"
@@ -1087,13 +1087,13 @@ internal sealed class WeaponCard {
       + (TestHold ? "; spot held (huddepth hold)" : ""));
 
     sb.Append($"; item meshes: {plainParts} plain, {boneParts} skinned by bone ({boneBoxes} bone boxes), {liveParts} skinned by live bounds"
-      + (partsBlade != null ? $", blade {((Object)partsBlade).name} in the hand" : ""));
+      + (partsBlade != null ? $", blade {partsBlade.name} in the hand" : ""));
     if (unliftDeg > 0f)
       sb.Append($"; the gun seen without its recoil lift ({unliftDeg:0.0} deg, about {(unliftAtOrigin ? "its origin: the holding glove not whole" : "the holding wrist")}), its parts as unlifted");
     var list = new List<string>();
     foreach (var pt in parts) {
       if (!pt.Seen) continue;
-      var rel = handRot * (pt.World.center - fr.Mid) * 100f;
+      var rel = toHead * (pt.World.center - fr.Mid) * 100f;
       var sz = pt.World.size * 100f;
       list.Add($"{pt.Name} ({(pt.Mesh != null ? "mesh" : pt.Set != null ? "bones" : "live")}) at {rel.x:0},{rel.y:0},{rel.z:0} cm "
         + $"from the hand, {sz.x:0}x{sz.y:0}x{sz.z:0} cm");
