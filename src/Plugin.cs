@@ -26,7 +26,7 @@ namespace SulfurVR
             Log = Logger;
             Log.LogInfo(Name + " " + Version + " loaded. Unity " + Application.unityVersion
                 + ", game " + Application.version + ", graphics " + SystemInfo.graphicsDeviceType
-                + ", test mode " + Dev.TestMode.Active + ".");
+                + ", test mode " + TestMode.Active + ".");
 
             VRConfig.Bind(Config);
 
@@ -34,14 +34,14 @@ namespace SulfurVR
             DontDestroyOnLoad(Host);
 
             // Dev test runs get the command window, the gun gallery and the session replay.
-            if (Dev.TestMode.Active)
+            if (TestMode.Active)
             {
-                Host.AddComponent<Dev.DevCommands>();
-                Host.AddComponent<Dev.SessionReplay>();
-                Host.AddComponent<Dev.WeaponGallery>();
+                Host.AddComponent<DevCommands>();
+                Host.AddComponent<SessionReplay>();
+                Host.AddComponent<WeaponGallery>();
             }
 
-            if (!VR.XRBoot.ShouldStart() || !VR.XRBoot.Start())
+            if (!XRBoot.ShouldStart() || !XRBoot.Start())
             {
                 Log.LogInfo("Playing flat (SteamVR not running, or StartInVR = Never).");
                 return;
@@ -52,7 +52,7 @@ namespace SulfurVR
             VirtualGamepad.Patch(harmony);
             ButtonIcons.Patch(harmony);
             VRBindings.Patch(harmony);
-            SulfurVR.UI.ControlHints.Patch(harmony);
+            ControlHints.Patch(harmony);
             HandRig.Patch(harmony);
             TwoHand.Patch(harmony);
             GunRecoil.Patch(harmony);
@@ -78,7 +78,7 @@ namespace SulfurVR
             Host.AddComponent<VirtualGamepad>();
             Host.AddComponent<ButtonIcons>();
             Host.AddComponent<VRBindings>();
-            Host.AddComponent<SulfurVR.UI.ControlHints>();
+            Host.AddComponent<ControlHints>();
             Host.AddComponent<VRUI>();
             Host.AddComponent<Cinema>();
             Host.AddComponent<ViewOverlays>();
@@ -149,7 +149,7 @@ namespace SulfurVR
         public static ConfigEntry<float>  SpectatorFov;
         public static ConfigEntry<float>  SpectatorSmoothing;
         public static ConfigEntry<float>  SpectatorTilt;
-        public static ConfigEntry<VR.SpectatorFormat> SpectatorFormat;
+        public static ConfigEntry<SpectatorFormat> SpectatorFormat;
 
         static bool applying;
 

@@ -64,15 +64,15 @@ namespace SulfurVR.Input
 
         // The switcher drops its icon swap for a keyboard/mouse event. Our input is the VR controllers,
         // while the mouse stays, which sent the prompts back to keyboard keys.
-        private static bool KeepControllerIcons(object __0, UnityEngine.InputSystem.InputActionChange __1)
+        private static bool KeepControllerIcons(object __0, InputActionChange __1)
         {
             // Outside VR, or for any change other than ActionPerformed, the original
             // HandleDeviceChange runs unchanged.
-            if (!XRBoot.Active || __1 != UnityEngine.InputSystem.InputActionChange.ActionPerformed) return true;
-            UnityEngine.InputSystem.InputDevice d = (__0 as UnityEngine.InputSystem.InputAction)?.activeControl?.device;
+            if (!XRBoot.Active || __1 != InputActionChange.ActionPerformed) return true;
+            InputDevice d = (__0 as InputAction)?.activeControl?.device;
             // Returning false skips the original for keyboard and mouse devices. An action with no
             // active control gives a null device, which is neither, so the original runs.
-            return !(d is UnityEngine.InputSystem.Keyboard) && !(d is UnityEngine.InputSystem.Mouse);
+            return !(d is Keyboard) && !(d is Mouse);
         }
 
         // One per-button icon glyph and its controller font: the pad path's human-readable name

@@ -71,7 +71,7 @@ internal sealed class BodyFollow : MonoBehaviour
                 // released. It returns the exception unchanged, so the exception still propagates.
                 h.Patch(m, prefix: guard, finalizer: done);
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 Plugin.Log.LogWarning($"[headbody] patch on {m.Name} failed ({e.Message}): it sees from the head.");
             }
@@ -96,7 +96,7 @@ internal sealed class BodyFollow : MonoBehaviour
     /// </summary>
     private static void FlatEyeOn() => flatEyeScope++;
 
-    private static System.Exception FlatEyeOff(System.Exception __exception)
+    private static Exception FlatEyeOff(Exception __exception)
     {
         // Never below zero, even if a finalizer runs without its prefix.
         if (flatEyeScope > 0)
@@ -107,7 +107,7 @@ internal sealed class BodyFollow : MonoBehaviour
     }
 
     // The walker's own parts, nothing extra is placed.
-    private PerfectRandom.Sulfur.Core.Units.Player player;
+    private Player player;
     private ExtendedAdvancedWalkerController walker;
     private Mover mover;
     private Rigidbody rig;
@@ -280,7 +280,7 @@ internal sealed class BodyFollow : MonoBehaviour
                 case "test":
                     return StartTest(a.Length > 1 ? a[1] : "lean");
                 default:
-                    throw new System.Exception("headbody [on|off|test lean|step|turn|wall|recenter|wallrecenter]");
+                    throw new Exception("headbody [on|off|test lean|step|turn|wall|recenter|wallrecenter]");
             }
         });
     }
@@ -331,7 +331,7 @@ internal sealed class BodyFollow : MonoBehaviour
         groundRefCol = null;
     }
 
-    private void Attach(PerfectRandom.Sulfur.Core.Units.Player p, GameManager gm)
+    private void Attach(Player p, GameManager gm)
     {
         Unbind();
         player = p;
@@ -593,7 +593,7 @@ internal sealed class BodyFollow : MonoBehaviour
             lastPlayAnchor = Anchor(anchor);
             return lastPlayAnchor;
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             Failed("camera anchor", e);
             return anchor;
@@ -602,7 +602,7 @@ internal sealed class BodyFollow : MonoBehaviour
 
     private static int failures;
 
-    private static void Failed(string what, System.Exception e)
+    private static void Failed(string what, Exception e)
     {
         // Only the first five failures are logged, shared by all callers, so an error repeated
         // every frame does not flood the log.
@@ -634,7 +634,7 @@ internal sealed class BodyFollow : MonoBehaviour
             yaw = self.Yaw();
             return true;
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             Failed("play frame", e);
             return false;
@@ -690,7 +690,7 @@ internal sealed class BodyFollow : MonoBehaviour
         {
             Step();
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             following = false;
             Failed("physics step", e);
@@ -1280,7 +1280,7 @@ internal sealed class BodyFollow : MonoBehaviour
         {
             View();
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             Failed("view check", e);
         }
@@ -1697,7 +1697,7 @@ internal sealed class BodyFollow : MonoBehaviour
     {
         if (!Bind())
         {
-            throw new System.Exception("no player");
+            throw new Exception("no player");
         }
         testN++;
         StartCoroutine(RunTest(testN, name));

@@ -94,7 +94,7 @@ namespace SulfurVR.VR
         private void Update()
         {
             // The player doesn't exist on the title screen, or while a level is still loading.
-            var p = PerfectRandom.Sulfur.Core.StaticInstance<GameManager>.Instance?.PlayerScript;
+            var p = StaticInstance<GameManager>.Instance?.PlayerScript;
             // Reattaches only when a different player object appears, such as after a level load.
             if (p != null && p != player) Attach(p);
         }
@@ -225,7 +225,7 @@ namespace SulfurVR.VR
             if (PlayerCameraActive()) return player.playerCamera; // the camera the game's own code drives
             // The game's registered "current" camera first, then the main camera, then the deepest
             // enabled camera that renders to the screen and isn't the spectator's.
-            var gm = PerfectRandom.Sulfur.Core.StaticInstance<PerfectRandom.Sulfur.Core.GameManager>.Instance;
+            var gm = StaticInstance<GameManager>.Instance;
             var cam = gm != null ? gm.currentCamera : null;
             if (cam == null || !cam.isActiveAndEnabled) cam = Camera.main;
             if (cam == null || !cam.isActiveAndEnabled)
