@@ -175,7 +175,7 @@ namespace SulfurVR.Input
             // Read the poses in the space the headset tracks in, so the grip, the hands and the laser
             // meet the camera wherever the play space keeps it.
             ETrackingUniverseOrigin universe =
-                (ETrackingUniverseOrigin)(OpenVR.Compositor != null ? (int)OpenVR.Compositor.GetTrackingSpace() : (int)ETrackingUniverseOrigin.TrackingUniverseStanding);
+                OpenVR.Compositor != null ? OpenVR.Compositor.GetTrackingSpace() : ETrackingUniverseOrigin.TrackingUniverseStanding;
             // Reach runs before Hold, so a far reading it marks invalid is replaced by the last
             // held pose instead of being reported.
             HandPose lp = Reach(Device(ETrackedControllerRole.LeftHand, aPoseLeft, universe), true, ref farLeftSince);

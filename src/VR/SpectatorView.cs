@@ -413,11 +413,10 @@ namespace SulfurVR.VR
             float e = x - target;
             float decay = Mathf.Exp(-omega * dt);
             float v0 = v + omega * e;
-            float keep = decay;
             // Exact closed-form step for a critically damped spring, x = target + (e +
             // v0·t)·e^(−ωt), so it stays stable for any dt.
             x = target + (e + v0 * dt) * decay;
-            v = (v0 - omega * (e + v0 * dt)) * keep;
+            v = (v0 - omega * (e + v0 * dt)) * decay;
         }
 
         // Angle wrapper: the state is re-centered onto the target's near revolution so a
