@@ -327,7 +327,7 @@ namespace SulfurVR.Input
             float len = f.magnitude;
             // A span under 2 cm gives an invalid frame, which also keeps the division by len away
             // from zero.
-            if (len < 0.02f || len > ReachHold) return default;
+            if (len < 0.02f || len > 0.3f) return default;
             f /= len;
             // The hand's side normal: across the knuckle direction and the line between the two
             // sampled finger bones, mirrored for the left hand.

@@ -412,7 +412,7 @@ internal sealed class BodyFollow : MonoBehaviour
     private static int CollisionMask(int layer)
     {
         int mask = 0;
-        for (int l = 0; l < MaxPassing; l++)
+        for (int l = 0; l < 32; l++)
         {
             if (!Physics.GetIgnoreLayerCollision(layer, l))
             {
@@ -425,7 +425,7 @@ internal sealed class BodyFollow : MonoBehaviour
     private static string Layers(int mask)
     {
         var names = new List<string>();
-        for (int l = 0; l < MaxPassing; l++)
+        for (int l = 0; l < 32; l++)
         {
             if ((mask & (1 << l)) != 0)
             {
