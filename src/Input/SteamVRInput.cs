@@ -268,19 +268,19 @@ namespace SulfurVR.Input
         // One hand's frame: the model's own skeleton, smoothed in the controller's local space and
         // carried out through the controller's pose.
         private static HandFrame Skeleton(ulong action, bool left, ETrackingUniverseOrigin universe,
-                                          HandPose raw, ref bool logged, ref LocalFrame local)
+                                          HandPose controller, ref bool logged, ref LocalFrame local)
         {
-            HandFrame raw2 = SkeletonNow(action, left, universe, raw, ref logged);
+            HandFrame skeleton = SkeletonNow(action, left, universe, controller, ref logged);
             // The local frame updates only when both the controller and the skeleton are valid;
             // otherwise it keeps its last value.
-            if (raw.Valid && raw2.Valid)
+            if (controller.Valid && skeleton.Valid)
             {
-                Vector3 wrist = raw2.Wrist, f = raw2.F, n = raw2.N;
+                Vector3 wrist = skeleton.Wrist, f = skeleton.F, n = skeleton.N;
                 if (!local.Valid)
                 {
                     // The first valid reading is taken as is, so the frame doesn't grow in from
                     // zero.
-                    local = new LocalFrame { Valid = true, Wrist = wrist, F = f, N = n, Length = raw2.Length };
+                    local = new LocalFrame { Valid = true, Wrist = wrist, F = f, N = n, Length = skeleton.Length };
                 }
                 else
                 {
@@ -291,23 +291,23 @@ namespace SulfurVR.Input
                     // Slerp between unit vectors, renormalised to keep F and N unit.
                     local.F = Vector3.Slerp(local.F, f, t).normalized;
                     local.N = Vector3.Slerp(local.N, n, t).normalized;
-                    local.Length += (raw2.Length - local.Length) * t;
+                    local.Length += (skeleton.Length - local.Length) * t;
                 }
             }
             // A lost controller gives an invalid frame, while local survives for when tracking
             // returns.
-            if (!local.Valid || !raw.Valid) return default;
+            if (!local.Valid || !controller.Valid) return default;
             // F and N are smoothed separately, so N is projected off F and renormalised to keep
             // the two perpendicular.
             Vector3 ff = local.F, nn = Vector3.ProjectOnPlane(local.N, ff).normalized;
             // From local to world through the controller pose: rotate, then offset by its
             // position.
             return new HandFrame { Valid = true,
-                Wrist = raw.Position + raw.Rotation * local.Wrist,
-                F = raw.Rotation * ff, N = raw.Rotation * nn, Length = local.Length };
+                Wrist = controller.Position + controller.Rotation * local.Wrist,
+                F = controller.Rotation * ff, N = controller.Rotation * nn, Length = local.Length };
         }
         private static HandFrame SkeletonNow(ulong action, bool left, ETrackingUniverseOrigin universe,
-                                             HandPose raw, ref bool logged)
+                                             HandPose controller, ref bool logged)
         {
             if (action == 0) return default;
             var data = new InputPoseActionData_t();
@@ -320,9 +320,9 @@ namespace SulfurVR.Input
                     EVRSkeletalMotionRange.WithController, boneBuf) != EVRInputError.None)
                 return default;
             // OpenVR is right-handed and Unity left-handed, so each bone position's z is negated.
-            Vector3 W(int i) => new Vector3(boneBuf[i].position.v0, boneBuf[i].position.v1, -boneBuf[i].position.v2);
-            Vector3 w = W(1), mid = W(7), mcpM = W(12), tip = W(22);
-            Vector3 f = mcpM - w;
+            Vector3 Bone(int i) => new Vector3(boneBuf[i].position.v0, boneBuf[i].position.v1, -boneBuf[i].position.v2);
+            Vector3 wrist = Bone(1), indexKnuckle = Bone(7), middleKnuckle = Bone(12), pinkyKnuckle = Bone(22);
+            Vector3 f = middleKnuckle - wrist;
             // The grip locks onto the wrist and the middle knuckle, so the frame's scale is theirs.
             float len = f.magnitude;
             // A span under 2 cm gives an invalid frame, which also keeps the division by len away
@@ -331,16 +331,16 @@ namespace SulfurVR.Input
             f /= len;
             // The hand's side normal: across the knuckle direction and the line between the two
             // sampled finger bones, mirrored for the left hand.
-            Vector3 across = (mid - tip).normalized;
+            Vector3 across = (indexKnuckle - pinkyKnuckle).normalized;
             // The cross product's order swaps with the hand, so both hands' normals point to the
             // same side of the hand.
             Vector3 n = (left ? Vector3.Cross(f, across) : Vector3.Cross(across, f)).normalized;
-            var result = new HandFrame { Valid = true, Wrist = w, F = f, N = n, Length = len };
+            var result = new HandFrame { Valid = true, Wrist = wrist, F = f, N = n, Length = len };
             // Logged once per hand, on its first valid frame.
             if (!logged)
             {
                 logged = true;
-                Plugin.Log.LogInfo($"SteamVR hand skeleton ({(left ? "left" : "right")}), in its model space: wrist {w:F3}, "
+                Plugin.Log.LogInfo($"SteamVR hand skeleton ({(left ? "left" : "right")}), in its model space: wrist {wrist:F3}, "
                                  + $"to knuckles {f:F2}, back of hand {n:F2}, length {len:0.000} m.");
             }
             return result;
