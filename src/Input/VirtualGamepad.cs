@@ -383,14 +383,14 @@ namespace SulfurVR.Input
             if (gripSince < 0f)
                 gripSince = Time.unscaledTime;
 
-            bool thrownInHand = Throwing.HoldsThrowable;
-            if (Throwing.HandClosed || (thrownInHand && fire > 0.3f))
+            bool throwableInHand = Throwing.HoldsThrowable;
+            if (Throwing.HandClosed || (throwableInHand && fire > 0.3f))
                 gripHeldForThrow = true;
 
             // With a throwable in hand the strike waits a moment, in case the grip
             // turns into a throw.
             return !gripHeldForThrow
-                   && (!thrownInHand || Time.unscaledTime - gripSince >= 0.1f);
+                   && (!throwableInHand || Time.unscaledTime - gripSince >= 0.1f);
         }
 
         private static void HookFailed(string what, Exception e)

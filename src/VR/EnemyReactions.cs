@@ -927,11 +927,11 @@ namespace SulfurVR.VR
             if (p == null) return;
             Vector3 start = agent.transform.position, aim = Centre(agent);
             string line = DodgeLine(p, out Vector3 dodgeFrom, out Vector3 dodgeDir);
-            float bad = OffLine(dodgeFrom, dodgeDir, start, aim);
-            float bodyBad = OffLine(p.cameraControls.position, p.cameraControls.forward, start, aim);
+            float off = OffLine(dodgeFrom, dodgeDir, start, aim);
+            float bodyOff = OffLine(p.cameraControls.position, p.cameraControls.forward, start, aim);
             Plugin.Log.LogInfo(
                 $"[enemyreact] dodge: {Name(agent)} sidesteps after {mod.timeUntilAimDodge:0.00} s in the aim line; " +
-                $"{Off(bad)} off the {line}'s line (aim {Dir(p, dodgeDir)}), {Off(bodyBad)} off the body's (under {mod.distanceToAimDodge:0.00} m dodges); " +
+                $"{Off(off)} off the {line}'s line (aim {Dir(p, dodgeDir)}), {Off(bodyOff)} off the body's (under {mod.distanceToAimDodge:0.00} m dodges); " +
                 "it is " + Dir(p, aim - dodgeFrom) + " of the aim's start.");
         }
 
@@ -953,11 +953,11 @@ namespace SulfurVR.VR
             if (p == null) return;
             Vector3 centre = Centre(agent);
             string eyes = EyeRay(p, out Vector3 origin, out Vector3 gaze);
-            float bad = Vector3.Angle(gaze, centre - origin);
-            float bodyBad = Vector3.Angle(p.DirectionLooking(false), centre - p.cameraRoot.position);
+            float angle = Vector3.Angle(gaze, centre - origin);
+            float bodyAngle = Vector3.Angle(p.DirectionLooking(false), centre - p.cameraRoot.position);
             Plugin.Log.LogInfo(
                 "[enemyreact] look: " + Name(agent) + " " + (looked ? "looked at" : "not looked at") + " by the " + eyes + ": " +
-                $"its centre {bad:0} deg off the {eyes}'s gaze, {bodyBad:0} deg off the body's facing.");
+                $"its centre {angle:0} deg off the {eyes}'s gaze, {bodyAngle:0} deg off the body's facing.");
         }
 
         // Prefix: the attack's angle off our facing and the body's, handed to the postfix.

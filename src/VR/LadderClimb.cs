@@ -173,16 +173,16 @@ internal sealed class LadderClimb : MonoBehaviour
         Vector3 face = l.transform.forward;
         face.y = 0f;
         face.Normalize();
-        float toTurn = Vector3.Dot(look, face);
+        float toFace = Vector3.Dot(look, face);
         float toSide = Vector3.Dot(look, l.transform.right);
         float up = Mathf.Abs(v.y), side = Mathf.Abs(v.x);
         float sign = 0f;
         float sideways = 0f;
         // 0.7 is below the square root of one half, so near 45 degrees both branches can match. In
         // that case the side branch below sets sign again without the facing sign s.
-        if (Mathf.Abs(toTurn) > 0.7f) // looking along its face
+        if (Mathf.Abs(toFace) > 0.7f) // looking along its face
         {
-            float s = toTurn < 0 ? -1 : 1;
+            float s = toFace < 0 ? -1 : 1;
             sign = v.y > 0 ? up * l.climbSpeedUp * s : v.y < 0 ? -up * l.climbSpeedDown * s : 0f;
         }
         if (Mathf.Abs(toSide) > 0.7f) // looking to one of its sides
@@ -263,9 +263,8 @@ internal sealed class LadderClimb : MonoBehaviour
         // A squared length of 0.04 is a stick length of 0.2.
         if (pad.sqrMagnitude < 0.04f) return; // the stick is at rest
         use.Pushed++;
-        // y0 receives the yaw from Reading, not a height.
-        Vector3 headed = Reading(out float y0, out _)
-            ? Quaternion.Euler(0f, y0, 0f) * Vector3.forward // the move stick's heading
+        Vector3 headed = Reading(out float yaw, out _)
+            ? Quaternion.Euler(0f, yaw, 0f) * Vector3.forward // the move stick's heading
             : p.DirectionLooking(true); // the body's facing
         int got = Kind(Vertical(l, headed, read));
         int flat = Kind(Vertical(l, p.DirectionLooking(true), pad));
@@ -441,22 +440,22 @@ internal sealed class LadderClimb : MonoBehaviour
         if (trigger == null) { why = "no trigger"; return false; }
         GameManager? g = StaticInstance<GameManager>.Instance;
         Bounds b = trigger.bounds;
-        Vector3 out_ = l.transform.forward;
-        out_.y = 0;
-        if (out_.sqrMagnitude < 1e-4f) { why = "no flat facing"; return false; }
-        out_.Normalize();
+        Vector3 facing = l.transform.forward;
+        facing.y = 0;
+        if (facing.sqrMagnitude < 1e-4f) { why = "no flat facing"; return false; }
+        facing.Normalize();
         float r = p.movement != null && p.movement.playerCollider != null
             ? p.movement.playerCollider.radius
             : 0.5f;
         // The trigger's half-width along the ladder's facing.
-        float across = Mathf.Abs(out_.x) * b.extents.x + Mathf.Abs(out_.z) * b.extents.z;
+        float across = Mathf.Abs(facing.x) * b.extents.x + Mathf.Abs(facing.z) * b.extents.z;
         Vector3 footCenter = new(b.center.x, 0f, b.center.z);
         foreach (float extra in new[] { 0.4f, 0.7f, 1.0f })
         {
             // Each try moves out from the trigger's centre, against the ladder's forward, by the
             // half-width, the player's radius and the extra. For example, with 0.25, 0.5 and 0.4
             // the point is 1.15 m out.
-            Vector3 at = footCenter - out_ * (across + r + extra);
+            Vector3 at = footCenter - facing * (across + r + extra);
             // The ray starts 1.5 m above the trigger's bottom and reaches 4 m down. Ground counts
             // only from 1 m below to 1.2 m above that bottom.
             if (!Physics.Raycast(new Vector3(at.x, b.min.y + 1.5f, at.z), Vector3.down,
