@@ -607,7 +607,7 @@ namespace SulfurVR.Input
             var cam = player.movement.cameraTransform != null
                 ? player.movement.cameraTransform : player.movement.transform;
             float camYaw = Yaw(cam.rotation);
-            float handYaw = Yaw(HeadRig.HeadWorldRotation);
+            float moveYaw = Yaw(HeadRig.HeadWorldRotation);
 
             if (VRConfig.MoveDirection.Value == MoveDirection.Controller)
             {
@@ -616,11 +616,11 @@ namespace SulfurVR.Input
                 {
                     HeadRig.TrackingToWorld(hand.Position, hand.Rotation, out _,
                         out var wr);
-                    handYaw = Yaw(wr);
+                    moveYaw = Yaw(wr);
                 }
             }
             MoveFrameOk = true;
-            MoveYaw = handYaw;
+            MoveYaw = moveYaw;
 
             // In menus the stick is passed on as it is.
             if (!turn || stick.sqrMagnitude < 1f / 10000f)
@@ -628,12 +628,12 @@ namespace SulfurVR.Input
             // The game turns the stick by its camera yaw, so the stick is first turned by head (or
             // hand) yaw minus camera yaw. Camera at 10° and head at 100° gives 90°, so forward
             // (0,1) becomes (1,0) and the player walks where the head faces.
-            MoveTurned = Mathf.DeltaAngle(camYaw, handYaw);
+            MoveTurned = Mathf.DeltaAngle(camYaw, moveYaw);
             var w = Quaternion.Euler(0, MoveTurned, 0) * new Vector3(stick.x, 0, stick.y);
             if (CharmPull.Grip > 0.001f)
             {
                 // While the charm pulls, it bends the move direction (see CharmPull).
-                float deg = CharmPull.BendMove(handYaw + Mathf.Atan2(stick.x, stick.y) * Mathf.Rad2Deg,
+                float deg = CharmPull.BendMove(moveYaw + Mathf.Atan2(stick.x, stick.y) * Mathf.Rad2Deg,
                     player.transform.position);
                 // The bent heading is rebuilt as a forward push of the stick's length, so speed is
                 // kept.
