@@ -310,7 +310,7 @@ namespace SulfurVR.Dev
                 // A destroyed pickup compares equal to null here. Skipped too: a pickup the armory
                 // no longer tracks, or one no longer carrying this spot's weapon.
                 if (p == null || im == null || !byPickup.ContainsKey(p) ||
-                    p.ItemSO != (ItemDefinition)s.Def)
+                    p.ItemSO != s.Def)
                 {
                     continue;
                 }
@@ -526,7 +526,7 @@ namespace SulfurVR.Dev
                 // armory's hands. Returning true lets the game's ExecutePickup run; false skips it
                 // and __result becomes its return value.
                 if (a == null || !a.on || pickup == null || !a.byPickup.TryGetValue(pickup, out var s) ||
-                    pickup.ItemSO != (ItemDefinition)s.Def)
+                    pickup.ItemSO != s.Def)
                 {
                     return true;
                 }
@@ -666,7 +666,7 @@ namespace SulfurVR.Dev
             }
             ui.InventoryUI.SpawnItemInSlot(def, slot);
             var item = pd.GetSlot(slot).itemInSlot;
-            if (item == null || item.itemDefinition != (ItemDefinition)def)
+            if (item == null || item.itemDefinition != def)
                 throw new Exception(string.Format("{0} did not land in {1}", Id(def), slot));
             // Entries that now compare equal to null are dropped, so the set does not grow with
             // destroyed items.

@@ -57,7 +57,7 @@ internal static class TestSpot
         var p = new Vector3(float.Parse(f[1], Inv), float.Parse(f[2], Inv), float.Parse(f[3], Inv));
         TestBench.BackToGame();
         gm.PlayerUnit.TeleportTo(p);
-        ((CMF.CameraController)player.playerCamController).SetRotationAngles(0f, float.Parse(f[4], Inv));
+        player.playerCamController.SetRotationAngles(0f, float.Parse(f[4], Inv));
         Plugin.Log.LogInfo($"Back to the test spot {p:F1}.");
         return "Back at the spot";
     }
