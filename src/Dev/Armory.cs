@@ -625,9 +625,9 @@ namespace SulfurVR.Dev
             // no free slot of its type: the paperdoll's slot of that type
             if (slot == InventorySlot.Unassigned)
             {
-                var feet = pd.GetSlotOfType(def.slotType);
-                if (feet != null)
-                    slot = feet.exactSlot;
+                var typeSlot = pd.GetSlotOfType(def.slotType);
+                if (typeSlot != null)
+                    slot = typeSlot.exactSlot;
             }
             var slotUi = slot == InventorySlot.Unassigned ? null : pd.GetSlot(slot);
             if (slotUi == null)
@@ -673,9 +673,9 @@ namespace SulfurVR.Dev
             ours.RemoveWhere(x => x == null);
             ours.Add(item);
             FullDurability(item);
-            var held2 = em.GetInstancedInventoryItem(item);
-            var gun = held2 != null ? held2.GetComponent<Holdable>() : null;
-            var w = gun as Weapon;
+            var instanced = em.GetInstancedInventoryItem(item);
+            var holdable = instanced != null ? instanced.GetComponent<Holdable>() : null;
+            var w = holdable as Weapon;
             Fill(w);
             var res = item.UsesResource;
             if (res != WorldResources.None)
@@ -696,7 +696,7 @@ namespace SulfurVR.Dev
                 "[armory] in hand ({0}): {1} \"{2}\" slot={3} replaced={4} ",
                 why, Id(def), def.displayName, slot, replaced)
                 + string.Format("holdable={0} drawn={1} resource={2} ",
-                    gun != null ? gun.name.Replace(' ', '_') : "-", em.weaponCurrentSlot == slot ? 1 : 0, res)
+                    holdable != null ? holdable.name.Replace(' ', '_') : "-", em.weaponCurrentSlot == slot ? 1 : 0, res)
                 + string.Format("stored={0} mag={1} ",
                     w != null ? w.GetStoredAmmo() : 0, w != null ? w.iAmmoCurrent + "/" + w.iAmmoMax : "-")
                 + string.Format("durability={0}/{1}", item.DurabilityCurrent, item.DurabilityMax));
