@@ -1068,7 +1068,7 @@ internal sealed class WeaponGallery : MonoBehaviour
             nextMenuCheck = Time.unscaledTime + 0.5f;
             // The menu must be up on every check across 5 s. It is logged only once per session,
             // since menuLogged is never reset.
-            if (UnityEngine.Object.FindFirstObjectByType<MenuManager>() == null) menuSince = -1f;
+            if (FindFirstObjectByType<MenuManager>() == null) menuSince = -1f;
             else if (menuSince < 0f) menuSince = Time.unscaledTime;
             else if (Time.unscaledTime - menuSince >= 5f)
             {
