@@ -35,24 +35,24 @@ internal sealed class SessionReplay : MonoBehaviour
                 case "off": active = playing = false; HeadRig.Instance?.Recenter(); return "replay off";
                 case "hold":
                     // hold needs a time; without one, a[1] throws.
-                    Seek(P(a[1]));
+                    Seek(Num(a[1]));
                     playing = false;
                     Begin();
                     return $"holding {time:0.00} s";
                 case "info": return $"{frames.Count} frames, active {active}, playing {playing}, at {time:0.00} s";
             }
             // Any other first word is a start time; a non-number throws.
-            Seek(P(a[0]));
+            Seek(Num(a[0]));
             // With no end time, playback runs to the last frame and then holds it.
-            end = a.Length > 1 ? P(a[1]) : float.MaxValue;
+            end = a.Length > 1 ? Num(a[1]) : float.MaxValue;
             // Speed scales playback: 2 plays twice as fast, 0 freezes.
-            speed = a.Length > 2 ? P(a[2]) : 1f;
+            speed = a.Length > 2 ? Num(a[2]) : 1f;
             playing = true;
             Begin();
             return $"playing from {time:0.00} s";
         });
 
-    static float P(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+    static float Num(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
     static void Begin()
     {
