@@ -69,8 +69,8 @@ namespace SulfurVR.Tests
             Game.Frames(3);
             var gun = (Weapon)HandRig.Held;
             var shot = Fire();
-            Assert.True(Vector3.Distance(gun.BarrelPosition, (Vector3)shot.barrelPosition) < 0.1f);
-            Assert.InRange(Yaw((Vector3)shot.velocity), -32f, -28f);
+            Assert.True(Vector3.Distance(gun.BarrelPosition, shot.barrelPosition) < 0.1f);
+            Assert.InRange(Yaw(shot.velocity), -32f, -28f);
             Assert.Contains("[shot]", game.Log);
         }
 
@@ -147,14 +147,14 @@ namespace SulfurVR.Tests
                 rumble.high = 0f;
                 var shot = Fire(left: true);
                 Assert.Equal(WeaponSide.Left, HandRig.DualSide);
-                Assert.True(Vector3.Distance(sw.barrelLeft.position, (Vector3)shot.barrelPosition) < 0.1f);
-                Assert.InRange(Yaw((Vector3)shot.velocity), -22f, -18f);
+                Assert.True(Vector3.Distance(sw.barrelLeft.position, shot.barrelPosition) < 0.1f);
+                Assert.InRange(Yaw(shot.velocity), -22f, -18f);
                 Assert.Equal(0.6f, rumble.low);
                 Assert.Equal(0f, rumble.high);
                 shot = Fire();
                 Assert.Equal(WeaponSide.Right, HandRig.DualSide);
-                Assert.True(Vector3.Distance(sw.barrelRight.position, (Vector3)shot.barrelPosition) < 0.1f);
-                Assert.InRange(Yaw((Vector3)shot.velocity), 18f, 22f);
+                Assert.True(Vector3.Distance(sw.barrelRight.position, shot.barrelPosition) < 0.1f);
+                Assert.InRange(Yaw(shot.velocity), 18f, 22f);
             }
             finally { Take(item); }
         }
@@ -204,7 +204,7 @@ namespace SulfurVR.Tests
                 gun.weaponDefinition.spread = 0f;
                 Vector3 fwd = gun.BarrelTransform.forward;
                 var shot = Fire();
-                float off = Vector3.Angle(fwd, (Vector3)shot.velocity);
+                float off = Vector3.Angle(fwd, shot.velocity);
                 if (bent) Assert.InRange(off, 0.2f, 2.5f); else Assert.True(off < 0.05f);
             }
             finally
@@ -231,8 +231,8 @@ namespace SulfurVR.Tests
                 var shots = StaticInstance<ProjectileSystem>.Instance._projectiles;
                 int n = shots.Length;
                 var shot = Fire();
-                Assert.True(((Vector3)shot.barrelPosition).z < wall.transform.position.z - 0.025f);
-                Assert.Equal(wall.transform.position.z - 0.025f, ((Vector3)shots[n].position).z, 3);   // lands on its front
+                Assert.True(shot.barrelPosition.z < wall.transform.position.z - 0.025f);
+                Assert.Equal(wall.transform.position.z - 0.025f, shots[n].position.z, 3);   // lands on its front
                 Assert.Contains("BLOCKED by HandsTestWall", game.Log);
             }
             finally { UnityEngine.Object.Destroy(wall); }
@@ -298,7 +298,7 @@ namespace SulfurVR.Tests
             Assert.Equal(stack - 1, knives.iAmmoCurrent);
             knives.iAmmoCurrent = stack;
             Assert.True(shots.Length > before);
-            Assert.InRange(Yaw((Vector3)shots[before].velocity), -20f, 20f);
+            Assert.InRange(Yaw(shots[before].velocity), -20f, 20f);
         }
 
         // Job: the hold checks: holdcheck judges the held gun's grip, holdcheck all writes every gallery

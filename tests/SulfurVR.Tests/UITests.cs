@@ -373,7 +373,7 @@ namespace SulfurVR.Tests
         [Fact]
         public void CharmPullsTheGunTowardTheCharmer()
         {
-            float Yaw() => ((Component)HandRig.Held).transform.eulerAngles.y;
+            float Yaw() => HandRig.Held.transform.eulerAngles.y;
             Game.Frames(5);
             float before = Yaw();
             R("charm on 8 fake 60");
