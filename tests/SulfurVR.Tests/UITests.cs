@@ -25,7 +25,7 @@ namespace SulfurVR.Tests
         readonly Game game;
         public UITests(Game game) => this.game = game;
 
-        static string R(string line) => DevCommands.RunLine(line);
+        static string Run(string line) => DevCommands.RunLine(line);
         static GameManager Gm => StaticInstance<GameManager>.Instance;
         static EquipmentManager Em => Gm.PlayerScript.equipmentManager;
         static Vector3 Palm => HandRig.WeaponPalm(out var p, out _, out _, out _) ? p : Vector3.zero;
@@ -157,7 +157,7 @@ namespace SulfurVR.Tests
             main.SetActive(true);               // the main menu on view
             try
             {
-                R("controls first");
+                Run("controls first");
                 Game.Frames(240);
                 Assert.True(VRMenu.Open);
                 Assert.False(main.activeSelf);
@@ -165,14 +165,14 @@ namespace SulfurVR.Tests
                 Assert.True(Card("Action L1").gameObject.activeInHierarchy);
                 Assert.Equal("Amulet: out and back", Card("Action L1").text);
                 Assert.Equal("Fire", Card("Action R2").text);
-                R("controls back"); R("controls back");
+                Run("controls back"); Run("controls back");
                 Assert.True(main.activeSelf);
                 Game.Frames(240);
                 Assert.False(VRMenu.Open);      // once
             }
             finally
             {
-                R("vrmenu close");
+                Run("vrmenu close");
                 main.SetActive(false);
                 VRConfig.ControlsShown.Value = shown;
             }
@@ -185,7 +185,7 @@ namespace SulfurVR.Tests
             Press("menu", 30);                  // leaving play ends a hint already up
             VRConfig.HintsShown.Value = "";
             Press("menu", 30);
-            for (int i = 0; i < 1200 && R("controls state").Contains("showing nothing"); i++) Game.Frames(9);
+            for (int i = 0; i < 1200 && Run("controls state").Contains("showing nothing"); i++) Game.Frames(9);
             var box = Resources.FindObjectsOfTypeAll<Transform>().First(t => t.name == "SulfurVR Hint");
             Assert.Contains("take out the amulet", box.GetComponentInChildren<TextMeshProUGUI>().text);
             Game.Frames(8 * 90 + 30);
@@ -225,7 +225,7 @@ namespace SulfurVR.Tests
             Assert.Contains("The game's rank bar copied", game.Log);
             var bracelet = GameObject.Find("SulfurVR Rosary Bracelet");
             Assert.True(bracelet != null && Vector3.Distance(bracelet.transform.position, Palm) < 0.15f);
-            R("equip Weapon1");
+            Run("equip Weapon1");
             Game.Frames(30);
         }
 
@@ -311,10 +311,10 @@ namespace SulfurVR.Tests
             Assert.True(card.gameObject.activeInHierarchy);
             Assert.InRange(Vector3.Distance(card.transform.position, Palm), 0.02f, 0.25f);
             Assert.InRange(Vector3.Distance(card.transform.position, HeadRig.HeadWorldPosition), 0.28f, 0.70f);
-            R("equip Gadget1");
+            Run("equip Gadget1");
             Game.Frames(90);
             Assert.False(card.gameObject.activeInHierarchy);
-            R("equip Weapon1");
+            Run("equip Weapon1");
             Game.Frames(60);
         }
 
@@ -337,14 +337,14 @@ namespace SulfurVR.Tests
         [Fact]
         public void LootLineFloatsBesideTheViewThenFades()
         {
-            R("ammohud loot Weapon_Dirk 1");
+            Run("ammohud loot Weapon_Dirk 1");
             Game.Frames(10);
-            Assert.Contains("loot lines: 1 shown", R("ammohud"));
+            Assert.Contains("loot lines: 1 shown", Run("ammohud"));
             var root = BodyHud.Hud.pickupNotificationRoot;
             Assert.Equal(RenderMode.WorldSpace, root.GetComponentInParent<Canvas>().renderMode);
             Assert.InRange(Vector3.Distance(root.position, HeadRig.HeadWorldPosition), 0.4f, 1.3f);
             Game.Frames((int)(BodyHud.Hud.notificationDuration * 90) + 30);
-            Assert.Contains("loot lines: none shown", R("ammohud"));
+            Assert.Contains("loot lines: none shown", Run("ammohud"));
         }
 
         // A tap of fire on the charged amulet runs the return to its teleport; then the free grip
@@ -352,7 +352,7 @@ namespace SulfurVR.Tests
         [Fact]
         public void TapOfFireRunsTheReturnAndTheAmuletPutsAwayAfter()
         {
-            R("bench amulet");
+            Run("bench amulet");
             Press("gripleft", 30);
             OpenVRStandIn.Axes["/actions/main/in/fire"] = Vector2.right; Game.Frames(3);
             OpenVRStandIn.Axes["/actions/main/in/fire"] = Vector2.zero;
@@ -376,10 +376,10 @@ namespace SulfurVR.Tests
             float Yaw() => HandRig.Held.transform.eulerAngles.y;
             Game.Frames(5);
             float before = Yaw();
-            R("charm on 8 fake 60");
+            Run("charm on 8 fake 60");
             Game.Frames(120);
             Assert.InRange(Mathf.DeltaAngle(before, Yaw()), 5f, 60f);
-            R("charm off");
+            Run("charm off");
             Game.Frames(60);
             Assert.InRange(Mathf.DeltaAngle(before, Yaw()), -1f, 1f);
         }
