@@ -149,7 +149,7 @@ internal sealed partial class HandRig : MonoBehaviour
       if (!any)
       {
         // The palm must stay empty for 90 calm calls in a row, with no hand found yet during this
-        // hold, before remembered strays are released. A found hand resets the count at 141.
+        // hold, before remembered strays are released. A found hand resets the count below.
         if (++emptyRun >= ReleaseFrames && !handFound && remembered.Count > 0)
           Release(held);
         return;
@@ -527,7 +527,7 @@ internal sealed partial class HandRig : MonoBehaviour
     else if (FakeSupportLocal.HasValue)
     {
       // Reached only when the other hand is the main hand, so the inner call never recurses again.
-      // Its tremor is off so that the shake is applied once, at 482.
+      // Its tremor is off so that the shake is applied once, below.
       FakePose(!left, false, out Vector3 mainPos, out Quaternion mainRot);
       pos = mainPos + mainRot * FakeSupportLocal.Value;
       rot = mainRot;
